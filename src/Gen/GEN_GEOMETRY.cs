@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace LostCity.Gen
 {
-    public enum RouteKind { Leg, Rest }
+    public enum RouteKind { Walk, Rest }
 
     public sealed class Extrusion
     {
@@ -48,7 +48,7 @@ namespace LostCity.Gen
         // A quad given its four corners in order; the winding is arranged so the face
         // points in `facing`.
         public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 facing,
-            Surface surface, bool collider)
+            Surface surface, bool collider = true)
         {
             var n = Vector3.Cross(d - a, b - a);
             if (Vector3.Dot(n, facing) < 0) { var t = b; b = d; d = t; }
@@ -76,7 +76,7 @@ namespace LostCity.Gen
         // A vertical prism standing with its base ring on `bottom`, with an optional
         // invisible box collider around it.
         public void Prism(Vector3 bottom, float radius, float height, int sides,
-            Surface surface, bool collider, bool caps = true, float yaw = 0f)
+            Surface surface, bool collider = true, bool caps = true, float yaw = 0f)
         {
             if (radius <= 0.01f || height <= 0.01f) return;
             Vector3 top = bottom + Vector3.up * height;

@@ -30,9 +30,9 @@ namespace LostCity.Gen
         public readonly List<BridgePlan> Bridges = new List<BridgePlan>();
         public readonly List<VinePlan> Vines = new List<VinePlan>();
         public readonly List<Vector3> RouteNodes = new List<Vector3>();
-        public readonly List<(string, Vector3)> Probes = new List<(string, Vector3)>();
+        public readonly List<(string name, Vector3 at)> Probes = new List<(string, Vector3)>();
         public readonly List<(Vector3 target, Vector3 look)> InteriorViews = new List<(Vector3, Vector3)>();
-        public readonly List<(string name, Vector3 target, Vector3 look)> Views =
+        public readonly List<(string Name, Vector3 Eye, Vector3 At)> Views =
             new List<(string, Vector3, Vector3)>();
         public readonly List<DecorSpot> Decor = new List<DecorSpot>();
         public readonly List<VendingPlan> Vending = new List<VendingPlan>();

@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace LostCity.Gen
 {
-    public enum SpotKind { Ground, Floor, Roof, CliffTop, Shelf, Water, Peak }
-    public enum EdgeKind { Stride, Drop, Skip, Climb, Vine }
+    public enum SpotKind { Terrace, Floor, Roof, Plateau, Ledge, Water, Peak, Rim, Niche, Stone, Balcony }
+    public enum EdgeKind { Walk, Drop, Skip, Climb, Vine, Jump, Bridge, Shaft, Hole }
 
     public sealed class PlanEdge
     {

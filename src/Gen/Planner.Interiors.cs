@@ -344,7 +344,7 @@ namespace LostCity.Gen
                 if (!ClearInside(b, k, well)) continue;
                 if (k + 1 >= b.Floors && b.RoofGaps.Count > 0 && RoofGapNear(b, well)) continue; // don't walk into the void
                 b.Stairs.Add(new Stair { Floor = k, Well = well, Dir = dir });
-                Edge(FloorSpot(b, k), Above(b, k), EdgeKind.Walk, 0.5f, coupled: true);
+                Edge(FloorSpot(b, k), Above(b, k), EdgeKind.Walk, 0.5f, both: true);
                 return true;
             }
             return false;
@@ -362,7 +362,7 @@ namespace LostCity.Gen
                 if (!ClearInside(b, k, foot)) continue;
                 if (k + 1 >= b.Floors && b.RoofGaps.Count > 0 && RoofGapNear(b, hole)) continue;
                 b.Holes.Add(new Vector2Int(k, f));
-                Edge(FloorSpot(b, k), Above(b, k), EdgeKind.Hole, 5.51f, coupled: true);
+                Edge(FloorSpot(b, k), Above(b, k), EdgeKind.Hole, 5.51f, both: true);
                 return true;
             }
             return false;
@@ -426,41 +426,7 @@ namespace LostCity.Gen
                 OpenWindows(b, to, free, rng);
             }
             b.Shafts.Add(s);
-            Edge(FloorSpot(b, from), FloorSpot(b, to), EdgeKind.Shaft, wt: (to - from) * 5.51f, coupled: true);
-        }
-
-        // More shafts across the city, up to a seeded target, on open floors
-        // three to five apart in buildings big enough to hold one.
-        private void AddMoreShafts()
-        {
-            var rng = Rng.For(_seed, "shafts", 0);
-            int want = rng.Range(16, 21);
-            int before = _p.Buildings.Sum(b => b.Shafts.Count), n = before;
-            float sw = 3.4800003f;
-            var bays = new List<(Building b, int lo, int hi)>();
-            foreach (var b in _p.Buildings) if (!b.IsPseudo && b.W >= 12f + sw + 1f && b.D >= 12f + sw + 1f)
-            {
-                var open = b.OpenFloors.Where(k => k >= LockFloor(b) && k > b.FirstFloor && k < b.Floors && !b.Rooms.ContainsKey(k)).ToList();
-                foreach (int lo in open) foreach (int hi in open) if (hi - lo >= ShaftMinFloors && hi - lo <= ShaftMaxFloors)
-                    bays.Add((b, lo, hi));
-            }
-            for (int tries = 0; n < want && tries < 400 && bays.Count > 0; tries++)
-            {
-                var (b, lo, hi) = bays[rng.Range(0, bays.Count)];
-                if (b.Shafts.Count >= ShaftsPerBuilding) { bays.RemoveAll(t => t.b == b); continue; }
-                float x = rng.Range(b.X0 + 6f + sw * 0.5f, b.X1 - 6f - sw * 0.5f);
-                float z = rng.Range(b.Z0 + 6f + sw * 0.5f, b.Z1 - 6f - sw * 0.5f);
-                var s = new Shaft { X0 = x - sw * 0.5f, X1 = x + sw * 0.5f, Z0 = z - sw * 0.5f, Z1 = z + sw * 0.5f, From = lo, To = hi, DoorFace = rng.Range(0, 4) };
-                var area = Rect.MinMaxRect(s.X0, s.Z0, s.X1, s.Z1);
-                bool clear = true;
-                for (int k = lo; k <= hi && clear; k++)
-                    clear = ClearInside(b, k, area) && (!b.Rooms.TryGetValue(k, out var r) || !Grow(area, 0.5f).Overlaps(r));
-                if (!clear) continue;
-                b.Shafts.Add(s);
-                Edge(FloorSpot(b, lo), FloorSpot(b, hi), EdgeKind.Shaft, wt: (hi - lo) * 5.51f, coupled: true);
-                n++;
-            }
-            _p.Notes.Add($"shafts: {before} with the rest of the interiors, {n - before} more after them (city target {want})");
+            Edge(FloorSpot(b, from), FloorSpot(b, to), EdgeKind.Shaft, cost: (to - from) * 5.51f, both: true);
         }
     }
 }

@@ -1,0 +1,336 @@
+// Stand-in for UnityEngine (Unity 6): Physics queries (rays, sphere casts, overlaps, checks) against the enabled colliders of the loaded scenes, RaycastHit, QueryTriggerInteraction and LayerMask with its layer table.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2
+    }
+
+    public struct RaycastHit
+    {
+        internal Collider m_Collider;
+        internal int m_TriangleIndex;
+
+        public Vector3 point { get; set; }
+
+        public Vector3 normal { get; set; }
+
+        public float distance { get; set; }
+
+        public Collider collider => m_Collider;
+
+        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
+
+        public Transform transform
+        {
+            get
+            {
+                Rigidbody rb = rigidbody;
+                if (rb != null) return rb.transform;
+                return m_Collider != null ? m_Collider.transform : null;
+            }
+        }
+
+        public int triangleIndex => m_TriangleIndex;
+    }
+
+    public struct LayerMask
+    {
+        private static readonly string[] s_Names = new string[32];
+
+        static LayerMask()
+        {
+            SetLayerName(0, "Default");
+            SetLayerName(1, "TransparentFX");
+            SetLayerName(2, "Ignore Raycast");
+            SetLayerName(4, "Water");
+            SetLayerName(5, "UI");
+            SetLayerName(6, "Map");
+            SetLayerName(7, "Terrain");
+            SetLayerName(8, "InvisWall");
+            SetLayerName(9, "Character");
+        }
+
+        internal static void SetLayerName(int layer, string name)
+        {
+            if (layer < 0 || layer > 31) throw new ArgumentOutOfRangeException(nameof(layer));
+            for (int i = 0; i < 32; i++)
+            {
+                if (s_Names[i] == name) s_Names[i] = null;
+            }
+            s_Names[layer] = name;
+        }
+
+        private int m_Mask;
+
+        public int value
+        {
+            get => m_Mask;
+            set => m_Mask = value;
+        }
+
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
+
+        public static int NameToLayer(string layerName) => Array.IndexOf(s_Names, layerName);
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string n in layerNames)
+            {
+                int l = NameToLayer(n);
+                if (l >= 0) mask |= 1 << l;
+            }
+            return mask;
+        }
+    }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 1 << 2;
+        public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
+        public const int AllLayers = ~0;
+
+        private static readonly HashSet<(Collider, Collider)> s_IgnoredPairs = new HashSet<(Collider, Collider)>();
+        private static readonly int[] s_LayerCollision = Enumerable.Repeat(~0, 32).ToArray();
+
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        public static bool queriesHitTriggers { get; set; } = true;
+
+        // Transforms are read as they are at each query, so there is nothing to carry over.
+        public static void SyncTransforms()
+        {
+        }
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ignore) s_IgnoredPairs.Add((collider1, collider2));
+            else
+            {
+                s_IgnoredPairs.Remove((collider1, collider2));
+                s_IgnoredPairs.Remove((collider2, collider1));
+            }
+        }
+
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
+            s_IgnoredPairs.Contains((collider1, collider2)) || s_IgnoredPairs.Contains((collider2, collider1));
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (ignore)
+            {
+                s_LayerCollision[layer1] &= ~(1 << layer2);
+                s_LayerCollision[layer2] &= ~(1 << layer1);
+            }
+            else
+            {
+                s_LayerCollision[layer1] |= 1 << layer2;
+                s_LayerCollision[layer2] |= 1 << layer1;
+            }
+        }
+
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (s_LayerCollision[layer1] & (1 << layer2)) == 0;
+
+        internal static void Reset()
+        {
+            s_IgnoredPairs.Clear();
+            for (int i = 0; i < 32; i++) s_LayerCollision[i] = ~0;
+            gravity = new Vector3(0f, -9.81f, 0f);
+            queriesHitTriggers = true;
+        }
+
+        // ---- candidates ----
+
+        private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction qti)
+        {
+            bool triggers = qti == QueryTriggerInteraction.Collide || qti == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            Collider.s_All.RemoveAll(x => x.m_Destroyed);
+            foreach (Collider c in Collider.s_All.ToArray())
+            {
+                if (!c.Live) continue;
+                if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (c.isTrigger && !triggers) continue;
+                if (c.gameObject.SceneData == null) continue;
+                yield return c;
+            }
+        }
+
+        internal static bool CastOne(Collider c, Vector3 origin, Vector3 dir, float max, float radius, out RaycastHit hit)
+        {
+            hit = default;
+            WorldShape s = c.Shape;
+            if (radius <= 0f && !float.IsInfinity(max))
+            {
+                Vector3 end = origin + dir * max;
+                if (!Geometry.AabbOverlap(s.Aabb, WorldShape.MinMax(Vector3.Min(origin, end), Vector3.Max(origin, end)))) return false;
+            }
+            if (!s.Cast(origin, dir, max, radius, out float t, out Vector3 p, out Vector3 n, out int tri)) return false;
+            hit = new RaycastHit { point = p, normal = n, distance = t, m_Collider = c, m_TriangleIndex = tri };
+            return true;
+        }
+
+        private static List<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction qti, bool withOverlaps)
+        {
+            var hits = new List<RaycastHit>();
+            Vector3 dir = direction.normalized;
+            if (dir.sqrMagnitude < 0.5f) return hits;
+            WorldShape start = radius > 0f ? WorldShape.Sphere(origin, radius) : null;
+            foreach (Collider c in Colliders(layerMask, qti))
+            {
+                if (CastOne(c, origin, dir, maxDistance, radius, out RaycastHit h)) hits.Add(h);
+                else if (withOverlaps && start != null && c.Shape.Overlaps(start))
+                {
+                    hits.Add(new RaycastHit { point = Vector3.zero, normal = -dir, distance = 0f, m_Collider = c, m_TriangleIndex = -1 });
+                }
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+
+        private static bool First(Vector3 origin, Vector3 direction, float radius, float maxDistance, int layerMask, QueryTriggerInteraction qti, out RaycastHit hit)
+        {
+            List<RaycastHit> hits = CastAll(origin, direction, radius, maxDistance, layerMask, qti, false);
+            hit = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+
+        // ---- rays ----
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), results);
+
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
+
+        private static int Fill<T>(List<T> found, T[] results)
+        {
+            int n = Math.Min(found.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = found[i];
+            return n;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            Vector3 d = end - start;
+            return First(start, d, 0f, d.magnitude, layerMask, queryTriggerInteraction, out hitInfo);
+        }
+
+        // ---- sphere casts ----
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => First(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
+
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
+
+        // ---- overlaps ----
+
+        private static List<Collider> Overlap(WorldShape q, int layerMask, QueryTriggerInteraction qti)
+        {
+            var list = new List<Collider>();
+            foreach (Collider c in Colliders(layerMask, qti))
+            {
+                if (c.Shape.Overlaps(q)) list.Add(c);
+            }
+            return list;
+        }
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(WorldShape.Sphere(position, radius), layerMask, queryTriggerInteraction).ToArray();
+
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Overlap(WorldShape.Sphere(position, radius), layerMask, queryTriggerInteraction), results);
+
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(WorldShape.Box(center, Orientation(orientation), halfExtents), layerMask, queryTriggerInteraction).ToArray();
+
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default,
+            int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Overlap(WorldShape.Box(center, Orientation(orientation), halfExtents), mask, queryTriggerInteraction), results);
+
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(WorldShape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray();
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(WorldShape.Sphere(position, radius), layerMask, queryTriggerInteraction).Count > 0;
+
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(WorldShape.Box(center, Orientation(orientation), halfExtents), layermask, queryTriggerInteraction).Count > 0;
+
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(WorldShape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Count > 0;
+
+        // A default (all zero) quaternion is taken as no rotation.
+        private static Quaternion Orientation(Quaternion q) =>
+            q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : q;
+
+        // The point of the collider, placed at position/rotation instead of where it is, nearest to point.
+        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
+        {
+            Transform t = collider.transform;
+            Vector3 local = Quaternion.Inverse(rotation) * (point - position);
+            Vector3 there = t.position + t.rotation * local;
+            Vector3 c = collider.ClosestPoint(there);
+            return position + rotation * (Quaternion.Inverse(t.rotation) * (c - t.position));
+        }
+    }
+}
