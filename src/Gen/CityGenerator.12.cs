@@ -1,6 +1,5 @@
 using System;
 using LostCity.Core;
-using LostCity.Infra;
 using UnityEngine;
 
 namespace LostCity.Gen
@@ -362,8 +361,8 @@ namespace LostCity.Gen
                 var pc = c + Vector3.up * (legs + panel * 0.5f) + face * 0.2f;
                 var ext = along ? new Vector3(editW, panel, HouseT) : new Vector3(HouseT, panel, editW);
                 p.MinMax(pc - ext * 0.5f, pc + ext * 0.5f, surf);
-                var letters = surf == Surface.SignYellow ? Surface.BarrierStripe
-                            : surf == Surface.Paint ? Surface.SignWhite : Surface.Panel;
+                var letters = surf == Surface.SignYellow ? Surface.Grime
+                            : surf == Surface.Paint ? Surface.Paint : Surface.Steel;
                 // Letter relief faces back towards whoever stands in the street.
                 var side = Vector3.Cross(face, Vector3.up);
                 float W = Letters.Width(word, pixel);

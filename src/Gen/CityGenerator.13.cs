@@ -19,11 +19,11 @@ public static partial class CityGenerator
             float h = rng.Range(2.5f, 5f);
             Quaternion rot = Quaternion.Euler(rng.Chance(0.4f) ? rng.Range(-22f, 22f) : rng.Range(-4f, 4f), yaw, rng.Range(-6f, 6f));
             Vector3 head = at + rot * Vector3.up * (_flood + h - _bed);
-            p.Tube(at, head, 0.17f, 6, Surface.Steel, thin: true);
+            p.Tube(at, head, 0.17f, 6, Surface.Steel, collider: true);
             Vector3 arm = head + rot * new Vector3(0f, Sink, 1.9f);
-            p.Tube(head - rot * Vector3.up * HouseT, arm, 0.09f, 5, Surface.Steel, thin: false);
-            p.Rotated(arm + rot * new Vector3(0f, -0.15f, 0.2f), new Vector3(0.55f, 0.25f, 1f), rot, Surface.Steel, two: false);
-            p.Rotated(arm + rot * new Vector3(0f, -0.29f, 0.2f), new Vector3(0.45f, 0.03f, 0.85f), rot, Surface.Paint, two: false);
+            p.Tube(head - rot * Vector3.up * HouseT, arm, 0.09f, 5, Surface.Steel, collider: false);
+            p.Rotated(arm + rot * new Vector3(0f, -0.15f, 0.2f), new Vector3(0.55f, 0.25f, 1f), rot, Surface.Steel, collider: false);
+            p.Rotated(arm + rot * new Vector3(0f, -0.29f, 0.2f), new Vector3(0.45f, 0.03f, 0.85f), rot, Surface.Paint, collider: false);
         }
 
         private void TrafficLight(Piece p, Vector3 at, float yaw, Rng rng)
@@ -31,15 +31,15 @@ public static partial class CityGenerator
             float h = rng.Range(3.5f, 5.5f);
             Quaternion rot = Quaternion.Euler(rng.Range(-6f, 6f), yaw, rng.Range(-6f, 6f));
             Vector3 top = at + rot * Vector3.up * (_flood + h - _bed);
-            p.Tube(at, top, CopingH, 6, Surface.Steel, thin: true);
+            p.Tube(at, top, CopingH, 6, Surface.Steel, collider: true);
             float arm = rng.Range(3f, 5f);
             Vector3 head = top + rot * new Vector3(0f, -0.2f, arm);
-            p.Tube(top - rot * Vector3.up * 0.4f, head, 0.1f, 5, Surface.Steel, thin: false);
+            p.Tube(top - rot * Vector3.up * 0.4f, head, 0.1f, 5, Surface.Steel, collider: false);
             Vector3 box = head + rot * new Vector3(0f, -0.9f, 0f);
-            p.Rotated(box, new Vector3(0.5f, 1.4f, 0.5f), rot, Surface.Steel, two: false);
+            p.Rotated(box, new Vector3(0.5f, 1.4f, 0.5f), rot, Surface.Steel, collider: false);
             Surface[] lights = { Surface.SignRed, Surface.SignYellow, Surface.Glass };
             for (int i = 0; i < 3; i++)
-                p.Rotated(box + rot * new Vector3(-0.26f, 0.42f - i * 0.42f, 0f), new Vector3(0.04f, 0.28f, 0.28f), rot, lights[i], two: false);
+                p.Rotated(box + rot * new Vector3(-0.26f, 0.42f - i * 0.42f, 0f), new Vector3(0.04f, 0.28f, 0.28f), rot, lights[i], collider: false);
         }
 
         private void StreetSign(Piece p, Vector3 at, float yaw, Rng rng)
@@ -47,10 +47,10 @@ public static partial class CityGenerator
             float h = rng.Range(QuayBand, 3f);
             Quaternion rot = Quaternion.Euler(rng.Range(-15f, 15f), yaw, rng.Range(-15f, 15f));
             Vector3 top = at + rot * Vector3.up * (_flood + h - _bed);
-            p.Tube(at, top, 0.07f, 5, Surface.Steel, thin: true);
-            p.Rotated(top + rot * new Vector3(0f, -0.2f, 0.75f), new Vector3(0.06f, 0.45f, PortStoneClearance), rot, rng.Chance(Sink) ? Surface.SignGreen : Surface.SignBlue, two: false);
+            p.Tube(at, top, 0.07f, 5, Surface.Steel, collider: true);
+            p.Rotated(top + rot * new Vector3(0f, -0.2f, 0.75f), new Vector3(0.06f, 0.45f, PortStoneClearance), rot, rng.Chance(Sink) ? Surface.SignYellow : Surface.SignBlue, collider: false);
             if (rng.Chance(0.5f))
-                p.Rotated(top + rot * new Vector3(0.75f, -0.75f, 0f), new Vector3(1.4f, 0.45f, 0.06f), rot, Surface.Paint, two: false);
+                p.Rotated(top + rot * new Vector3(0.75f, -0.75f, 0f), new Vector3(1.4f, 0.45f, 0.06f), rot, Surface.Paint, collider: false);
         }
 
         private void Raft(Piece p, Vector3 at, float yaw, Rng rng)
@@ -64,10 +64,10 @@ public static partial class CityGenerator
                 float len = rng.Range(2.6f, 4.2f);
                 Vector3 center = new Vector3(at.x, bob, at.z)
                     + rot * new Vector3((i - n * 0.5f) * 0.42f, rng.Range(-0.03f, 0.03f), rng.Range(-0.4f, 0.4f));
-                p.Rotated(center, new Vector3(0.38f, 0.18f, len), rot * Quaternion.Euler(0f, rng.Range(-6f, 6f), 0f), Surface.Wood, two: true);
+                p.Rotated(center, new Vector3(0.38f, 0.18f, len), rot * Quaternion.Euler(0f, rng.Range(-6f, 6f), 0f), Surface.Wood, collider: true);
             }
             for (int s = -1; s <= 1; s += 2)
-                p.Rotated(new Vector3(at.x, bob + 0.13f, at.z) + rot * new Vector3(0f, 0f, s * 1.1f), new Vector3(n * 0.42f, 0.08f, 0.25f), rot, Surface.Wood, two: false);
+                p.Rotated(new Vector3(at.x, bob + 0.13f, at.z) + rot * new Vector3(0f, 0f, s * 1.1f), new Vector3(n * 0.42f, 0.08f, 0.25f), rot, Surface.Wood, collider: false);
         }
 
         private void RubbleIsland(Piece p, Vector3 at, Rng rng)
@@ -82,16 +82,16 @@ public static partial class CityGenerator
                 Vector2 c = new Vector2(at.x + rng.Range(-2f, 2f), at.z + rng.Range(-2f, 2f));
                 float slack = FacadeRoom(c) - 1f;
                 if (slack < 2f) continue;
-                Rock(new Vector3(c.x, y, c.y), Vector2.one * e * 0.5f, Mathf.Min(slack, e * 2.2f), rng, above: y > _flood + HouseT);
+                Rock(new Vector3(c.x, y, c.y), Vector2.one * e * 0.5f, Mathf.Min(slack, e * 2.2f), rng, keepDry: y > _flood + HouseT);
                 if (y > top && e > VendFront) { top = y; hill = new Vector3(c.x, y, c.y); }
             }
             Vector3 deck = new Vector3(at.x, _flood + rng.Range(Sink, PortStoneClearance), at.z);
             Quaternion rot = Quaternion.Euler(rng.Range(-14f, 14f), rng.Range(0f, 360f), rng.Range(-10f, 10f));
-            p.Rotated(deck, new Vector3(rng.Range(3f, 5f), 0.45f, rng.Range(2.5f, 4f)), rot, Surface.Floor, two: true);
+            p.Rotated(deck, new Vector3(rng.Range(3f, 5f), 0.45f, rng.Range(2.5f, 4f)), rot, Surface.Floor, collider: true);
             for (int i = rng.Range(2, 5); i > 0; i--)
             {
                 Vector3 b = deck + rot * new Vector3(rng.Range(-1.5f, QuayBand), 0.1f, rng.Range(-1.2f, VendLowBoost));
-                p.Tube(b, b + Quaternion.Euler(rng.Range(-50f, 50f), rng.Range(0f, 360f), 0f) * Vector3.up * rng.Range(Sink, PortStoneClearance), 0.04f, 4, Surface.Metal, thin: false);
+                p.Tube(b, b + Quaternion.Euler(rng.Range(-50f, 50f), rng.Range(0f, 360f), 0f) * Vector3.up * rng.Range(Sink, PortStoneClearance), 0.04f, 4, Surface.Metal, collider: false);
             }
             if (top > _flood + 0.5f)
                 _lay.Decor.Add(new DecorSpot { Position = hill, Kind = DecorKind.Island, Clearance = 30f, Radius = QuayBand });
@@ -106,10 +106,10 @@ public static partial class CityGenerator
             float y = _flood + rng.Range(1f, 3f);
             Vector3 c = new Vector3(at.x, y - Mathf.Sin(a * Mathf.Deg2Rad) * len * 0.5f - 1.3f, at.z);
             Surface col = rng.Pick(new[] { Surface.SignRed, Surface.SignBlue, Surface.Metal, Surface.Steel });
-            p.Rotated(c, new Vector3(3.5f, 3.8f, len), rot, col, two: true);
+            p.Rotated(c, new Vector3(3.5f, 3.8f, len), rot, col, collider: true);
             for (float x = -len * 0.5f + 0.4f; x < len * 0.5f; x += 0.8f)
                 for (int s = -1; s <= 1; s += 2)
-                    p.Rotated(c + rot * new Vector3(s * 1.78f, 0f, x), new Vector3(0.06f, HouseH, 0.25f), rot, col, two: false);
+                    p.Rotated(c + rot * new Vector3(s * 1.78f, 0f, x), new Vector3(0.06f, HouseH, 0.25f), rot, col, collider: false);
         }
 
         private void DamDetail(Rng rng)
@@ -122,7 +122,7 @@ public static partial class CityGenerator
 
             void Strip(float xa, float xb, float ya, float yb, float t, Surface s)
             {
-                p.Quad(new Vector3(xa, ya, z - t), new Vector3(xb, ya, z - t), new Vector3(xb, yb, z - t), new Vector3(xa, yb, z - t), n, s, two: false);
+                p.Quad(new Vector3(xa, ya, z - t), new Vector3(xb, ya, z - t), new Vector3(xb, yb, z - t), new Vector3(xa, yb, z - t), n, s, collider: false);
             }
 
             float top = _lipStart - nx;
@@ -154,10 +154,10 @@ public static partial class CityGenerator
                 float r = rng.Range(VendFront, 2.6f);
                 float y = _flood + r * 0.55f;
                 Vector3 mouth = new(x, y, z + 1f), back = new(x, y, z - rng.Range(3f, 5f));
-                p.Tube(mouth, back, r, 14, Surface.Steel, thin: true);
+                p.Tube(mouth, back, r, 14, Surface.Steel, collider: true);
                 _pipes.Add(back);
 
-                p.Tube(back + Vector3.back * 0.01f, back + Vector3.forward * 0.5f, r - 0.25f, 14, Surface.Grime, thin: false);
+                p.Tube(back + Vector3.back * 0.01f, back + Vector3.forward * 0.5f, r - 0.25f, 14, Surface.Grime, collider: false);
                 for (int s = 0; s < 14; s++)
                 {
                     float a0 = s * Mathf.PI * 2f / 14, a1 = (s + 1) * Mathf.PI * 2f / 14;
@@ -193,9 +193,9 @@ public static partial class CityGenerator
                     float wx = house.x + QuayBand + i * 3.5f;
                     p.Quad(new Vector3(wx, _h + 2f, house.z - 0.03f), new Vector3(wx + 2f, _h + 2f, house.z - 0.03f),
                            new Vector3(wx + 2f, _h + 3.8f, house.z - 0.03f), new Vector3(wx, _h + 3.8f, house.z - 0.03f),
-                           Vector3.back, Surface.Window, two: false);
+                           Vector3.back, Surface.Window, collider: false);
                 }
-                p.Prism(new Vector3(x0 + 4f, _h + 5.9f, _zWall + 18f), 0.12f, 6f, 4, Surface.Steel, two: false, thin: true);
+                p.Prism(new Vector3(x0 + 4f, _h + 5.9f, _zWall + 18f), 0.12f, 6f, 4, Surface.Steel, collider: false, caps: true);
                 Letters.Draw(p, new Vector3(x0 - 4.5f, _h + 4.2f, house.z - 0.02f), Vector3.right, Vector3.up, Vector3.back, "DAM", 0.32f, 0.08f, Surface.Paint, rng);
             }
 
@@ -240,14 +240,14 @@ public static partial class CityGenerator
                     wave = Mathf.Clamp(wave + rng.Range(-0.6f, Sink), 1f, 3f);
                     p.Quad(new Vector3(x, _flood - Sink, z + 0.05f), new Vector3(x + 4.05f, _flood - Sink, z + 0.05f),
                            new Vector3(x + 4.05f, _flood + wave, z + 0.05f), new Vector3(x, _flood + wave, z + 0.05f),
-                           Vector3.forward, Surface.Grime, two: false);
+                           Vector3.forward, Surface.Grime, collider: false);
                 }
             }
 
             for (int i = 0; i < 22; i++)
             {
                 float x = rng.Range(_xMin, _xMax), w = rng.Range(Sink, 2.5f), rise = rng.Range(4f, 30f);
-                p.Quad(new Vector3(x - w, -0.2f - rise, z + 0.04f), new Vector3(x + w, -0.2f - rise, z + 0.04f), new Vector3(x + w, -0.2f, z + 0.04f), new Vector3(x - w, -0.2f, z + 0.04f), Vector3.forward, Surface.Grime, two: false);
+                p.Quad(new Vector3(x - w, -0.2f - rise, z + 0.04f), new Vector3(x + w, -0.2f - rise, z + 0.04f), new Vector3(x + w, -0.2f, z + 0.04f), new Vector3(x - w, -0.2f, z + 0.04f), Vector3.forward, Surface.Grime, collider: false);
             }
 
             _lay.Pieces.Add(p);

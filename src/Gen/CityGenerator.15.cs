@@ -53,7 +53,7 @@ namespace LostCity.Gen
                         if (_lay.Probes.Count(q => q.name.Contains(s.Kind.ToString())) < 2) _lay.Probes.Add(($"footing {i} {s.Kind}", c));
                     }
                     if (s.Kind == StoneKind.Truck || s.Kind == StoneKind.Sign || s.Kind == StoneKind.Stone && s.Rect.width > 9f)
-                        if (!_lay.Views.Any(v => v.name == "footing_" + s.Kind)) FootingView("footing_" + s.Kind, s);
+                        if (!_lay.Views.Any(v => v.Name == "footing_" + s.Kind)) FootingView("footing_" + s.Kind, s);
                     _streetProps.Add(Rect.MinMaxRect(s.Rect.xMin - 1.5f, s.Rect.yMin - 1.5f, s.Rect.xMax + 1.5f, s.Rect.yMax + 1.5f));
                 }
                 _lay.Pieces.Add(pc);
@@ -178,11 +178,11 @@ namespace LostCity.Gen
                 var lean = rng.Chance(0.5f);
                 var port = lean ? a : b;
                 var outDir = lean ? -along : along;
-                p.Tube(port - outDir * 0.2f, port + outDir * 0.5f, 1.84f, 16, Surface.Wood, emitter: false);
+                p.Tube(port - outDir * 0.2f, port + outDir * 0.5f, 1.84f, 16, Surface.Wood, collider: false);
                 for (var k = rng.Range(3, 6); k > 0; k--)
                 {
                     var down = Quaternion.AngleAxis(rng.Range(0, 360f), outDir) * Vector3.Cross(outDir, Vector3.up).normalized;
-                    p.Tube(port + down * 0.8f * 1.6f, port + down * 0.8f * rng.Range(2.6f, 3.6f) + outDir * rng.Range(0.3f, 1.2f), 0.18f, 8, Surface.Wood, emitter: false);
+                    p.Tube(port + down * 0.8f * 1.6f, port + down * 0.8f * rng.Range(2.6f, 3.6f) + outDir * rng.Range(0.3f, 1.2f), 0.18f, 8, Surface.Wood, collider: false);
                 }
             }
 
@@ -221,7 +221,7 @@ namespace LostCity.Gen
                     _flood - (s.Top - 2 * sink) + 0.3f, Mathf.Min(4.5f, along * 0.3f), rng);
 
                 var paint = rng.Pick(Surface.Paint, Surface.Paint, Surface.Paint, Surface.SignRed, Surface.SignBlue, Surface.SignYellow);
-                p.Rotated(W(0, 0, cab), new Vector3(3.6f, 3.7f, trailer), rot, paint, solid: true, emitter: true);
+                p.Rotated(W(0, 0, cab), new Vector3(3.6f, 3.7f, trailer), rot, paint, collider: true, visible: true);
 
                 // running gear, top-facing (no volume under the trailer — real space)
                 Surface gloss;
@@ -288,16 +288,16 @@ namespace LostCity.Gen
 
                 // antennas, and a lamp over the step
                 w = (rng.Chance(0.5f) ? 1f : -1f) * 1.35f;
-                p.Tube(W(w, -1.85f, rb - 2.9f - 0.25f), W(w, 2.1f, rb - 2.9f - 0.25f), 0.11f, 6, Surface.Steel, emitter: false);
+                p.Tube(W(w, -1.85f, rb - 2.9f - 0.25f), W(w, 2.1f, rb - 2.9f - 0.25f), 0.11f, 6, Surface.Steel, collider: false);
                 var z0 = p.Tint;
                 foreach (var z in new[] { nose + VendLowBoost, nose + 2.5f, rb - 2.9f - 0.2f, rb - 1.1f })
                     for (var side = -1; side <= 1; side += 2)
                     {
                         var y = -2.35f;
                         p.Tint = new Color32(52, 52, 56, 255);      // dull plastic, not steel
-                        p.Tube(W(side * 1.3f, y, z), W(side * 1.78f, y, z), 0.6f, 12, Surface.Steel, emitter: false);
+                        p.Tube(W(side * 1.3f, y, z), W(side * 1.78f, y, z), 0.6f, 12, Surface.Steel, collider: false);
                         p.Tint = z0;
-                        p.Tube(W(side * 1.7f, y, z), W(side * 1.82f, y, z), 0.3f, 8, Surface.Steel, emitter: false);
+                        p.Tube(W(side * 1.7f, y, z), W(side * 1.82f, y, z), 0.3f, 8, Surface.Steel, collider: false);
                     }
 
                 for (var k = rng.Range(2, 6); k > 0; k--)
@@ -306,7 +306,7 @@ namespace LostCity.Gen
                     var side = rng.Chance(0.5f) ? 1 : -1;
                     p.Rotated(W(side * 1.86f, 0.37f, z), new Vector3(0.02f, 3.7f * rng.Range(0.4f, 0.8f), rng.Range(0.3f, 0.7f)), rot, Surface.Grime);
                 }
-                if (!snapped && _lay.Views.Count(v => v.name.StartsWith("truck_close", StringComparison.Ordinal)) < 2)
+                if (!snapped && _lay.Views.Count(v => v.Name.StartsWith("truck_close", StringComparison.Ordinal)) < 2)
                 {
                     var eye = origin + rot * new Vector3(7.8f, 1.5f, rb + 7f);
                     var hw = W(0, -0.5f, rb - 3f);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LostCity.Core;
-using LostCity.Plan;
 using UnityEngine;
 
 namespace LostCity.Gen
@@ -51,7 +50,7 @@ namespace LostCity.Gen
                 public readonly List<Solid> Solids = new List<Solid>();
                 public readonly List<Action<Piece>> Parts = new List<Action<Piece>>();
                 public readonly List<DecorSpot> Decor = new List<DecorSpot>();
-                public readonly List<(string who, Vector3 at)> Probes = new List<(string, Vector3)>();
+                public readonly List<(string where, Vector3 at)> Probes = new List<(string, Vector3)>();
                 public readonly List<(string why, Vector3 from, Vector3 to)> Views = new List<(string, Vector3, Vector3)>();
                 public Vector3 House = new Vector3(float.NaN, 0, 0);
             }
@@ -123,11 +122,11 @@ namespace LostCity.Gen
 
                 public Vector3 P(float x, float y, float z) { return O + R * new Vector3(x, y, z); }
                 public Vector3 D(float x, float y, float z) { return R * new Vector3(x, y, z); }
-                public void Box(Piece p, float x0, float y0, float z0, float x1, float y1, float z1, Surface s, bool collider = true, bool visible = true)
+                public void Box(Piece p, float x0, float y0, float z0, float x1, float y1, float z1, Surface s, bool solid = true, bool cap = true)
                 {
                     Vector3 e = new Vector3(Mathf.Abs(x1 - x0), Mathf.Abs(y1 - y0), Mathf.Abs(z1 - z0));
                     if (e.x < 0.005f || e.y < 0.005f || e.z < 0.005f) return;
-                    p.Rotated(P((x0 + x1) / 2, (y0 + y1) / 2, (z0 + z1) / 2), e, R, s, collider, visible);
+                    p.Rotated(P((x0 + x1) / 2, (y0 + y1) / 2, (z0 + z1) / 2), e, R, s, solid, cap);
                 }
                 public void Pane(Piece p, float x0, float y0, float x1, float y1, float z, Surface s, bool back = false) { p.Quad(P(x0, y0, z), P(x1, y0, z), P(x1, y1, z), P(x0, y1, z), D(0, 0, back ? -1 : 1), s, false); }
                 public void SidePane(Piece p, float z0, float y0, float z1, float y1, float x, Surface s, bool back = false) { p.Quad(P(x, y0, z0), P(x, y0, z1), P(x, y1, z1), P(x, y1, z0), D(back ? -1 : 1, 0, 0), s, false); }

@@ -65,7 +65,7 @@ public static partial class CityGenerator
         {
             Vector3 c = b.FacePoint(f, a0, y0, d0);
             Vector3 d = b.FacePoint(f, a1, y1, d1);
-            p.MinMax(Vector3.Min(c, d), Vector3.Max(c, d), s, collider, convexSafe: true);
+            p.MinMax(Vector3.Min(c, d), Vector3.Max(c, d), s, collider, visible: true);
         }
 
         private static void Flat(Piece p, Building b, int f, float a0, float a1, float y0, float y1, float d, Surface s)
@@ -306,7 +306,7 @@ public static partial class CityGenerator
                 if (a1 - a0 > wordWidth + QuayBand && rng.Chance(0.75f))
                 {
                     float cx = (a0 + a1) * 0.5f;
-                    Surface ink = look.Fascia == Surface.Paint ? Surface.Concrete : Surface.Board;
+                    Surface ink = look.Fascia == Surface.Paint ? Surface.Concrete : Surface.Wood;
                     Letters.OnFace(p, b, f, look.ShopWord, cx, dCoping - stallH * 0.85f,
                         stallH * 0.7f / 7f, CopingH, ink, rng);
                 }
@@ -413,12 +413,12 @@ public static partial class CityGenerator
                 {
                     p.Quad(Q(end, y, 0f), Q(end, y, d), Q(end, sOuter, d), Q(end, sInner, 0f), along * sign, skin);
                     p.Quad(Q(end, y, -0.25f), Q(end, y, 0f), Q(end, y - 0.48f, 0f), Q(end, y - 0.48f, -0.25f),
-                           along * sign, skin, floatAnchor: false);
+                           along * sign, skin, collider: false);
                 }
                 p.Quad(Q(l.A0, sInner, 0f), Q(l.A1, sInner, 0f), Q(l.A1, y - 0.48f, 0f), Q(l.A0, y - 0.48f, 0f),
-                       -n, skin, floatAnchor: false);
+                       -n, skin, collider: false);
                 p.Quad(Q(l.A0, y - 0.48f, -0.25f), Q(l.A1, y - 0.48f, -0.25f), Q(l.A1, y - 0.48f, 0f), Q(l.A0, y - 0.48f, 0f),
-                       Vector3.down, skin, floatAnchor: false);
+                       Vector3.down, skin, collider: false);
 
                 if (!l.Belt && k % 40 == 1 && _ledgeProbes++ < 6)
                     _lay.Probes.Add(($"ledge {b.Name} {l.Floor} depth {d:F2}", b.FacePoint(f, mid, y, d * 0.5f)));

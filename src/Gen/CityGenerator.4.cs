@@ -20,7 +20,7 @@ public static partial class CityGenerator {
                             float t3 = start + bay * bw + rng.Range(0.2f, bw - 0.2f);
                             var s = b.FacePoint(fc, t3, z - 0.1f, -0.25f);
                             var tip = s + Quaternion.Euler(rng.Range(-30f, 30f), 0, rng.Range(-30f, 30f)) * Vector3.up * rng.Range(0.8f, 2.6f);
-                            p.Tube(s, tip, 0.045f, 4, Surface.Metal, recenter: false);
+                            p.Tube(s, tip, 0.045f, 4, Surface.Metal, collider: false);
                         }
                     }
             }
@@ -87,10 +87,10 @@ public static partial class CityGenerator {
             for (int j = -1; j <= 1; j += 2) {
                 p.Tube(pr(-0.6f + rng.Range(-0.05f, 0.05f), iy + j * 0.13f, iz),
                     pr(0.6f + rng.Range(-0.05f, 0.05f), iy + j * 0.13f + rng.Range(-0.06f, 0.06f), iz),
-                    0.09f, 6, Surface.Wood, recenter: false);
+                    0.09f, 6, Surface.Wood, collider: false);
             }
             p.Tube(pr(-0.15f, iy - 0.3f, iz + 0.16f),
-                pr(0.2f, iy + 0.3f, iz + 0.14f), 0.08f, 6, Surface.Wood, recenter: false);
+                pr(0.2f, iy + 0.3f, iz + 0.14f), 0.08f, 6, Surface.Wood, collider: false);
             p.Tint = t;
 
             _lay.Fireplaces.Add(new FireplacePlan {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LostCity.Core;
-using LostCity.World;
 using UnityEngine;
 
 namespace LostCity.Gen
@@ -103,7 +102,7 @@ namespace LostCity.Gen
             // One test every walker uses: a footprint, its levels, the dock it mustn't touch, the other
             // solids bar those ignored, and the line it must stand in front of:
             private bool Fits(Geo.PortPlan plan, Vector2[] quad, float top, float limit, float dockGap,
-                Func<float, float> line, float gap, params object[] ignore)
+                Func<float, float> line = null, float gap = 0f, params object[] ignore)
             {
                 Rect area = Bounds(quad);
                 if (!PortFree(area, top, limit) || Graph.RectGap(area, plan.Dock) < dockGap) return false;
@@ -130,7 +129,7 @@ namespace LostCity.Gen
                 }
                 return best;
             }
-            private static void Take(Geo.PortPlan plan, Vector2[] quad, float top, string what, object owner, bool onQuay = false)
+            private static void Take(Geo.PortPlan plan, Vector2[] quad, float top, string what, object owner = null, bool onQuay = false)
             {
                 plan.Solids.Add(new Geo.Solid { Quad = quad, Area = Bounds(quad), Top = top, What = what,
                     Owner = owner, OnQuay = onQuay });

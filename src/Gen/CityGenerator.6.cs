@@ -65,7 +65,7 @@ public static partial class CityGenerator {
                 if (MinZAt(quad, x) < line(x) + gap)
                     return string.Format("rock at x {0:F1} (z {1:F1}, rock {2:F1})",
                         x, MinZAt(quad, x), line(x));
-            return "other parts";
+            return null;
         }
 
         private bool ShoreLedge(PortPlan plan, int i) {
@@ -119,7 +119,7 @@ public static partial class CityGenerator {
                 if (!Fits(plan, quad, d.Y + 3.4f, plan.WaterLimit, dockRoot && decks.Count == 0 ? 0.3f : 2,
                           DeckZ, 0.5f, decks.Count > 0 ? decks[decks.Count - 1] : null)) {
                     Failed(plan, root, side, (decks.Count > 0 ? "piece " + (decks.Count + 1) + ": " : "")
-                        + WhyNot(plan, quad, d.Y + 3.4f, plan.WaterLimit, DeckZ, 0.5f));
+                        + (WhyNot(plan, quad, d.Y + 3.4f, plan.WaterLimit, DeckZ, 0.5f) ?? "other parts"));
                     break;
                 }
                 decks.Add(d);
@@ -333,7 +333,7 @@ public static partial class CityGenerator {
                         true, true);
                 Vector3 mark = f.P(hw + 0.17f, _bed - 0.5f, d.SagAt + mw * 0.8f);
                 p.Tube(mark, mark + (Vector3.up * (_flood - _bed + 0.8f) + f.D(0.25f, 0, -1)),
-                       0.17f, 6, Surface.Wood, bottomCap: true);
+                       0.17f, 6, Surface.Wood, collider: true);
             }
 
             // metal plates along the outer edge every few metres
@@ -358,8 +358,8 @@ public static partial class CityGenerator {
                         beam = top + f.D(d.Out * 1.1f, 0.2f, HouseT);
                 p.Tint = Rust;
                 p.Prism(root, 0.12f, 0.2f, 6, Surface.Metal, false, true);
-                p.Tube(root, top, 0.08f, 6, Surface.Metal, bottomCap: true);
-                p.Tube(top - Vector3.up * 0.1f, beam, 0.07f, 6, Surface.Metal, bottomCap: true);
+                p.Tube(root, top, 0.08f, 6, Surface.Metal, collider: true);
+                p.Tube(top - Vector3.up * 0.1f, beam, 0.07f, 6, Surface.Metal, collider: true);
                 p.Tube(top - Vector3.up * 0.9f, top + f.D(d.Out * Sink, 0, 0.15f),
                        0.04f, 5, Surface.Metal);
                 p.Tint = Piece.White;

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LostCity.Core;
-using LostCity.Sim;
 using UnityEngine;
-using static LostCity.Gen.Geo;
-using static LostCity.Gen.Nexus;
 
 namespace LostCity.Gen {
 
@@ -112,7 +109,7 @@ public static partial class CityGenerator {
             float len = h.Length;
             float half = h.Beam * 0.5f;
             float depth = h.Depth;
-            Surface bottom = h.Paint == Surface.SignRed ? Surface.PaintDark : Surface.Tar;
+            Surface bottom = h.Paint == Surface.SignRed ? Surface.Grime : Surface.Grime;
 
             // hull stations from stern to bow
             var sheer = new Vector3[10, 2];
@@ -219,7 +216,7 @@ public static partial class CityGenerator {
                     new Vector3(rng.Range(0.8f, 1.4f), 0.32f, rng.Range(0.7f, 1.2f)),
                     f.R * Quaternion.Euler(rng.Range(-8f, 8f), rng.Range(0f, 180f), rng.Range(-8f, 8f)), Surface.Grime, false, true);
                 p.Prism(f.P(rng.Range(-half * 0.5f, half * 0.5f), deckY + 0.28f, z), 0.12f, 0.16f, 6,
-                    rng.Chance(0.5f) ? Surface.Tar : Surface.Plastic, false, true, 0f);
+                    rng.Chance(0.5f) ? Surface.Grime : Surface.SignBlue, false, true, 0f);
             }
             f.Box(p, -half * 0.5f, deckY, 0.04f * len, half * 0.5f, deckY + 0.3f, 0.23f * len, Surface.Grime, true, false);
         }

@@ -842,7 +842,7 @@ public static partial class CityGenerator
                 float run = d.SagAt > 0f ? d.SagAt : d.Length;
                 Frame pf = new(d.Root, YawOf(d.Dir));
                 float hw = d.Width * 0.5f;
-                if (d.Kind == DeckKind.Quay)
+                if (d.Kind == DeckKind.Walk)
                 {
                     // Lamp posts along the landward side.
                     for (float ws = rng.Range(3f, 6f); ws < d.Length - 1f; ws += rng.Range(10f, 14f))

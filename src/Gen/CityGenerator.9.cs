@@ -42,7 +42,7 @@ public static partial class CityGenerator
                     new Vector2(Mathf.Min(foot.x - 2.8f, tip.x - Sink), Mathf.Min((foot.y - 2.8f), tip.y - Sink)), new Vector2(Mathf.Max(foot.x + 2.8f, tip.x + Sink), Mathf.Min((foot.y - 2.8f), tip.y - Sink)), new Vector2(Mathf.Max(foot.x + 2.8f, tip.x + Sink), Mathf.Max((foot.y + 2.8f), tip.y + Sink)), new Vector2(Mathf.Min(foot.x - 2.8f, tip.x - Sink), Mathf.Max((foot.y + 2.8f), tip.y + Sink))
                 };                          // the box around the foot and the tip
                 if (!Fits(plan, b, boomY + HouseT, plan.WaterLimit, 2f)) continue;
-                Take(plan, b, boomY + HouseT, "crane", null, overWater: true);
+                Take(plan, b, boomY + HouseT, "crane", null, onQuay: true);
                 run.Taken.Add(new Vector2(s - 2.9f, s + 2.9f));                    // claim the foot's stretch of the run
                 plan.Parts.Add(p => HarbourCrane(p, plan, new Vector3(foot.x, baseY, foot.y), slew, el, jib, rng));
                 return;

@@ -1,11 +1,10 @@
 using System;
-
+using System.Collections.Generic;
 
 using System.Linq;
 
 using UnityEngine;
 using Rng = LostCity.Core.Rng;
-using static LostCity.Core.Num;
 
 namespace LostCity.Gen
 {
@@ -216,7 +215,7 @@ namespace LostCity.Gen
                 var front = cand.Min(b => b.Z0);
                 var order = _plan.Buildings.Where(b => !b.IsPseudo && !b.Broken
                     && b.TopY > _flood + 8 && _plan.Buildings.All(o => o.Below != b)
-                    && qf(b).Z0 <= front + 15)
+                    && RootTier(b).Z0 <= front + 15)
                     .OrderBy(b => b.TopY).ThenBy(b => Mathf.Abs(b.Footprint.center.x)).ToList();
                 foreach (bool strict in new[] { true, false })
                 {
@@ -230,7 +229,7 @@ namespace LostCity.Gen
                             StatueHeap(new Vector3(rect.center.x, b.TopY, rect.center.y), size);
                             var at = new Vector3(rect.center.x, b.TopY + size.y * .5f, rect.center.y);
                             _lay.Views.Add(("statue", at + new Vector3(size.x * 0.4f, size.y * Sink, -size.z * PortStoneClearance - 6), at));
-                            _lay.Notes.Add($"amulet statue: on {b.Name} (roof {b.TopY - _flood:F0} over the flood, front {qf(b).Z0 - front:F0} behind the front row's), spot {rect.center}, {(strict ? "clear of taller neighbours" : "tall neighbour rule dropped")}; {order.Count} front-row roofs");
+                            _lay.Notes.Add($"amulet statue: on {b.Name} (roof {b.TopY - _flood:F0} over the flood, front {RootTier(b).Z0 - front:F0} behind the front row's), spot {rect.center}, {(strict ? "clear of taller neighbours" : "tall neighbour rule dropped")}; {order.Count} front-row roofs");
                             return;
                         }
                     }
@@ -495,6 +494,126 @@ namespace LostCity.Gen
 
                 p.Rotated(center + rot * new Vector3(0, height * .18f, 8.02f), new Vector3(3.1f, height * .4f, 0.04f), rot, Surface.Glass, false);
             }
+
+            /// <summary>
+            /// Whether a giant ivy tangle reaching <paramref name="radius"/> round <paramref name="at"/> crowds only
+            /// the walls it hangs from: no other building's stack and no other tangle comes within its reach.
+            /// </summary>
+            private bool Crowds(Vector3 at, float radius, Building a, Building b)
+            {
+                Building ra = RootTier(a), rb = b == null ? null : RootTier(b);
+                foreach (var o in _plan.Buildings)
+                {
+                    if (o.IsPseudo) continue;
+                    var root = RootTier(o);
+                    if (root == ra || root == rb) continue;
+                    float dx = Mathf.Max(0f, Mathf.Max(o.X0 - at.x, at.x - o.X1));
+                    float dy = Mathf.Max(0f, Mathf.Max(o.BaseY - at.y, at.y - o.TopY));
+                    float dz = Mathf.Max(0f, Mathf.Max(o.Z0 - at.z, at.z - o.Z1));
+                    if (dx * dx + dy * dy + dz * dz < radius * radius) return false;
+                }
+                foreach (var t in _lay.Ivy)
+                    if (Vector3.Distance(t.Anchor + t.Dir * t.Length * 0.25f, at) < radius) return false;
+                return true;
+            }
+
+            /// <summary>
+            /// One run of the inside lining of face <paramref name="f"/> between <paramref name="a0"/> and
+            /// <paramref name="a1"/> along it: a plaster panel on the wall's inner side over each solid interval of
+            /// <paramref name="segs"/>, cut to the storey between <paramref name="y"/> and <paramref name="ceil"/>.
+            /// The wall is the zone's edge on that face, half a metre thick (as FaceBoxA builds it).
+            /// </summary>
+            private static void Run(float a0, float a1, List<Seg> segs, ref float y, ref float ceil, ref Piece p,
+                ref Rect zone, ref Vector3 inward, int f)
+            {
+                if (a1 - a0 < 0.05f) return;
+                float plane = f == 0 ? zone.yMin : f == 2 ? zone.yMax : f == 1 ? zone.xMax : zone.xMin;
+                Vector3 inset = inward * 0.51f;
+                Vector3 Q(float a, float h) => (f % 2 == 0 ? new Vector3(a, h, plane) : new Vector3(plane, h, a)) + inset;
+                foreach (Seg s in segs)
+                {
+                    float lo = Mathf.Max(s.Y0, y), hi = Mathf.Min(s.Y1, ceil);
+                    if (hi - lo < 0.05f) continue;
+                    p.Quad(Q(a0, lo), Q(a1, lo), Q(a1, hi), Q(a0, hi), inward, Surface.Plaster, false);
+                }
+            }
+
+            /// <summary>
+            /// How far in z a jetty rooted at <paramref name="at"/> may reach: the port's water limit, or short of
+            /// the dock when the dock lies ahead in its lane.
+            /// </summary>
+            private static float DockLimit(PortPlan plan, Vector2 at)
+            {
+                Rect dock = plan.Dock;
+                if (at.x > dock.xMin - 2f && at.x < dock.xMax + 2f && dock.yMin > at.y)
+                    return Mathf.Min(plan.WaterLimit, dock.yMin - 2f);
+                return plan.WaterLimit;
+            }
+
+            /// <summary>
+            /// How good a root is for a jetty: the open water straight out along <paramref name="normal"/>, in metres
+            /// (up to 20), before the line meets the dock limit, the rock in front, the dock or anything taken
+            /// (bar what the root itself stands on).
+            /// </summary>
+            private float DeckRate(PortPlan plan, Vector2 at, Vector2 normal)
+            {
+                float limit = DockLimit(plan, at);
+                var own = new Rect(at.x - 0.5f, at.y - 0.5f, 1f, 1f);
+                var others = plan.Solids.Where(o => !o.Area.Overlaps(own)).ToList();
+                float free = 0f;
+                for (float s = 0.5f; s <= 20f; s += 0.5f)
+                {
+                    Vector2 q = at + normal * s;
+                    var r = new Rect(q.x - 0.25f, q.y - 0.25f, 0.5f, 0.5f);
+                    float rock = DeckZ(q.x);
+                    if (q.y > limit || (!float.IsNegativeInfinity(rock) && q.y < rock + 0.5f)
+                        || Graph.RectGap(r, plan.Dock) < 1f || others.Any(o => o.Area.Overlaps(r)))
+                        break;
+                    free = s;
+                }
+                return free;
+            }
+
+            /// <summary>
+            /// How far the inner side of the zone's wall on <paramref name="face"/> stands in from the zone's edge:
+            /// a facade wall is half a metre thick, a room wall (RoomWalls) straddles the edge 0.15 either side.
+            /// </summary>
+            private static float WallInset(Building b, int floor, Rect zone, int face)
+            {
+                return OnFacade(b, zone, face) ? 0.5f : 0.15f;
+            }
+
+            /// <summary>
+            /// Whether <paramref name="opening"/> is a door into the zone on this floor: a door of the building on
+            /// the floor, in a facade wall of the zone and within its span.
+            /// </summary>
+            private static bool IsDoor(Building b, int floor, Rect zone, Vector3Int opening)
+            {
+                if (opening.z != floor || !b.Doors.Contains(opening) || !OnFacade(b, zone, opening.x)) return false;
+                float c = b.BayCenter(opening.x, opening.y);
+                return opening.x % 2 == 0 ? c > zone.xMin && c < zone.xMax : c > zone.yMin && c < zone.yMax;
+            }
+
+            /// <summary>
+            /// Whether the zone's wall on <paramref name="face"/> is busy on this floor: a facade wall with an
+            /// opening or a niche in it within the zone's span.
+            /// </summary>
+            private static bool IsBusyFace(Building b, int floor, Rect zone, int face)
+            {
+                if (!OnFacade(b, zone, face)) return false;
+                float lo = face % 2 == 0 ? zone.xMin : zone.yMin, hi = face % 2 == 0 ? zone.xMax : zone.yMax;
+                foreach (var o in b.Openings)
+                {
+                    if (o.z != floor || o.x != face) continue;
+                    float c = b.BayCenter(face, o.y);
+                    if (c > lo && c < hi) return true;
+                }
+                return b.Niches.Any(n => n.Floor == floor && n.Face == face);
+            }
+
+            private static bool OnFacade(Building b, Rect zone, int face) =>
+                face == 0 ? zone.yMin <= b.Z0 + 0.01f : face == 2 ? zone.yMax >= b.Z1 - 0.01f
+                : face == 1 ? zone.xMax >= b.X1 - 0.01f : zone.xMin <= b.X0 + 0.01f;
         }
     }
 }
