@@ -108,17 +108,18 @@ namespace LostCity.Gen
                 // every nearby open cell, so the search can squeeze past a narrow point.
                 if (Room(v) >= clear)
                 {
-                    // The arrival direction is normalised. At the start it is zero, since fr
-                    // equals v.
-                    var dv = (At(v) - (fr == v ? At(v) : At(fr))).normalized;
+                    // The arrival direction is normalised. At the start, where fr equals v, it
+                    // is +z, straight out from the dock.
+                    var dv = fr == v ? Vector2.up : (At(v) - At(fr)).normalized;
                     float[] deg = { 0f, 23f, -23f, 90f, -90f, 45f, -45f, 68f, -68f };
                     foreach (float d in deg)
                     {
                         var ad = Mathf.Abs(d);
-                        // Each angle becomes a grid step by rounding its sine and cosine; angles
-                        // of 70 or more double the step. For example, 45 gives (1,1), 68 gives
-                        // (1,0), 90 gives (2,0), and 23 rounds to (0,1), the same as 0.
-                        var w = new Vector2Int(v.x + Mathf.RoundToInt(Mathf.Sin(d * 0.017453292f)) * (ad < 70f ? 1 : 2), v.y + Mathf.RoundToInt(Mathf.Cos(d * 0.017453292f)) * (ad < 70f ? 1 : 2));
+                        // Each angle turns the arrival direction counterclockwise and becomes a
+                        // grid step by rounding; angles of 70 or more double the step. Heading +z,
+                        // 45 gives (-1,1), 68 gives (-1,0), 90 gives (-2,0), and 23 rounds to
+                        // (0,1), the same as 0.
+                        var w = new Vector2Int(v.x + Mathf.RoundToInt(Turn(dv, d).x) * (ad < 70f ? 1 : 2), v.y + Mathf.RoundToInt(Turn(dv, d).y) * (ad < 70f ? 1 : 2));
                         var k = new Vector2Int(w.x - v.x, w.y - v.y);
                         if (w.x < 0 || w.x >= nx || w.y < 0 || w.y >= nz || done[w.x, w.y]) continue;
                         // A neighbour is allowed if it continues straight on. It is also allowed

@@ -31,6 +31,14 @@ public class PlannerTests
     }
 
     [Fact]
+    public void PlanGetsItsDock()
+    {
+        var p = Plan(5, false);
+        Assert.NotEmpty(p.Stones);
+        Assert.DoesNotContain("water path: no way through the streets to the entry", p.Notes);
+    }
+
+    [Fact]
     public void EndsWithoutLandingsAreIgnored()
     {
         var ends = SlotEnds.Synthetic(-80f, 90f, 120f, -51f);
