@@ -108,7 +108,9 @@ namespace LostCity.Dev
             // The labs run with slot 2 active.
             if (Plugin.AutoTestLab.Value == "bridges" || Plugin.AutoTestLab.Value == "icon"
                 || Plugin.AutoTestLab.Value == "zipline" || Plugin.AutoTestLab.Value == "sounds"
-                || Plugin.AutoTestLab.Value == "end" || Plugin.AutoTestLab.Value == "falls")
+                || Plugin.AutoTestLab.Value == "end" || Plugin.AutoTestLab.Value == "falls"
+                || Plugin.AutoTestLab.Value == "milk" || Plugin.AutoTestLab.Value == "milkuv"
+                || Plugin.AutoTestLab.Value == "milkdump")
             {
                 if (!Plugin.AutoPlay.Value)
                 {
@@ -121,6 +123,9 @@ namespace LostCity.Dev
                         : Plugin.AutoTestLab.Value == "sounds" ? SoundLab.Run(Note)
                         : Plugin.AutoTestLab.Value == "end" ? EndLab.Run(Note)
                         : Plugin.AutoTestLab.Value == "falls" ? ProbeWaterFalls()
+                        : Plugin.AutoTestLab.Value == "milk" ? MilkLab.Run(Note)
+                        : Plugin.AutoTestLab.Value == "milkuv" ? MilkLab.RunUv(Note)
+                        : Plugin.AutoTestLab.Value == "milkdump" ? MilkDump.Run(Note)
                         : BridgeLab.Run(Note);
                     yield break;
                 }

@@ -1,11 +1,12 @@
 /*
  * Hotkey dev tools for the local scout, polled every frame in Update while the DevHotkeys setting
- * is on, each key calling one static give, heal or report method. Item prefabs are found by
- * scanning Resources "0_Items" once and caching the hit in a static field. The jetpack, lantern
- * and food go in through player.AddItem with a fresh ItemInstanceData registered first. The chain
- * launcher and zipline gun are spawned in hand by name instead. Lantern and food guids are
- * recorded in hash sets that the Harmony patches check through IsDevLantern and IsDevFood, so only
- * these spawns get endless fuel or uses.
+ * is on, each key calling one static give, heal or report method; the InfiniteJetpack refill runs
+ * every frame whatever DevHotkeys says. Item prefabs are found by scanning Resources "0_Items"
+ * once and caching the hit in a static field. The jetpack, lantern and food go in through
+ * player.AddItem with a fresh ItemInstanceData registered first. The chain launcher, zipline gun
+ * and Fortnite milk are spawned in hand by name instead. Lantern and food guids are recorded in
+ * hash sets that the Harmony patches check through IsDevLantern and IsDevFood, so only these
+ * spawns get endless fuel or uses.
  */
 using HarmonyLib;
 using LostCity.Game;
@@ -21,7 +22,7 @@ using UnityEngine.InputSystem;
 namespace LostCity.Dev;
 
 /// <summary>
-/// Dev hotkeys for testing: F5 chain launcher, Shift+F5 the zipline shooter, F4 the jetpack (100 fuel),
+/// Dev hotkeys for testing: F5 chain launcher, Shift+F5 the zipline shooter, Ctrl+F5 the Fortnite milk, F4 the jetpack (100 fuel),
 /// F2 the lantern, F3 the configured food, F10 full health, F11 a report shot.
 /// </summary>
 public sealed class PlayTools : MonoBehaviour
@@ -33,8 +34,13 @@ public sealed class PlayTools : MonoBehaviour
     static Item _jetpack; static string _launcher;
     void Update()
     {
-        // The setting is read every frame, so switching it off stops all hotkeys and the infinite
-        // jetpack refill at once.
+        // Runs every frame regardless of hotkeys, so any jetpack worn on the back is refilled, not
+        // only one given by F4.
+        if (Plugin.InfiniteJetpack.Value)
+        {
+            KeepJetpackFull();
+        }
+        // The setting is read every frame, so switching it off stops all hotkeys at once.
         if (!Plugin.DevHotkeys.Value)
         {
             return;
@@ -45,15 +51,19 @@ public sealed class PlayTools : MonoBehaviour
         {
             return;
         }
-        // Both F5 checks read the same frame's shift state, so one press gives exactly one of
-        // launcher or zipline.
-        if (k.f5Key.wasPressedThisFrame && !k.shiftKey.isPressed)
+        // The F5 checks read the same frame's shift and ctrl state, so one press gives exactly
+        // one of launcher, zipline or milk.
+        if (k.f5Key.wasPressedThisFrame && !k.shiftKey.isPressed && !k.ctrlKey.isPressed)
         {
             GiveChainLauncher();
         }
         if (k.f5Key.wasPressedThisFrame && k.shiftKey.isPressed)
         {
             GiveZipline();
+        }
+        if (k.f5Key.wasPressedThisFrame && k.ctrlKey.isPressed && !k.shiftKey.isPressed)
+        {
+            GiveMilk();
         }
         if (k.f4Key.wasPressedThisFrame)
         {
@@ -75,12 +85,6 @@ public sealed class PlayTools : MonoBehaviour
         if (k.f11Key.wasPressedThisFrame)
         {
             ReportShot();   // a shot of the world, what lies under the crosshair noted
-        }
-        // Runs every frame regardless of hotkeys, so any jetpack worn on the back is refilled, not
-        // only one given by F4.
-        if (Plugin.InfiniteJetpack.Value)
-        {
-            KeepJetpackFull();
         }
     }
 
@@ -230,6 +234,20 @@ public sealed class PlayTools : MonoBehaviour
         }
         local.refs.items.SpawnItemInHand("LostCityZipline");
         Plugin.Log.LogInfo("Gave the local scout a zipline shooter.");
+    }
+
+    /// <summary>Ctrl+F5: the Fortnite milk.</summary>
+    public static void GiveMilk()
+    {
+        Character local = Character.localCharacter;
+        FortniteMilk.EnsureRegistered();
+        if (local == null || !FortniteMilk.Ready)
+        {
+            Plugin.Log.LogWarning("No Fortnite milk (not registered).");
+            return;
+        }
+        local.refs.items.SpawnItemInHand(FortniteMilk.ItemName);
+        Plugin.Log.LogInfo("Gave the local scout a Fortnite milk.");
     }
 
     // our test gear: items spawned through this class carry a remembered instance guid

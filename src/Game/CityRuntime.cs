@@ -72,6 +72,7 @@ public static class CityRuntime
         if (Plugin.ConflictingPlugin != null)
         {
             Plugin.Log.LogWarning("Not taking over slot 2 because " + Plugin.ConflictingPlugin + " is loaded.");
+            Handshake.Notice("Lost City is off: " + Plugin.ConflictingPlugin + " also changes the map.", 20f);
             return;
         }
 

@@ -116,6 +116,20 @@ public static class Loot
     private static readonly string[] TemplateNames = { "LuggageSmall", "LuggageBig" };
     private static readonly string[] RareNames = { "LuggageEpic", "LuggageAncient" };
 
+    // A suitcase of the city that stands on a decor spot the plan marks legendary. The grounder
+    // only moves luggage straight down, so the spot is matched across the ground.
+    public static bool IsLegendary(Luggage luggage)
+    {
+        var city = CityRuntime.Current;
+        if (luggage == null || city == null || city.Layout == null) return false;
+        var at = city.ToLocal(luggage.transform.position);
+        foreach (var decor in city.Layout.Decor)
+        {
+            if (decor.Legendary && new Vector2(decor.Position.x - at.x, decor.Position.z - at.z).sqrMagnitude < 0.25f) return true;
+        }
+        return false;
+    }
+
     // First luggage under root with the name, or a numbered copy of it.
     private static GameObject Find(Transform root, string name)
     {

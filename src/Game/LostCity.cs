@@ -1,6 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using LostCity.CoOp;
 using LostCity.Core;
 using LostCity.Game;
 using LostCity.Gen;

@@ -262,7 +262,7 @@ namespace LostCity.Game
                     if (mine) tone.transform.SetParent(transform, false);
                     else if (view != null) tone.transform.SetParent(view.transform, false);
                     AudioSource alarm = StrikeAudio.Source(tone, StrikeAudio.Alert,
-                        (mine ? 0.75f : 1f) * ToneVolume, close: !mine, min: 4f, max: 70f);
+                        (mine ? 0.75f : 1f) * ToneVolume, !mine, 4f, 70f);
                     alarm.time = Mathf.Clamp(Time.time - start, 0f, alarm.clip.length - 0.1f);
                     alarm.Play();
                     Destroy(tone, alarm.clip.length + 0.5f);

@@ -304,9 +304,10 @@ namespace LostCity.Game
         }
 
         // A prefab name, either spaced or not, case insensitive; null if it isn't an item in
-        // the bundle.
+        // the bundle. The Fortnite milk is ours, found by its own names once it is registered.
         static string Prefab(string want)
         {
+            if (FortniteMilk.IsName(want)) return FortniteMilk.Ready ? FortniteMilk.ItemName : null;
             if (Resolved.TryGetValue(want, out string cached)) return cached;
             string result = null;
             GameObject asPrefab = Resources.Load<GameObject>("0_Items/" + want);

@@ -217,7 +217,7 @@ namespace LostCity.Game
             return m;
         }
 
-        internal static void AddTexts()
+        internal static void AddTexts(Dictionary<string, Dictionary<LocalizedText.Language, string>> texts = null)
         {
             var table = LocalizedText.mainTable;
             if (table == null) return;
@@ -229,7 +229,7 @@ namespace LostCity.Game
                 break;
             }
 
-            foreach (var entry in Texts)
+            foreach (var entry in texts ?? Texts)
             {
                 var row = new List<string>(count);
                 string english = entry.Value[LocalizedText.Language.English];
@@ -389,34 +389,38 @@ namespace LostCity.Game
         }
     }
 
-    // Suitcases in the city may hold a zipline shooter in place of one of their items.
+    // Suitcases in the city, legendary ones aside, may hold a zipline shooter and a Fortnite milk in place of
+    // their items.
     [HarmonyPatch(typeof(Spawner), "GetObjectsToSpawn")]
     internal static class ZiplineLootPatch
     {
         private static void Postfix(Spawner __instance, List<GameObject> __result)
         {
-            if (!(__instance is Luggage) || __result == null || __result.Count == 0 || !Zipline.InCity(__instance.transform))
+            if (!(__instance is Luggage luggage) || __result == null || __result.Count == 0 || !Zipline.InCity(__instance.transform)
+                || Loot.IsLegendary(luggage))
                 return;
 
             Zipline.EnsureRegistered();
-            if (!Zipline.Ready) return;
-
+            int slot = -1;
             float chance = Zipline.DevForceChest ? 1f : Mathf.Clamp01(Plugin.ZiplineChestChance.Value);
-            if (UnityEngine.Random.value >= chance) return;
-
-            int slot = UnityEngine.Random.Range(0, __result.Count);
-            __result[slot] = Zipline.ItemPrefab.gameObject;
-            Plugin.Log.LogInfo("Zipline shooter in suitcase '" + __instance.name + "'.");
+            if (Zipline.Ready && UnityEngine.Random.value < chance)
+            {
+                slot = UnityEngine.Random.Range(0, __result.Count);
+                __result[slot] = Zipline.ItemPrefab.gameObject;
+                Plugin.Log.LogInfo("Zipline shooter in suitcase '" + __instance.name + "'.");
+            }
+            FortniteMilk.MaybeAdd(__instance, __result, slot);
         }
     }
 
-    // The game reloads its text table; the zipline's texts go back in afterwards.
+    // The game reloads its text table; the zipline's and the milk's texts go back in afterwards.
     [HarmonyPatch(typeof(LocalizedText), "LoadMainTable")]
     internal static class ZiplineTextPatch
     {
         private static void Postfix()
         {
             if (Zipline.Ready) Zipline.AddTexts();
+            if (FortniteMilk.Ready) FortniteMilk.AddTexts();
         }
     }
 }

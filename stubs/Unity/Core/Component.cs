@@ -41,8 +41,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
 
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);

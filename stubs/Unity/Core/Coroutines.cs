@@ -24,10 +24,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -157,8 +153,6 @@ namespace UnityEngine
             {
                 case WaitForEndOfFrame _:
                     return phase == Coroutines.Phase.EndOfFrame;
-                case WaitForFixedUpdate _:
-                    return phase == Coroutines.Phase.Fixed;
             }
             if (phase != Coroutines.Phase.Update || m_YieldFrame >= Time.frameCount) return false;
             switch (m_Wait)
@@ -180,7 +174,6 @@ namespace UnityEngine.StandIn
     {
         internal enum Phase
         {
-            Fixed,
             Update,
             EndOfFrame
         }

@@ -48,7 +48,6 @@ namespace UnityEngine.StandIn
                     try
                     {
                         Broadcast("FixedUpdate");
-                        Coroutines.Run(Coroutines.Phase.Fixed);
                     }
                     finally
                     {
@@ -71,12 +70,6 @@ namespace UnityEngine.StandIn
             SceneManager.LoadPending();
         }
 
-        // Steps n frames of dt each.
-        public static void Run(int frames, float dt = 1f / 60f)
-        {
-            for (int i = 0; i < frames && !QuitRequested; i++) Step(dt);
-        }
-
         // Holds key (and the modifiers with it) down for the next frame only.
         public static void Press(Key key, params Key[] modifiers) => Keyboard.QueuePress(key, modifiers);
 
@@ -96,8 +89,8 @@ namespace UnityEngine.StandIn
         // Names a layer (0..31) for LayerMask.NameToLayer/LayerToName/GetMask.
         public static void SetLayer(int layer, string name) => LayerMask.SetLayerName(layer, name);
 
-        // Clears every object, coroutine, loaded scene (DontDestroyOnLoad too), resource, key and the time, leaving an
-        // empty scene "Init". Registered scenes, SceneBuilder and layer names stay.
+        // Clears every object, coroutine, loaded scene (DontDestroyOnLoad too), sceneLoaded handler, resource, key and
+        // the time, leaving an empty scene "Init". Registered scenes, SceneBuilder and layer names stay.
         public static void Reset()
         {
             Object.ResetAll();

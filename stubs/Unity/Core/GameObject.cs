@@ -25,10 +25,6 @@ namespace UnityEngine
         private string m_Tag = "Untagged";
         internal SceneData m_Scene;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, false, SceneManager.ActiveData)
         {
         }
@@ -69,8 +65,6 @@ namespace UnityEngine
 
         public Transform transform => m_Transform;
 
-        public GameObject gameObject => this;
-
         public int layer { get; set; }
 
         public string tag
@@ -98,8 +92,6 @@ namespace UnityEngine
                 return false;
             }
         }
-
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -191,36 +183,13 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (c.GetType().Name == type && !c.m_Destroyed) return c;
-            }
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => m_Components.Where(c => !c.m_Destroyed).OfType<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
-
-        public Component[] GetComponents(Type type) => m_Components.Where(c => !c.m_Destroyed && type.IsInstanceOfType(c)).ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
@@ -234,16 +203,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (GameObject go in Walk(includeInactive))
-            {
-                Component c = go.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -251,12 +210,6 @@ namespace UnityEngine
             var list = new List<T>();
             foreach (GameObject go in Walk(includeInactive)) list.AddRange(go.GetComponents<T>());
             return list.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
         }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -338,26 +291,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (SceneData s in SceneManager.LoadedData())
-            {
-                foreach (GameObject root in s.Roots.ToArray())
-                {
-                    foreach (GameObject go in root.Walk(false))
-                    {
-                        if (go.m_Tag == tag) list.Add(go);
-                    }
-                }
-            }
-            return list.ToArray();
         }
 
         // ---- primitives ----

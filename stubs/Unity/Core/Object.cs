@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
@@ -66,8 +67,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o && o.m_InstanceID == m_InstanceID;
 
         public override string ToString() => name + " (" + GetType().FullName + ")";
-
-        internal bool IsAlive => !m_Destroyed;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_Destroyed;
 
@@ -142,9 +141,7 @@ namespace UnityEngine
             GameObject go = o as GameObject ?? (o as Component)?.gameObject;
             if (go == null) return true;
             if (go.SceneData == null) return false;
-            if (includeInactive) return true;
-            if (!go.activeInHierarchy) return false;
-            return !(o is Behaviour b) || b.enabled;
+            return includeInactive || go.activeInHierarchy;
         }
 
         private static List<T> Found<T>(bool includeInactive) where T : Object
@@ -153,16 +150,6 @@ namespace UnityEngine
             foreach (Object o in LiveObjects())
             {
                 if (o is T t && !o.m_Destroyed && (o is GameObject || o is Component) && InScene(o, includeInactive)) list.Add(t);
-            }
-            return list;
-        }
-
-        private static List<Object> Found(Type type, bool includeInactive)
-        {
-            var list = new List<Object>();
-            foreach (Object o in LiveObjects())
-            {
-                if (type.IsInstanceOfType(o) && !o.m_Destroyed && (o is GameObject || o is Component) && InScene(o, includeInactive)) list.Add(o);
             }
             return list;
         }
@@ -182,19 +169,11 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Found<T>(includeInactive).ToArray();
 
-        public static Object[] FindObjectsOfType(Type type) => Found(type, false).ToArray();
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => Sorted(Found<T>(false), sortMode);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Sorted(Found<T>(findObjectsInactive == FindObjectsInactive.Include), sortMode);
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => Sorted(Found(type, false), sortMode);
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => Sorted(Found(type, findObjectsInactive == FindObjectsInactive.Include), sortMode);
 
         public static T FindFirstObjectByType<T>() where T : Object => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
 
@@ -214,19 +193,6 @@ namespace UnityEngine
         }
 
         // ---- Instantiate ----
-
-        public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-            => Clone(original, parent, instantiateInWorldSpace, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-            => Clone(original, null, false, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-            => Clone(original, parent, false, position, rotation);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
 
@@ -392,7 +358,7 @@ namespace UnityEngine
             return t.IsDefined(typeof(SerializableAttribute), false);
         }
 
-        private static object CopyValue(object v, Dictionary<Object, Object> map, bool engine)
+        private static object CopyValue(object v, Dictionary<Object, Object> map, bool engine, int depth = 0)
         {
             switch (v)
             {
@@ -405,26 +371,31 @@ namespace UnityEngine
                 case Array a:
                 {
                     var na = (Array)a.Clone();
-                    if (!a.GetType().GetElementType().IsPrimitive)
+                    Type et = a.GetType().GetElementType();
+                    if (!et.IsPrimitive && !et.IsEnum && !(engine && et.IsValueType))
                     {
-                        for (int i = 0; i < na.Length; i++) na.SetValue(CopyValue(a.GetValue(i), map, engine), i);
+                        for (int i = 0; i < na.Length; i++) na.SetValue(CopyValue(a.GetValue(i), map, engine, depth), i);
                     }
                     return na;
                 }
                 case IList list when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
                 {
                     var nl = (IList)Activator.CreateInstance(v.GetType());
-                    foreach (object e in list) nl.Add(CopyValue(e, map, engine));
+                    foreach (object e in list) nl.Add(CopyValue(e, map, engine, depth));
                     return nl;
                 }
             }
             Type t = v.GetType();
             if (t.IsPrimitive || t.IsEnum || engine) return v;
             if (!t.IsValueType && !t.IsDefined(typeof(SerializableAttribute), false)) return v;
-            object copy = t.IsValueType ? v : Activator.CreateInstance(t, true);
+            if (depth >= 10) return t.IsValueType ? v : null;
+            object copy = t.IsValueType ? v
+                : t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(t, true)
+                    : FormatterServices.GetUninitializedObject(t);
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                if (Serialized(f) && Serializable(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(v), map, false));
+                if (Serialized(f) && Serializable(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(v), map, false, depth + 1));
             }
             return copy;
         }

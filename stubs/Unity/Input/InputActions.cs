@@ -14,8 +14,6 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputActionMap> m_Maps = new List<InputActionMap>();
 
-        public IReadOnlyList<InputActionMap> actionMaps => m_Maps;
-
         public void AddActionMap(InputActionMap map)
         {
             m_Maps.Add(map);
@@ -68,22 +66,14 @@ namespace UnityEngine.InputSystem
             m_Bindings.Add(new InputBinding { path = path, groups = groups });
         }
 
-        public void ApplyBindingOverride(int bindingIndex, string path)
-        {
-            InputBinding b = m_Bindings[bindingIndex];
-            b.overridePath = path;
-            m_Bindings[bindingIndex] = b;
-        }
     }
 
     public struct InputBinding
     {
         public string path { get; set; }
 
-        public string overridePath { get; set; }
-
         public string groups { get; set; }
 
-        public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
+        public string effectivePath => path;
     }
 }

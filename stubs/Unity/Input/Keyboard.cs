@@ -130,7 +130,7 @@ namespace UnityEngine.InputSystem
         {
             int count = Enum.GetValues(typeof(Key)).Length;
             m_Keys = new KeyControl[count];
-            for (int i = 0; i < count; i++) m_Keys[i] = new KeyControl((Key)i);
+            for (int i = 0; i < count; i++) m_Keys[i] = new KeyControl();
             m_Shift = new AnyButton(this[Key.LeftShift], this[Key.RightShift]);
             m_Ctrl = new AnyButton(this[Key.LeftCtrl], this[Key.RightCtrl]);
             m_Alt = new AnyButton(this[Key.LeftAlt], this[Key.RightAlt]);
@@ -152,13 +152,6 @@ namespace UnityEngine.InputSystem
         public KeyControl f10Key => this[Key.F10];
         public KeyControl f11Key => this[Key.F11];
         public KeyControl f12Key => this[Key.F12];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => this[Key.RightCtrl];
-        public KeyControl leftAltKey => this[Key.LeftAlt];
-        public KeyControl rightAltKey => this[Key.RightAlt];
-        public KeyControl escapeKey => this[Key.Escape];
         public ButtonControl shiftKey => m_Shift;
         public ButtonControl ctrlKey => m_Ctrl;
         public ButtonControl altKey => m_Alt;
@@ -248,11 +241,8 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal KeyControl(Key key)
+        internal KeyControl()
         {
-            keyCode = key;
         }
-
-        public Key keyCode { get; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity 6): the colliders (box, sphere, capsule, mesh) placed by their transform, PhysicsMaterial, Rigidbody as a data holder (nothing is simulated), Joint, Collision and ContactPoint.
+// Stand-in for UnityEngine (Unity 6): the colliders (box, sphere, capsule, mesh) placed by their transform, PhysicsMaterial, Rigidbody as a data holder (nothing is simulated), Joint and Collision.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -18,6 +18,7 @@ namespace UnityEngine
         public Collider()
         {
             s_All.Add(this);
+            Physics.s_WorldVersion++;
         }
 
         public bool enabled
@@ -35,8 +36,6 @@ namespace UnityEngine
             get => sharedMaterial;
             set => sharedMaterial = value;
         }
-
-        public float contactOffset { get; set; } = 0.01f;
 
         public Rigidbody attachedRigidbody => gameObject != null ? gameObject.GetComponentInParent<Rigidbody>(true) : null;
 
@@ -61,17 +60,17 @@ namespace UnityEngine
             }
         }
 
+        internal void Changed()
+        {
+            m_Version++;
+            Physics.s_WorldVersion++;
+        }
+
         internal virtual int VersionOfData() => m_Version;
 
         internal virtual WorldShape BuildShape() => WorldShape.Sphere(transform.position, 0f);
 
         public Vector3 ClosestPoint(Vector3 position) => Shape.Closest(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            return Vector3.Max(b.min, Vector3.Min(b.max, position));
-        }
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -94,7 +93,7 @@ namespace UnityEngine
             set
             {
                 m_Center = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -104,7 +103,7 @@ namespace UnityEngine
             set
             {
                 m_Size = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -126,7 +125,7 @@ namespace UnityEngine
             set
             {
                 m_Center = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -136,7 +135,7 @@ namespace UnityEngine
             set
             {
                 m_Radius = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -161,7 +160,7 @@ namespace UnityEngine
             set
             {
                 m_Center = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -171,7 +170,7 @@ namespace UnityEngine
             set
             {
                 m_Radius = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -181,7 +180,7 @@ namespace UnityEngine
             set
             {
                 m_Height = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -192,7 +191,7 @@ namespace UnityEngine
             set
             {
                 m_Direction = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -220,8 +219,11 @@ namespace UnityEngine
         private object m_SeenVertices;
         private object m_SeenTriangles;
 
+        internal static readonly List<MeshCollider> s_Meshes = new List<MeshCollider>();
+
         public MeshCollider()
         {
+            s_Meshes.Add(this);
         }
 
         public Mesh sharedMesh
@@ -230,7 +232,7 @@ namespace UnityEngine
             set
             {
                 m_Mesh = value;
-                m_Version++;
+                Changed();
             }
         }
 
@@ -244,13 +246,13 @@ namespace UnityEngine
         // The mesh's data counts as changed when its arrays are replaced.
         internal override int VersionOfData()
         {
-            if (m_Mesh == null) return m_Version;
+            if (m_Mesh == null || s_Vertices == null || s_SubMeshes == null) return m_Version;
             object v = s_Vertices?.GetValue(m_Mesh), t = s_SubMeshes?.GetValue(m_Mesh);
             if (v == null || t == null || !ReferenceEquals(v, m_SeenVertices) || !ReferenceEquals(t, m_SeenTriangles))
             {
                 m_SeenVertices = v;
                 m_SeenTriangles = t;
-                m_Version++;
+                Changed();
             }
             return m_Version;
         }
@@ -293,7 +295,6 @@ namespace UnityEngine
 
         public PhysicsMaterialCombine frictionCombine { get; set; }
 
-        public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
     public enum ForceMode
@@ -337,8 +338,6 @@ namespace UnityEngine
     // Holds what a body is given; nothing moves it.
     public class Rigidbody : Component
     {
-        private bool m_Sleeping;
-
         public Vector3 linearVelocity { get; set; }
 
         public Vector3 velocity
@@ -362,8 +361,6 @@ namespace UnityEngine
             get => linearDamping;
             set => linearDamping = value;
         }
-
-        public float angularDamping { get; set; } = 0.05f;
 
         public RigidbodyConstraints constraints { get; set; }
 
@@ -401,58 +398,22 @@ namespace UnityEngine
                     linearVelocity += force;
                     break;
             }
-            m_Sleeping = false;
         }
 
         public void MovePosition(Vector3 position) => transform.position = position;
-
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-        public void Sleep() => m_Sleeping = true;
-
-        public void WakeUp() => m_Sleeping = false;
-
-        public bool IsSleeping() => m_Sleeping;
     }
 
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
-    }
-
-    public struct ContactPoint
-    {
-        // Stand-in only: a contact as the game stand-in reports it.
-        public ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider, Collider otherCollider, float separation = 0f)
-        {
-            this.point = point;
-            this.normal = normal;
-            this.thisCollider = thisCollider;
-            this.otherCollider = otherCollider;
-            this.separation = separation;
-        }
-
-        public Vector3 point { get; }
-
-        public Vector3 normal { get; }
-
-        public Collider thisCollider { get; }
-
-        public Collider otherCollider { get; }
-
-        public float separation { get; }
     }
 
     public class Collision
     {
-        private readonly ContactPoint[] m_Contacts;
-
         // Stand-in only: nothing is simulated, so a collision is made by whoever reports one (the game stand-in).
-        public Collision(Collider collider, Vector3 relativeVelocity, params ContactPoint[] contacts)
+        public Collision(Collider collider, Vector3 relativeVelocity)
         {
             this.collider = collider;
             this.relativeVelocity = relativeVelocity;
-            m_Contacts = contacts ?? new ContactPoint[0];
         }
 
         public Collider collider { get; }
@@ -460,15 +421,5 @@ namespace UnityEngine
         public Vector3 relativeVelocity { get; }
 
         public GameObject gameObject => collider != null ? collider.gameObject : null;
-
-        public Transform transform => collider != null ? collider.transform : null;
-
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-
-        public int contactCount => m_Contacts.Length;
-
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
-
-        public ContactPoint GetContact(int index) => m_Contacts[index];
     }
 }

@@ -123,9 +123,6 @@ namespace UnityEngine
             }
         }
 
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
-            s_IgnoredPairs.Contains((collider1, collider2)) || s_IgnoredPairs.Contains((collider2, collider1));
-
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
         {
             if (ignore)
@@ -140,10 +137,9 @@ namespace UnityEngine
             }
         }
 
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (s_LayerCollision[layer1] & (1 << layer2)) == 0;
-
         internal static void Reset()
         {
+            s_Tree = null;
             s_IgnoredPairs.Clear();
             for (int i = 0; i < 32; i++) s_LayerCollision[i] = ~0;
             gravity = new Vector3(0f, -9.81f, 0f);
@@ -152,18 +148,31 @@ namespace UnityEngine
 
         // ---- candidates ----
 
-        private static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction qti)
+        // Bumped by every change that can move a collider (transforms, collider settings, new colliders).
+        internal static int s_WorldVersion;
+        private static int s_TreeVersion = -1;
+        private static ColliderTree s_Tree;
+
+        private static ColliderTree Tree
+        {
+            get
+            {
+                MeshCollider.s_Meshes.RemoveAll(m => m.m_Destroyed);
+                foreach (MeshCollider m in MeshCollider.s_Meshes) m.VersionOfData();
+                if (s_Tree == null || s_TreeVersion != s_WorldVersion)
+                {
+                    Collider.s_All.RemoveAll(x => x.m_Destroyed);
+                    s_Tree = new ColliderTree(Collider.s_All.FindAll(c => c.gameObject != null && c.gameObject.SceneData != null));
+                    s_TreeVersion = s_WorldVersion;
+                }
+                return s_Tree;
+            }
+        }
+
+        private static Func<Collider, bool> Filter(int layerMask, QueryTriggerInteraction qti)
         {
             bool triggers = qti == QueryTriggerInteraction.Collide || qti == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
-            Collider.s_All.RemoveAll(x => x.m_Destroyed);
-            foreach (Collider c in Collider.s_All.ToArray())
-            {
-                if (!c.Live) continue;
-                if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && !triggers) continue;
-                if (c.gameObject.SceneData == null) continue;
-                yield return c;
-            }
+            return c => c.Live && (layerMask & (1 << c.gameObject.layer)) != 0 && (!c.isTrigger || triggers) && c.gameObject.SceneData != null;
         }
 
         internal static bool CastOne(Collider c, Vector3 origin, Vector3 dir, float max, float radius, out RaycastHit hit)
@@ -186,7 +195,7 @@ namespace UnityEngine
             Vector3 dir = direction.normalized;
             if (dir.sqrMagnitude < 0.5f) return hits;
             WorldShape start = radius > 0f ? WorldShape.Sphere(origin, radius) : null;
-            foreach (Collider c in Colliders(layerMask, qti))
+            foreach (Collider c in Tree.AlongRay(origin, dir, maxDistance, radius, Filter(layerMask, qti)))
             {
                 if (CastOne(c, origin, dir, maxDistance, radius, out RaycastHit h)) hits.Add(h);
                 else if (withOverlaps && start != null && c.Shape.Overlaps(start))
@@ -215,29 +224,13 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(ray.origin, ray.direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(CastAll(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, false), results);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         private static int Fill<T>(List<T> found, T[] results)
         {
@@ -263,24 +256,16 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => First(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
 
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => First(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---- overlaps ----
 
         private static List<Collider> Overlap(WorldShape q, int layerMask, QueryTriggerInteraction qti)
         {
             var list = new List<Collider>();
-            foreach (Collider c in Colliders(layerMask, qti))
+            foreach (Collider c in Tree.Within(q.Aabb, Filter(layerMask, qti)))
             {
                 if (c.Shape.Overlaps(q)) list.Add(c);
             }
@@ -291,10 +276,6 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlap(WorldShape.Sphere(position, radius), layerMask, queryTriggerInteraction).ToArray();
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(Overlap(WorldShape.Sphere(position, radius), layerMask, queryTriggerInteraction), results);
-
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlap(WorldShape.Box(center, Orientation(orientation), halfExtents), layerMask, queryTriggerInteraction).ToArray();
@@ -303,10 +284,6 @@ namespace UnityEngine
             int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Fill(Overlap(WorldShape.Box(center, Orientation(orientation), halfExtents), mask, queryTriggerInteraction), results);
 
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(WorldShape.Capsule(point0, point1, radius), layerMask, queryTriggerInteraction).ToArray();
-
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlap(WorldShape.Sphere(position, radius), layerMask, queryTriggerInteraction).Count > 0;
@@ -314,10 +291,6 @@ namespace UnityEngine
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlap(WorldShape.Box(center, Orientation(orientation), halfExtents), layermask, queryTriggerInteraction).Count > 0;
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Overlap(WorldShape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Count > 0;
 
         // A default (all zero) quaternion is taken as no rotation.
         private static Quaternion Orientation(Quaternion q) =>
@@ -331,6 +304,122 @@ namespace UnityEngine
             Vector3 there = t.position + t.rotation * local;
             Vector3 c = collider.ClosestPoint(there);
             return position + rotation * (Quaternion.Inverse(t.rotation) * (c - t.position));
+        }
+    }
+
+    // A bounding volume tree over the colliders' world boxes, rebuilt when anything has moved.
+    internal sealed class ColliderTree
+    {
+        private readonly Collider[] m_Colliders;
+        private readonly Bounds[] m_Boxes;
+        private readonly List<Node> m_Nodes = new List<Node>();
+
+        private struct Node
+        {
+            internal Vector3 Min, Max;
+            internal int Left, Right, Start, Count;
+        }
+
+        internal ColliderTree(List<Collider> colliders)
+        {
+            m_Colliders = colliders.ToArray();
+            m_Boxes = new Bounds[m_Colliders.Length];
+            for (int i = 0; i < m_Colliders.Length; i++) m_Boxes[i] = m_Colliders[i].Shape.Aabb;
+            var order = new int[m_Colliders.Length];
+            for (int i = 0; i < order.Length; i++) order[i] = i;
+            if (order.Length > 0) Build(order, 0, order.Length);
+            var sorted = new Collider[order.Length];
+            var boxes = new Bounds[order.Length];
+            for (int i = 0; i < order.Length; i++)
+            {
+                sorted[i] = m_Colliders[order[i]];
+                boxes[i] = m_Boxes[order[i]];
+            }
+            m_Colliders = sorted;
+            m_Boxes = boxes;
+        }
+
+        private int Build(int[] order, int start, int count)
+        {
+            Vector3 lo = Vector3.positiveInfinity, hi = Vector3.negativeInfinity, clo = lo, chi = hi;
+            for (int i = start; i < start + count; i++)
+            {
+                Bounds b = m_Boxes[order[i]];
+                lo = Vector3.Min(lo, b.min);
+                hi = Vector3.Max(hi, b.max);
+                clo = Vector3.Min(clo, b.center);
+                chi = Vector3.Max(chi, b.center);
+            }
+            int index = m_Nodes.Count;
+            m_Nodes.Add(new Node { Min = lo, Max = hi, Left = -1, Right = -1, Start = start, Count = count });
+            if (count <= 4) return index;
+            Vector3 ext = chi - clo;
+            int axis = ext.x >= ext.y && ext.x >= ext.z ? 0 : ext.y >= ext.z ? 1 : 2;
+            var keys = new float[count];
+            var slice = new int[count];
+            for (int i = 0; i < count; i++)
+            {
+                slice[i] = order[start + i];
+                keys[i] = m_Boxes[slice[i]].center[axis];
+            }
+            Array.Sort(keys, slice);
+            Array.Copy(slice, 0, order, start, count);
+            int half = count / 2;
+            int left = Build(order, start, half);
+            int right = Build(order, start + half, count - half);
+            Node n = m_Nodes[index];
+            n.Left = left;
+            n.Right = right;
+            m_Nodes[index] = n;
+            return index;
+        }
+
+        internal IEnumerable<Collider> AlongRay(Vector3 o, Vector3 dir, float max, float grow, Func<Collider, bool> keep)
+        {
+            if (m_Nodes.Count == 0) yield break;
+            if (float.IsInfinity(max)) max = 1e7f;
+            Vector3 inv = new Vector3(1f / dir.x, 1f / dir.y, 1f / dir.z);
+            Vector3 g = Vector3.one * (grow + 1e-3f);
+            var stack = new Stack<int>();
+            stack.Push(0);
+            while (stack.Count > 0)
+            {
+                Node n = m_Nodes[stack.Pop()];
+                if (!Geometry.RayAabb(o, inv, n.Min - g, n.Max + g, max)) continue;
+                if (n.Left >= 0)
+                {
+                    stack.Push(n.Left);
+                    stack.Push(n.Right);
+                    continue;
+                }
+                for (int i = n.Start; i < n.Start + n.Count; i++)
+                {
+                    Bounds b = m_Boxes[i];
+                    if (Geometry.RayAabb(o, inv, b.min - g, b.max + g, max) && keep(m_Colliders[i])) yield return m_Colliders[i];
+                }
+            }
+        }
+
+        internal IEnumerable<Collider> Within(Bounds box, Func<Collider, bool> keep)
+        {
+            if (m_Nodes.Count == 0) yield break;
+            var stack = new Stack<int>();
+            stack.Push(0);
+            while (stack.Count > 0)
+            {
+                Node n = m_Nodes[stack.Pop()];
+                if (!Geometry.AabbOverlap(WorldShape.MinMax(n.Min, n.Max), box)) continue;
+                if (n.Left >= 0)
+                {
+                    stack.Push(n.Left);
+                    stack.Push(n.Right);
+                    continue;
+                }
+                for (int i = n.Start; i < n.Start + n.Count; i++)
+                {
+                    if (Geometry.AabbOverlap(m_Boxes[i], box) && keep(m_Colliders[i])) yield return m_Colliders[i];
+                }
+            }
         }
     }
 }

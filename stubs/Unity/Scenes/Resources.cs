@@ -37,9 +37,7 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
-        public static Object Load(string path, Type systemTypeInstance)
+        private static Object Load(string path, Type systemTypeInstance)
         {
             string p = path.Replace('\\', '/').Trim('/');
             foreach (var (rp, obj) in s_Registered)
@@ -53,9 +51,7 @@ namespace UnityEngine
 
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
 
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
+        private static Object[] LoadAll(string path, Type systemTypeInstance)
         {
             string p = path.Replace('\\', '/').Trim('/');
             var list = new List<Object>();
@@ -70,6 +66,5 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveObjects().OfType<T>().Where(o => !o.m_Destroyed).ToArray();
 
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.LiveObjects().Where(o => type.IsInstanceOfType(o) && !o.m_Destroyed).ToArray();
     }
 }

@@ -7,10 +7,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
-    public delegate void UnityAction<T0>(T0 arg0);
-
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
@@ -60,8 +56,6 @@ namespace UnityEngine.SceneManagement
 
         public bool isLoaded => Data?.Loaded ?? false;
 
-        public int rootCount => Data?.Roots.Count ?? 0;
-
         public bool IsValid() => Data != null;
 
         public GameObject[] GetRootGameObjects()
@@ -69,12 +63,6 @@ namespace UnityEngine.SceneManagement
             SceneData d = Data;
             if (d == null || !d.Loaded) throw new ArgumentException("The scene is invalid or not loaded.");
             return d.Roots.Where(g => !g.m_Destroyed).ToArray();
-        }
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
         }
 
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
@@ -114,15 +102,7 @@ namespace UnityEngine.SceneManagement
             if (s_DontDestroy.Roots.Count > 0) yield return s_DontDestroy;
         }
 
-        public static int sceneCount => s_Active != null ? 1 : 0;
-
         public static Scene GetActiveScene() => s_Active.Handle;
-
-        public static Scene GetSceneAt(int index)
-        {
-            if (index != 0) throw new ArgumentException("Invalid scene index " + index);
-            return s_Active.Handle;
-        }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
@@ -156,16 +136,6 @@ namespace UnityEngine.SceneManagement
             else Load(sceneName);
         }
 
-        public static void LoadScene(int sceneBuildIndex)
-        {
-            if (sceneBuildIndex < 0 || sceneBuildIndex >= s_Registered.Count)
-            {
-                Debug.LogError($"Cannot load scene: Invalid scene index {sceneBuildIndex}.");
-                return;
-            }
-            LoadScene(s_Registered[sceneBuildIndex].name);
-        }
-
         private static int Lookup(string name) => s_Registered.FindIndex(r => r.name == name);
 
         internal static void LoadPending()
@@ -195,7 +165,18 @@ namespace UnityEngine.SceneManagement
             {
                 Engine.LogException(e);
             }
-            sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
+            if (sceneLoaded == null) return;
+            foreach (UnityAction<Scene, LoadSceneMode> handler in sceneLoaded.GetInvocationList())
+            {
+                try
+                {
+                    handler(scene, LoadSceneMode.Single);
+                }
+                catch (Exception e)
+                {
+                    Engine.LogException(e);
+                }
+            }
         }
 
         internal static void Register(string name, Action<Scene> build)
@@ -207,6 +188,7 @@ namespace UnityEngine.SceneManagement
 
         internal static void Reset()
         {
+            sceneLoaded = null;
             s_All.Clear();
             s_Pending = null;
             s_DontDestroy = new SceneData(-1, "DontDestroyOnLoad", -1);

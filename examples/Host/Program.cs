@@ -1,0 +1,218 @@
+/*
+ * The host's part: what BepInEx and the game's loop do around the plug-in. It installs the game
+ * stand-in's scenes and assets, lets the stand-in chainloader start every [BepInPlugin] class of the
+ * LostCity assembly, then runs commands (the arguments, or standard input, one a line): load a scene,
+ * run frames, press a key, move and turn the scout, hold its buttons, print its state, find objects.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+
+namespace Host;
+
+public static class Program
+{
+    private const float FrameSeconds = 1f / 60f;
+
+    public static int Main(string[] args)
+    {
+        GameWorld.Install();
+        Chainloader.Load(Assembly.Load("LostCity"));
+        IEnumerable<string> commands = args.Length > 0 ? args : Lines();
+        foreach (var line in commands)
+        {
+            var command = line.Trim();
+            if (command.Length == 0 || command.StartsWith("#", StringComparison.Ordinal))
+            {
+                continue;
+            }
+            Console.WriteLine("> " + command);
+            try
+            {
+                if (!Run(command))
+                {
+                    break;
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("error: " + e.Message);
+            }
+        }
+        return 0;
+    }
+
+    private static IEnumerable<string> Lines()
+    {
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            yield return line;
+        }
+    }
+
+    private static bool Run(string command)
+    {
+        var parts = command.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        var rest = parts.Length > 1 ? parts[1].Trim() : "";
+        switch (parts[0].ToLowerInvariant())
+        {
+            case "load":
+                Load(rest);
+                break;
+            case "frames":
+                Frames(int.Parse(rest, CultureInfo.InvariantCulture));
+                break;
+            case "key":
+                Press(rest);
+                break;
+            case "warp":
+                Scout().photonView.RPC("WarpPlayerRPC", RpcTarget.All, Point(rest), false);
+                Frames(1);
+                break;
+            case "look":
+                var scout = Scout();
+                scout.data.lookValues = HelperFunctions.DirectionToLook(Point(rest) - scout.Head);
+                Frames(1);
+                break;
+            case "use":
+                Hold(() => CharacterInput.HoldPrimary = true, () => CharacterInput.HoldPrimary = false, Seconds(rest));
+                break;
+            case "use2":
+                Hold(() => CharacterInput.HoldSecondary = true, () => CharacterInput.HoldSecondary = false, Seconds(rest));
+                break;
+            case "interact":
+                Console.WriteLine("looking at: " + (Interaction.instance?.bestInteractable is IInteractible i ? i.GetName() : "nothing"));
+                Hold(() => CharacterInput.HoldInteract = true, () => CharacterInput.HoldInteract = false, Seconds(rest));
+                break;
+            case "status":
+                Status();
+                break;
+            case "find":
+                Find(rest);
+                break;
+            case "quit":
+                return false;
+            default:
+                Console.WriteLine("unknown command: " + parts[0]);
+                break;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Title loads as it is; the airport through the menu's solo button and an island through the
+    /// kiosk when they are there. Otherwise the scene loads in a solo room, as the game's solo start makes one.
+    /// </summary>
+    private static void Load(string scene)
+    {
+        var menu = UnityEngine.Object.FindFirstObjectByType<MainMenu>();
+        var kiosk = UnityEngine.Object.FindFirstObjectByType<AirportCheckInKiosk>();
+        if (scene == "Airport" && menu != null)
+        {
+            menu.PlaySoloClicked();
+        }
+        else if (scene.StartsWith("Level_", StringComparison.Ordinal) && kiosk != null)
+        {
+            kiosk.photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, scene, 0, RunSettings.GetSerializedRunSettings());
+        }
+        else
+        {
+            if (scene != "Title" && !PhotonNetwork.InRoom)
+            {
+                PhotonNetwork.OfflineMode = true;
+                PhotonNetwork.CreateRoom("solo");
+            }
+            SceneManager.LoadScene(scene);
+        }
+        Frames(2);
+        Console.WriteLine("scene " + SceneManager.GetActiveScene().name);
+    }
+
+    private static void Frames(int n)
+    {
+        for (var i = 0; i < n; i++)
+        {
+            Engine.Step(FrameSeconds);
+        }
+    }
+
+    /// <summary>A one-frame press, with Shift, Ctrl or Alt held for that frame when written before it ("Shift+F5"); a digit is the number key.</summary>
+    private static void Press(string spec)
+    {
+        var names = spec.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var modifiers = names.Take(names.Length - 1).Select(m => m.ToLowerInvariant() switch
+        {
+            "shift" => Key.LeftShift,
+            "ctrl" => Key.LeftCtrl,
+            "alt" => Key.LeftAlt,
+            _ => Enum.Parse<Key>(m, true)
+        }).ToArray();
+        var key = names[^1].Length == 1 && char.IsDigit(names[^1][0]) ? "Digit" + names[^1] : names[^1];
+        Engine.Press(Enum.Parse<Key>(key, true), modifiers);
+        Frames(1);
+    }
+
+    private static void Hold(Action press, Action release, float seconds)
+    {
+        press();
+        Frames(Math.Max(1, (int)Math.Ceiling(seconds / FrameSeconds)));
+        release();
+        Frames(1);
+    }
+
+    private static void Status()
+    {
+        var c = Scout();
+        var a = c.refs.afflictions;
+        var statuses = Enum.GetValues(typeof(CharacterAfflictions.STATUSTYPE)).Cast<CharacterAfflictions.STATUSTYPE>()
+            .Where(s => a.GetCurrentStatus(s) > 0f)
+            .Select(s => s + " " + a.GetCurrentStatus(s).ToString("F3", CultureInfo.InvariantCulture));
+        var slots = c.player.itemSlots.Select(s => s.IsEmpty() ? "-" : s.prefab.name);
+        Console.WriteLine($"scene {SceneManager.GetActiveScene().name}, time {Time.time:F2} s");
+        Console.WriteLine($"scout at {V(c.transform.position)}, looking {V(c.data.lookDirection)}, grounded {c.data.isGrounded}, "
+            + $"climbing a vine {c.data.isVineClimbing}, stamina {c.data.currentStamina:F2}, dead {c.data.dead}");
+        Console.WriteLine("statuses: " + (statuses.Any() ? string.Join(", ", statuses) : "none"));
+        Console.WriteLine("held: " + (c.data.currentItem != null ? c.data.currentItem.name : "nothing") + "; slots: " + string.Join(", ", slots)
+            + "; back: " + (c.player.backpackSlot.IsEmpty() ? "-" : c.player.backpackSlot.prefab.name));
+        if (MapHandler.Instance != null)
+        {
+            Console.WriteLine("segment " + MapHandler.CurrentSegmentNumber);
+        }
+    }
+
+    private static void Find(string text)
+    {
+        var found = Resources.FindObjectsOfTypeAll<Transform>()
+            .Where(t => t.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+            .OrderBy(t => Path(t), StringComparer.Ordinal)
+            .ToList();
+        foreach (var t in found.Take(200))
+        {
+            Console.WriteLine($"{Path(t)} at {V(t.position)} {(t.gameObject.activeInHierarchy ? "active" : "inactive")}");
+        }
+        Console.WriteLine(found.Count + " found" + (found.Count > 200 ? " (first 200 shown)" : ""));
+    }
+
+    private static Character Scout() => Character.localCharacter ?? throw new InvalidOperationException("no local scout in this scene");
+
+    private static float Seconds(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+    private static Vector3 Point(string text)
+    {
+        var xyz = text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+        return new Vector3(xyz[0], xyz[1], xyz[2]);
+    }
+
+    private static string V(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1}, {2:F1})", v.x, v.y, v.z);
+
+    private static string Path(Transform t) => t.parent == null ? t.name : Path(t.parent) + "/" + t.name;
+}
