@@ -208,12 +208,14 @@ public class Character : MonoBehaviour
 
         if (IsLocal && input != null)
         {
-            input.Sample(!data.dead && !data.passedOut);
-            refs.items.UpdateHeldItem();
+            // Interaction reads the flags as they stand since the last sample (scripts may have set
+            // them in between); the held item reads this frame's sample.
             if (Interaction.instance != null)
             {
                 Interaction.instance.UpdateInteraction(this);
             }
+            input.Sample(!data.dead && !data.passedOut);
+            refs.items.UpdateHeldItem();
         }
     }
 

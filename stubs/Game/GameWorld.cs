@@ -115,8 +115,11 @@ public static class GameWorld
         }
 
         new GameObject("DayNightManager").AddComponent<DayNightManager>();
-        var statue = Block("AncientStatue", slot2.segmentParent.transform, new Vector3(30f, -56f, 150f), new Vector3(12.6f, 10.6f, 11.7f), "Map");
-        var amulet = Block("Amulet", statue.transform, statue.transform.position + Vector3.up * 6f, new Vector3(0.4f, 0.4f, 0.1f), "Default");
+        var statue = new GameObject("AncientStatue");
+        statue.transform.SetParent(slot2.segmentParent.transform, false);
+        statue.transform.position = new Vector3(30f, -62f, 150f);
+        Block("Statue_Body", statue.transform, new Vector3(30f, -56.7f, 150f), new Vector3(12.6f, 10.6f, 11.7f), "Map");
+        var amulet = Block("Amulet", statue.transform, new Vector3(30f, -60.5f, 143.9f), new Vector3(0.4f, 0.4f, 0.1f), "Default");
         amulet.AddComponent<FakeItem>().index = ItemIds.Amulet;
         Common(new Vector3(0f, 0f, -60f));
     }

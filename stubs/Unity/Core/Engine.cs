@@ -154,7 +154,8 @@ namespace UnityEngine.StandIn
             if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
         }
 
-        // The activity in the hierarchy of go has just turned to active: messages down to every object that follows it.
+        // go's activity in the hierarchy has just changed to active: Awake/OnEnable or OnDisable for it and every object under
+        // it that is active itself.
         internal static void HierarchyActivity(GameObject go, bool active)
         {
             foreach (Component c in go.ComponentList.ToArray())

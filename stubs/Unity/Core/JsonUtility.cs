@@ -45,7 +45,7 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
             if (t.Assembly == typeof(Object).Assembly && t.IsValueType) return true;
-            return t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t);
+            return t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !Cloning.IsSystem(t);
         }
 
         private static void WriteObject(StringBuilder sb, object obj, bool pretty, int depth)

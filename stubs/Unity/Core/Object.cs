@@ -4,7 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
+using System.Runtime.CompilerServices;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
@@ -354,9 +354,12 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
             if (t.Assembly == s_Engine && t.IsValueType) return true;
-            if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract) return false;
+            if (typeof(Delegate).IsAssignableFrom(t) || t.IsInterface || t.IsAbstract || IsSystem(t)) return false;
             return t.IsDefined(typeof(SerializableAttribute), false);
         }
+
+        // The framework's own types (Dictionary, HashSet…) are not serialized by Unity, [Serializable] or not.
+        internal static bool IsSystem(Type t) => t.Namespace != null && (t.Namespace == "System" || t.Namespace.StartsWith("System."));
 
         private static object CopyValue(object v, Dictionary<Object, Object> map, bool engine, int depth = 0)
         {
@@ -387,12 +390,12 @@ namespace UnityEngine
             }
             Type t = v.GetType();
             if (t.IsPrimitive || t.IsEnum || engine) return v;
-            if (!t.IsValueType && !t.IsDefined(typeof(SerializableAttribute), false)) return v;
+            if (!t.IsValueType && (!t.IsDefined(typeof(SerializableAttribute), false) || IsSystem(t))) return v;
             if (depth >= 10) return t.IsValueType ? v : null;
             object copy = t.IsValueType ? v
                 : t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
                     ? Activator.CreateInstance(t, true)
-                    : FormatterServices.GetUninitializedObject(t);
+                    : RuntimeHelpers.GetUninitializedObject(t);
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
                 if (Serialized(f) && Serializable(f.FieldType)) f.SetValue(copy, CopyValue(f.GetValue(v), map, false, depth + 1));
