@@ -592,7 +592,7 @@ namespace LostCity.Dev
             bool worn = c.refs.movement.hasJetpack;
             float fuel = -1f;
             FloatItemData fuelData = null;
-            if (slot != null && !slot.IsEmpty() && slot.data != null && slot.data.TryGetDataEntry<FloatItemData>(DataEntryKey.RemainingFlyTime, out fuelData))
+            if (slot != null && !slot.IsEmpty() && slot.data != null && slot.data.TryGetDataEntry<FloatItemData>(DataEntryKey.Fuel, out fuelData))
                 fuel = fuelData.Value;
             Note($"jetpack: in the backpack slot {worn}, fuel {fuel:F0} ({(worn && fuel >= 99f ? "ok" : "BAD")})");
         }

@@ -101,7 +101,7 @@ public class CharacterInput : MonoBehaviour
 public class Character : MonoBehaviour
 {
     public const float Gravity = 20f;
-    public const float WalkSpeed = 4f;
+    public const float WalkSpeed = 2.5f;
     public const float StaminaRegen = 0.2f;
 
     public static Character localCharacter;
@@ -283,11 +283,11 @@ public class Character : MonoBehaviour
         hip.linearVelocity = v;
     }
 
-    /// <summary>A hard landing hurts: above 9 m/s each m/s more gives 0.15 injury.</summary>
+    /// <summary>A hard landing hurts: above 14 m/s each m/s more gives 0.1 injury.</summary>
     private void Land(float speed)
     {
         landAction?.Invoke(_sinceGrounded);
-        var harm = (speed - 9f) * 0.15f;
+        var harm = (speed - 14f) * 0.1f;
         if (harm > 0f)
         {
             refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, harm);
@@ -479,6 +479,7 @@ public class CharacterVineClimbing : MonoBehaviour
     public float climbSpeed = 2f;
     public float staminaPerSecond = 0.02f;
     private Character _character;
+    private int _grabFrame = -1;
 
     private void Awake()
     {
@@ -487,6 +488,7 @@ public class CharacterVineClimbing : MonoBehaviour
 
     public void Grab(JungleVine vine, float percent)
     {
+        _grabFrame = Time.frameCount;
         _character.data.heldVine = vine;
         _character.data.vinePercent = Mathf.Clamp01(percent);
         _character.data.isVineClimbing = true;
@@ -505,7 +507,7 @@ public class CharacterVineClimbing : MonoBehaviour
         {
             return;
         }
-        if (_character.input != null && _character.input.interactWasPressed)
+        if (_character.input != null && _character.input.interactWasPressed && Time.frameCount != _grabFrame)
         {
             Stop();
             return;

@@ -12,7 +12,6 @@ public enum DataEntryKey
     Uses,
     Fuel,
     amountOfFuelUsed,
-    RemainingFlyTime,
     CookedAmount,
     UseRemainingPercentage
 }
@@ -569,10 +568,25 @@ public class VineShooter : ItemComponent
     }
 }
 
+/// <summary>A jetpack worn on the back: its tank (Fuel, amountOfFuelUsed) is full when it is put on new.</summary>
 public class JetpackItem : ItemComponent
 {
+    public float maxFuel = 100f;
+
     public override void OnInstanceDataSet()
     {
+    }
+
+    public void FillTank(ItemInstanceData data)
+    {
+        if (!data.TryGetDataEntry(DataEntryKey.Fuel, out FloatItemData _))
+        {
+            data.RegisterEntry(DataEntryKey.Fuel, new FloatItemData { Value = maxFuel });
+        }
+        if (!data.TryGetDataEntry(DataEntryKey.amountOfFuelUsed, out FloatItemData _))
+        {
+            data.RegisterEntry(DataEntryKey.amountOfFuelUsed, new FloatItemData { Value = 1f });
+        }
     }
 }
 

@@ -29,6 +29,7 @@ namespace Peak
                     return false;
                 }
                 backpackSlot.SetItem(prefab, instanceData);
+                prefab.GetComponentInChildren<JetpackItem>(true).FillTank(instanceData);
                 slot = backpackSlot;
                 var character = GetComponent<Character>();
                 if (character != null)

@@ -318,35 +318,29 @@ public class Interaction : MonoBehaviour
         }
     }
 
-    /// <summary>The interactible nearest the look ray: hit by it, or with its centre within a narrow cone.</summary>
+    /// <summary>The interactible nearest the look ray: hit by it, or with a collider of it within reach and a narrow cone.</summary>
     private static IInteractible Find(Character c)
     {
         var eye = c.Head;
         var look = c.data.lookDirection;
         if (Physics.Raycast(eye, look, out var hit, Reach, ~0, QueryTriggerInteraction.Collide))
         {
-            foreach (var mb in hit.collider.GetComponentsInParent<MonoBehaviour>())
+            var direct = Owner(hit.collider, c);
+            if (direct != null)
             {
-                if (mb is IInteractible direct && direct.IsInteractible(c))
-                {
-                    return direct;
-                }
+                return direct;
             }
         }
         IInteractible best = null;
         var bestAngle = 12f;
-        foreach (var mb in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        foreach (var col in Physics.OverlapSphere(eye, Reach, ~0, QueryTriggerInteraction.Collide))
         {
-            if (!(mb is IInteractible candidate) || !candidate.IsInteractible(c))
+            var candidate = Owner(col, c);
+            if (candidate == null)
             {
                 continue;
             }
-            var to = candidate.Center() - eye;
-            if (to.magnitude > Reach)
-            {
-                continue;
-            }
-            var angle = Vector3.Angle(look, to);
+            var angle = Vector3.Angle(look, col.bounds.center - eye);
             if (angle < bestAngle)
             {
                 bestAngle = angle;
@@ -354,5 +348,17 @@ public class Interaction : MonoBehaviour
             }
         }
         return best;
+    }
+
+    private static IInteractible Owner(Collider col, Character c)
+    {
+        foreach (var mb in col.GetComponentsInParent<MonoBehaviour>())
+        {
+            if (mb is IInteractible interactible && interactible.IsInteractible(c))
+            {
+                return interactible;
+            }
+        }
+        return null;
     }
 }
