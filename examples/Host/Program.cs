@@ -37,7 +37,7 @@ public static class Program
             Console.WriteLine("> " + command);
             try
             {
-                if (!Run(command))
+                if (!Run(command) || Engine.QuitRequested)
                 {
                     break;
                 }
@@ -139,7 +139,7 @@ public static class Program
 
     private static void Frames(int n)
     {
-        for (var i = 0; i < n; i++)
+        for (var i = 0; i < n && !Engine.QuitRequested; i++)
         {
             Engine.Step(FrameSeconds);
         }

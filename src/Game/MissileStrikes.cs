@@ -348,6 +348,7 @@ namespace LostCity.Game
         {
             MethodInfo rate = AccessTools.PropertyGetter(typeof(Ascents), nameof(Ascents.nightColdRate));
             MethodInfo ours = AccessTools.Method(typeof(NightCold), nameof(Rate));
+            _patched = 0;
             foreach (CodeInstruction i in code)
             {
                 if (i.Calls(rate))

@@ -473,13 +473,12 @@ public class CharacterAnimations : MonoBehaviour
     }
 }
 
-/// <summary>Holding on to a vine or chain costs stamina; the scout climbs along it and lets go when spent.</summary>
+/// <summary>Holding on to a vine or chain costs stamina; the scout climbs along it and lets go when spent (or on interact, see Interaction).</summary>
 public class CharacterVineClimbing : MonoBehaviour
 {
     public float climbSpeed = 2f;
     public float staminaPerSecond = 0.02f;
     private Character _character;
-    private int _grabFrame = -1;
 
     private void Awake()
     {
@@ -488,7 +487,6 @@ public class CharacterVineClimbing : MonoBehaviour
 
     public void Grab(JungleVine vine, float percent)
     {
-        _grabFrame = Time.frameCount;
         _character.data.heldVine = vine;
         _character.data.vinePercent = Mathf.Clamp01(percent);
         _character.data.isVineClimbing = true;
@@ -505,11 +503,6 @@ public class CharacterVineClimbing : MonoBehaviour
         var vine = _character.data.heldVine;
         if (!_character.data.isVineClimbing || vine == null)
         {
-            return;
-        }
-        if (_character.input != null && _character.input.interactWasPressed && Time.frameCount != _grabFrame)
-        {
-            Stop();
             return;
         }
         _character.data.currentStamina = Mathf.Max(0f, _character.data.currentStamina - staminaPerSecond * Time.deltaTime);

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Animations.Rigging;
+using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -28,7 +29,9 @@ public static class GameWorld
 
     public static void Install()
     {
+        Fresh();
         Layers();
+        Inputs();
         Assets();
         Engine.RegisterScene(Title, _ => BuildTitle());
         Engine.RegisterScene(Airport, _ => BuildAirport());
@@ -438,6 +441,32 @@ public static class GameWorld
         }
     }
 
+    /// <summary>A fresh start of the game: nothing kept from a run before an engine reset.</summary>
+    private static void Fresh()
+    {
+        Materials.Clear();
+        _cube = null;
+        Character.AllCharacters.Clear();
+        CharacterInput.HoldInteract = CharacterInput.HoldPrimary = CharacterInput.HoldSecondary = CharacterInput.HoldForward = false;
+        LoadingScreenHandler.loading = false;
+        LocalizedText.mainTable = null;
+        Ascents.currentAscent = 0;
+        RunSettings.IsCustomRun = false;
+    }
+
+    /// <summary>The game's input actions: the buttons CharacterInput samples.</summary>
+    private static void Inputs()
+    {
+        var map = new InputActionMap("Player");
+        map.AddAction("Interact", "<Keyboard>/e");
+        map.AddAction("UsePrimary", "<Mouse>/leftButton");
+        map.AddAction("UseSecondary", "<Mouse>/rightButton");
+        map.AddAction("MoveForward", "<Keyboard>/w");
+        var actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        actions.AddActionMap(map);
+        InputSystem.actions = actions;
+    }
+
     /// <summary>The game's shipped assets: item prefabs in 0_Items, the chain, the item database, sounds, materials and texts.</summary>
     private static void Assets()
     {
@@ -518,7 +547,7 @@ public static class GameWorld
         Item(db, ItemIds.PandorasBox, "Pandoras Lunchbox", Rarity.Legendary);
         Item(db, ItemIds.Amulet, "Ancient Amulet", Rarity.Legendary).GetComponent<LootData>().spawnLocations = 0;
 
-        Clip("Au_Ambience_Beach");
+        Clip("Au_Ambience_Beach", 120);
         foreach (var name in new[] { "Au_plankLand", "Au_Crate_Impact", "Au_Step_NewWood" })
         {
             Sfx(name);
@@ -613,11 +642,11 @@ public static class GameWorld
         return m;
     }
 
-    /// <summary>A sound: two seconds of soft noise, the same every run.</summary>
-    private static AudioClip Clip(string name)
+    /// <summary>A sound: soft noise, two seconds unless said, the same every run.</summary>
+    private static AudioClip Clip(string name, int seconds = 2)
     {
         const int rate = 22050;
-        var data = new float[rate * 2];
+        var data = new float[rate * seconds];
         var random = new System.Random(name.GetHashCode() & 0xffff);
         var last = 0f;
         for (var i = 0; i < data.Length; i++)

@@ -152,6 +152,7 @@ public class Item : MonoBehaviour, IInteractible
     private float _castStart = -1f;
     private bool _castDone;
     private int _syncFrames;
+    private bool _resting;
 
     private void Awake()
     {
@@ -161,6 +162,47 @@ public class Item : MonoBehaviour, IInteractible
         {
             data = new ItemInstanceData(Guid.NewGuid());
         }
+    }
+
+    /// <summary>An item on the ground falls until it rests on something below it.</summary>
+    private void FixedUpdate()
+    {
+        if (itemState != ItemState.Ground || rig == null || rig.isKinematic || (_resting && rig.linearVelocity == Vector3.zero))
+        {
+            return;
+        }
+        _resting = false;
+        var dt = Time.fixedDeltaTime;
+        var v = rig.linearVelocity + Physics.gravity * dt;
+        var step = v * dt;
+        var col = GetComponentInChildren<Collider>();
+        var half = col != null ? col.bounds.extents.y : 0.1f;
+        var position = transform.position;
+        var reach = half + Mathf.Max(0f, -step.y) + 0.02f;
+        var mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+        var landed = false;
+        var nearest = float.MaxValue;
+        foreach (var hit in Physics.RaycastAll(position, Vector3.down, reach, mask, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.transform.IsChildOf(transform) || hit.distance >= nearest)
+            {
+                continue;
+            }
+            nearest = hit.distance;
+            landed = true;
+            position = new Vector3(position.x + step.x, hit.point.y + half, position.z + step.z);
+        }
+        if (landed && v.y <= 0f)
+        {
+            rig.linearVelocity = Vector3.zero;
+            _resting = true;
+        }
+        else
+        {
+            position += step;
+            rig.linearVelocity = v;
+        }
+        transform.position = position;
     }
 
     public bool CanUsePrimary() => !overrideUsability.IsSome || overrideUsability.Value;

@@ -258,7 +258,7 @@ public static class HelperFunctions
     }
 }
 
-/// <summary>What the local scout looks at within reach, and holding interact on it.</summary>
+/// <summary>What the local scout looks at within reach, and holding interact on it; interact lets go of a held vine.</summary>
 public class Interaction : MonoBehaviour
 {
     public const float Reach = 4f;
@@ -277,6 +277,11 @@ public class Interaction : MonoBehaviour
     /// <summary>Hovers what the scout looks at and holds interact on it, from the input sampled this frame.</summary>
     internal void UpdateInteraction(Character c)
     {
+        if (c.data.isVineClimbing && c.input != null && c.input.interactWasPressed)
+        {
+            c.refs.vineClimbing.Stop();
+            return;
+        }
         var found = Find(c);
         if (!ReferenceEquals(found, bestInteractable))
         {
@@ -318,7 +323,7 @@ public class Interaction : MonoBehaviour
         }
     }
 
-    /// <summary>The interactible nearest the look ray: hit by it, or with a collider of it within reach and a narrow cone.</summary>
+    /// <summary>The interactible nearest the look ray: hit by it, or with a collider of it within reach and a narrow cone around it.</summary>
     private static IInteractible Find(Character c)
     {
         var eye = c.Head;
@@ -340,11 +345,15 @@ public class Interaction : MonoBehaviour
             {
                 continue;
             }
-            var angle = Vector3.Angle(look, col.bounds.center - eye);
-            if (angle < bestAngle)
+            for (var t = 1f; t <= Reach; t += 1f)
             {
-                bestAngle = angle;
-                best = candidate;
+                var near = col.ClosestPoint(eye + look * t) - eye;
+                var angle = Vector3.Angle(look, near);
+                if (near.magnitude <= Reach && angle < bestAngle)
+                {
+                    bestAngle = angle;
+                    best = candidate;
+                }
             }
         }
         return best;

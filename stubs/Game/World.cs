@@ -157,7 +157,8 @@ public class JungleVine : MonoBehaviour, IInteractible
         rope.localScale = new Vector3(radius * 2f, radius * 2f + Mathf.Abs(hang), along.magnitude);
     }
 
-    public bool IsInteractible(Character interactor) => built && colliderType == ColliderType.Capsule;
+    /// <summary>A hanging vine or chain can be grabbed, unless the scout already holds one.</summary>
+    public bool IsInteractible(Character interactor) => built && colliderType == ColliderType.Capsule && !interactor.data.isVineClimbing;
 
     /// <summary>Grabs the vine at the point nearest the scout's hands.</summary>
     public void Interact(Character interactor)

@@ -100,6 +100,22 @@ public static class PhotonNetwork
     }
 
     /// <summary>
+    /// The stand-in's own (tests call it): an event a remote player in the room raises, as it reaches
+    /// this client (receivers Others or All, or MasterClient when this client is the master).
+    /// </summary>
+    public static void RaiseEventFrom(Player sender, byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions)
+    {
+        var options = raiseEventOptions ?? new RaiseEventOptions();
+        if (CurrentRoom == null || !CurrentRoom.Players.ContainsKey(sender.ActorNumber) || sender.IsLocal
+            || options.CachingOption == EventCaching.RemoveFromRoomCache
+            || (options.Receivers == ReceiverGroup.MasterClient && !IsMasterClient))
+        {
+            return;
+        }
+        NetworkingClient.Deliver(new EventData { Code = eventCode, CustomData = eventContent, Sender = sender.ActorNumber });
+    }
+
+    /// <summary>
     /// Delivers the event at once to this client's EventReceived and IOnEventCallback targets when
     /// the receivers include it (All, or MasterClient on the master); Others reach nobody here.
     /// </summary>
@@ -159,13 +175,13 @@ public static class PhotonNetwork
         }
     }
 
-    /// <summary>The first free ViewID in the owner's block (owner 0: the room's objects).</summary>
+    /// <summary>The first free ViewID in the owner's block (owner 0: the room's objects); a destroyed view holds none.</summary>
     public static int AllocateViewID(int ownerId)
     {
         int first = Math.Max(ownerId, 0) * ViewsPerActor;
         for (int id = first + 1; id < first + ViewsPerActor; id++)
         {
-            if (!Views.ContainsKey(id))
+            if (!Views.TryGetValue(id, out PhotonView view) || view == null)
             {
                 return id;
             }

@@ -20,9 +20,18 @@ static class Play
 {
     public static string Folder { get; private set; }
 
+    // What the plug-in, BepInEx and the engine wrote to the console since Start.
+    public static string Log => _log.ToString();
+    private static StringWriter _log = new();
+
     // settings and dev are the text of BepInEx/config/<Id>.cfg and of the dev file; null writes none.
-    public static void Start(string settings = null, string dev = null)
+    // The [BepInPlugin] classes of others (if given) load before the mod, as the chainloader meets them first.
+    public static void Start(string settings = null, string dev = null, System.Reflection.Assembly others = null)
     {
+        _log = new StringWriter();
+        Console.SetOut(_log);
+        Console.SetError(_log);
+        Plugin.ConflictingPlugin = null;
         new Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
         PhotonNetwork.LeaveRoom();
         Engine.Reset();
@@ -33,6 +42,7 @@ static class Play
         Directory.SetCurrentDirectory(Folder);
         if (settings != null) File.WriteAllText(Path.Combine(config, Plugin.Id + ".cfg"), settings);
         if (dev != null) File.WriteAllText(Path.Combine(config, Plugin.Id + ".Dev.cfg"), dev);
+        if (others != null) BepInEx.Bootstrap.Chainloader.Load(others);
         BepInEx.Bootstrap.Chainloader.Load(typeof(Plugin).Assembly);
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for BepInEx 5: the chainloader, which finds the plug-ins in an assembly and starts them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
 using UnityEngine;
@@ -26,6 +27,11 @@ public static class Chainloader
             _manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(_manager);
         }
+        // A plug-in whose object was destroyed (an engine reset) is gone and no longer listed.
+        foreach (var gone in PluginInfos.Where(p => p.Value.Instance == null).Select(p => p.Key).ToList())
+        {
+            PluginInfos.Remove(gone);
+        }
         foreach (Type type in assembly.GetTypes())
         {
             if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type))
@@ -37,8 +43,7 @@ public static class Chainloader
             {
                 continue;
             }
-            // A plug-in whose object was destroyed (an engine reset) counts as gone and loads again.
-            if (PluginInfos.TryGetValue(metadata.GUID, out PluginInfo loaded) && loaded.Instance != null)
+            if (PluginInfos.ContainsKey(metadata.GUID))
             {
                 Log.LogWarning($"Skipping [{metadata.Name} {metadata.Version}]: a plug-in with GUID {metadata.GUID} is already loaded.");
                 continue;

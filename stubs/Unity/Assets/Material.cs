@@ -12,9 +12,11 @@ namespace UnityEngine
 
         private readonly List<(string name, ShaderPropertyType type)> m_Properties;
 
-        static Shader()
+        static Shader() => LoadBuiltIns();
+
+        // The engine's built-in shaders, always present in a player (Engine.Reset makes them anew).
+        internal static void LoadBuiltIns()
         {
-            // The engine's built-in shaders, always present in a player.
             new Shader("Standard", 2000,
                 ("_Color", ShaderPropertyType.Color), ("_MainTex", ShaderPropertyType.Texture),
                 ("_Glossiness", ShaderPropertyType.Range), ("_Metallic", ShaderPropertyType.Range),

@@ -90,10 +90,12 @@ namespace UnityEngine.StandIn
         public static void SetLayer(int layer, string name) => LayerMask.SetLayerName(layer, name);
 
         // Clears every object, coroutine, loaded scene (DontDestroyOnLoad too), sceneLoaded handler, resource, key and
-        // the time, leaving an empty scene "Init". Registered scenes, SceneBuilder and layer names stay.
+        // the time, leaving an empty scene "Init". Registered scenes, SceneBuilder and layer names stay, and the
+        // built-in shaders.
         public static void Reset()
         {
             Object.ResetAll();
+            Shader.LoadBuiltIns();
             s_Behaviours.Clear();
             s_Destroys.Clear();
             Coroutines.Clear();

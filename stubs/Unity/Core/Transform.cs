@@ -46,12 +46,13 @@ namespace UnityEngine
             }
         }
 
-        private void MarkDirty()
+        // all: the whole subtree, also the parts already dirty (a new parent can bring colliders into a scene).
+        private void MarkDirty(bool all = false)
         {
-            if (m_Dirty) return;
+            if (m_Dirty && !all) return;
             m_Dirty = true;
-            Physics.s_WorldVersion++;
-            foreach (Transform c in m_Children) c.MarkDirty();
+            Physics.Moved(gameObject);
+            foreach (Transform c in m_Children) c.MarkDirty(all);
         }
 
         private void Refresh()
@@ -322,8 +323,7 @@ namespace UnityEngine
                 go.m_Scene = scene;
                 scene?.Roots.Add(go);
             }
-            m_Dirty = false;
-            MarkDirty();
+            MarkDirty(true);
             if (worldPositionStays)
             {
                 position = wp;
@@ -420,8 +420,7 @@ namespace UnityEngine
             foreach (Transform c in m_Children) c.m_Parent = this;
             old.m_Children.Clear();
             old.m_Parent = null;
-            m_Dirty = false;
-            MarkDirty();
+            MarkDirty(true);
         }
     }
 

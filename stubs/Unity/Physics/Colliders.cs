@@ -63,7 +63,7 @@ namespace UnityEngine
         internal void Changed()
         {
             m_Version++;
-            Physics.s_WorldVersion++;
+            Physics.s_Moved.Add(this);
         }
 
         internal virtual int VersionOfData() => m_Version;

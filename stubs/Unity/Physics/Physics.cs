@@ -140,6 +140,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             s_Tree = null;
+            s_Moved.Clear();
             s_IgnoredPairs.Clear();
             for (int i = 0; i < 32; i++) s_LayerCollision[i] = ~0;
             gravity = new Vector3(0f, -9.81f, 0f);
@@ -148,10 +149,23 @@ namespace UnityEngine
 
         // ---- candidates ----
 
-        // Bumped by every change that can move a collider (transforms, collider settings, new colliders).
+        // Bumped by every change to the set of colliders (new colliders).
         internal static int s_WorldVersion;
         private static int s_TreeVersion = -1;
         private static ColliderTree s_Tree;
+
+        // Colliders moved or changed since the tree took their boxes: the tree passes over them and queries test
+        // them directly, until there are so many that the tree is refitted.
+        internal static readonly HashSet<Collider> s_Moved = new HashSet<Collider>();
+
+        internal static void Moved(GameObject go)
+        {
+            if (go == null) return;
+            foreach (Component c in go.ComponentList)
+            {
+                if (c is Collider col) s_Moved.Add(col);
+            }
+        }
 
         private static ColliderTree Tree
         {
@@ -159,11 +173,13 @@ namespace UnityEngine
             {
                 MeshCollider.s_Meshes.RemoveAll(m => m.m_Destroyed);
                 foreach (MeshCollider m in MeshCollider.s_Meshes) m.VersionOfData();
-                if (s_Tree == null || s_TreeVersion != s_WorldVersion)
+                if (s_Tree == null || s_TreeVersion != s_WorldVersion || s_Moved.Count > 256)
                 {
                     Collider.s_All.RemoveAll(x => x.m_Destroyed);
-                    s_Tree = new ColliderTree(Collider.s_All.FindAll(c => c.gameObject != null && c.gameObject.SceneData != null));
+                    var all = Collider.s_All.FindAll(c => c.gameObject != null && c.gameObject.SceneData != null);
+                    if (s_Tree == null || !s_Tree.Refit(all)) s_Tree = new ColliderTree(all);
                     s_TreeVersion = s_WorldVersion;
+                    s_Moved.Clear();
                 }
                 return s_Tree;
             }
@@ -307,11 +323,12 @@ namespace UnityEngine
         }
     }
 
-    // A bounding volume tree over the colliders' world boxes, rebuilt when anything has moved.
+    // A bounding volume tree over the colliders' world boxes, refitted when many have moved and rebuilt when the colliders change.
     internal sealed class ColliderTree
     {
         private readonly Collider[] m_Colliders;
         private readonly Bounds[] m_Boxes;
+        private readonly HashSet<Collider> m_Set;
         private readonly List<Node> m_Nodes = new List<Node>();
 
         private struct Node
@@ -323,6 +340,7 @@ namespace UnityEngine
         internal ColliderTree(List<Collider> colliders)
         {
             m_Colliders = colliders.ToArray();
+            m_Set = new HashSet<Collider>(m_Colliders);
             m_Boxes = new Bounds[m_Colliders.Length];
             for (int i = 0; i < m_Colliders.Length; i++) m_Boxes[i] = m_Colliders[i].Shape.Aabb;
             var order = new int[m_Colliders.Length];
@@ -337,6 +355,35 @@ namespace UnityEngine
             }
             m_Colliders = sorted;
             m_Boxes = boxes;
+        }
+
+        // The same colliders as the tree holds: their boxes are taken again and the nodes grown or shrunk
+        // around them, children before parents. False when the set of colliders has changed.
+        internal bool Refit(List<Collider> colliders)
+        {
+            if (colliders.Count != m_Colliders.Length || !colliders.TrueForAll(m_Set.Contains)) return false;
+            for (int i = 0; i < m_Colliders.Length; i++) m_Boxes[i] = m_Colliders[i].Shape.Aabb;
+            for (int k = m_Nodes.Count - 1; k >= 0; k--)
+            {
+                Node n = m_Nodes[k];
+                if (n.Left >= 0)
+                {
+                    n.Min = Vector3.Min(m_Nodes[n.Left].Min, m_Nodes[n.Right].Min);
+                    n.Max = Vector3.Max(m_Nodes[n.Left].Max, m_Nodes[n.Right].Max);
+                }
+                else
+                {
+                    n.Min = Vector3.positiveInfinity;
+                    n.Max = Vector3.negativeInfinity;
+                    for (int i = n.Start; i < n.Start + n.Count; i++)
+                    {
+                        n.Min = Vector3.Min(n.Min, m_Boxes[i].min);
+                        n.Max = Vector3.Max(n.Max, m_Boxes[i].max);
+                    }
+                }
+                m_Nodes[k] = n;
+            }
+            return true;
         }
 
         private int Build(int[] order, int start, int count)
@@ -376,12 +423,11 @@ namespace UnityEngine
 
         internal IEnumerable<Collider> AlongRay(Vector3 o, Vector3 dir, float max, float grow, Func<Collider, bool> keep)
         {
-            if (m_Nodes.Count == 0) yield break;
             if (float.IsInfinity(max)) max = 1e7f;
             Vector3 inv = new Vector3(1f / dir.x, 1f / dir.y, 1f / dir.z);
             Vector3 g = Vector3.one * (grow + 1e-3f);
             var stack = new Stack<int>();
-            stack.Push(0);
+            if (m_Nodes.Count > 0) stack.Push(0);
             while (stack.Count > 0)
             {
                 Node n = m_Nodes[stack.Pop()];
@@ -395,16 +441,21 @@ namespace UnityEngine
                 for (int i = n.Start; i < n.Start + n.Count; i++)
                 {
                     Bounds b = m_Boxes[i];
-                    if (Geometry.RayAabb(o, inv, b.min - g, b.max + g, max) && keep(m_Colliders[i])) yield return m_Colliders[i];
+                    if (Geometry.RayAabb(o, inv, b.min - g, b.max + g, max) && keep(m_Colliders[i]) && !Physics.s_Moved.Contains(m_Colliders[i])) yield return m_Colliders[i];
                 }
+            }
+            foreach (Collider c in Physics.s_Moved.ToArray())
+            {
+                if (!keep(c)) continue;
+                Bounds b = c.Shape.Aabb;
+                if (Geometry.RayAabb(o, inv, b.min - g, b.max + g, max)) yield return c;
             }
         }
 
         internal IEnumerable<Collider> Within(Bounds box, Func<Collider, bool> keep)
         {
-            if (m_Nodes.Count == 0) yield break;
             var stack = new Stack<int>();
-            stack.Push(0);
+            if (m_Nodes.Count > 0) stack.Push(0);
             while (stack.Count > 0)
             {
                 Node n = m_Nodes[stack.Pop()];
@@ -417,8 +468,12 @@ namespace UnityEngine
                 }
                 for (int i = n.Start; i < n.Start + n.Count; i++)
                 {
-                    if (Geometry.AabbOverlap(m_Boxes[i], box) && keep(m_Colliders[i])) yield return m_Colliders[i];
+                    if (Geometry.AabbOverlap(m_Boxes[i], box) && keep(m_Colliders[i]) && !Physics.s_Moved.Contains(m_Colliders[i])) yield return m_Colliders[i];
                 }
+            }
+            foreach (Collider c in Physics.s_Moved.ToArray())
+            {
+                if (keep(c) && Geometry.AabbOverlap(c.Shape.Aabb, box)) yield return c;
             }
         }
     }

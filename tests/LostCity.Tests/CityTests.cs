@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using BepInEx;
+using LostCity.Game;
+using LostCity.Gen;
+using UnityEngine;
+
+namespace LostCity.Tests;
+
+public class CityTests
+{
+    [Fact]
+    public void FixedSeedBuildsTheSameCityOnTwoIslands()
+    {
+        Play.Start("[General]\nFixedSeed = 12345\n\n[Weather]\nSlotStorms = true\n");
+        Play.Load("Level_17");
+        var city = CityRuntime.Current;
+        var root = city.Root.transform;
+        Assert.Equal("LostCity", root.name);
+        Assert.Same(root.gameObject, MapHandler.Instance.segments[CityRuntime.SlotIndex].segmentParent);
+        Assert.Contains(root.Cast<Transform>(), t => t.name == "B00");
+        Assert.InRange(city.Builder.Renderers, 1, root.GetComponentsInChildren<MeshRenderer>(true).Length);
+        Assert.InRange(city.Builder.Colliders, 1, root.GetComponentsInChildren<Collider>(true).Length);
+        Assert.True(city.Water.transform.IsChildOf(root));
+        var surfaces = Enum.GetValues<Surface>();
+        Assert.Equal(29, surfaces.Length);
+        Assert.All(surfaces, s => Assert.Equal("LostCity_" + s, city.Materials.For(s).name));
+        Assert.DoesNotContain(city.Materials.Report, l => l.Contains("(fallback)"));
+        Assert.True(MapHandler.Instance.transform.Find("Tropics_Weather").gameObject.activeSelf);
+        ulong hash = city.Builder.ContentHash;
+
+        Play.Load("Level_2");
+        Assert.Equal(Biome.BiomeType.Roots, CityRuntime.Current.Biome);
+        Assert.Equal(12345UL, CityRuntime.Current.Seed);
+        Assert.Equal(hash, CityRuntime.Current.Builder.ContentHash);
+    }
+
+    [Fact]
+    public void AnotherMapModKeepsTheIslandVanilla()
+    {
+        Play.Start(others: typeof(OtherMapMod).Assembly);
+        Assert.Contains("Lost City stays off: Terrain Shuffle also changes the map.", Play.Log);
+        Assert.Contains("Plugin LostCity 0.7.0 loaded (inactive: Terrain Shuffle present).", Play.Log);
+
+        Play.Load("Level_17");
+        Assert.Null(CityRuntime.Current);
+        Assert.Contains("Not taking over slot 2 because Terrain Shuffle is loaded.", Play.Log);
+        Assert.Equal("Jungle", MapHandler.Instance.segments[CityRuntime.SlotIndex].segmentParent.name);
+    }
+}
+
+[BepInPlugin("someone.terrainrandomiser", "Terrain Shuffle", "1.0.0")]
+public class OtherMapMod : BaseUnityPlugin
+{
+}
