@@ -31,7 +31,9 @@ static class Play
         _log = new StringWriter();
         Console.SetOut(_log);
         Console.SetError(_log);
+        // What a process keeps for its whole life: a new process starts without it.
         Plugin.ConflictingPlugin = null;
+        LostCity.Game.MissileStrikes.AutoAlerts = true;
         new Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
         PhotonNetwork.LeaveRoom();
         Engine.Reset();
