@@ -1,15 +1,19 @@
 /*
  * The host's part: what BepInEx and the game's loop do around the plug-in. It installs the game
  * stand-in's scenes and assets, lets the stand-in chainloader start every [BepInPlugin] class of the
- * LostCity assembly, then runs commands (the arguments, or standard input, one a line): load a scene,
- * run frames, press a key, move and turn the scout, hold its buttons, print its state, find objects.
+ * DLLs in BepInEx/plugins and then of the LostCity assembly, then runs commands (the arguments, or
+ * standard input, one a line): load a scene, run frames, press a key, move and turn the scout, hold its
+ * buttons, let other players join or host the lobby, print its state and the screen's text, find objects.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using BepInEx;
 using BepInEx.Bootstrap;
+using ExitGames.Client.Photon;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -25,6 +29,10 @@ public static class Program
     public static int Main(string[] args)
     {
         GameWorld.Install();
+        foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+        {
+            Chainloader.Load(Assembly.LoadFrom(dll));
+        }
         Chainloader.Load(Assembly.Load("LostCity"));
         IEnumerable<string> commands = args.Length > 0 ? args : Lines();
         foreach (var line in commands)
@@ -93,6 +101,18 @@ public static class Program
                 Console.WriteLine("looking at: " + (Interaction.instance?.bestInteractable is IInteractible i ? i.GetName() : "nothing"));
                 Hold(() => CharacterInput.HoldInteract = true, () => CharacterInput.HoldInteract = false, Seconds(rest));
                 break;
+            case "join":
+                Lobby();
+                PhotonNetwork.AddRemotePlayer(Nick(rest), Properties(rest));
+                Frames(1);
+                break;
+            case "host":
+                Lobby();
+                var host = PhotonNetwork.PlayerListOthers.FirstOrDefault(p => p.NickName == Nick(rest)) ?? PhotonNetwork.AddRemotePlayer(Nick(rest));
+                PhotonNetwork.SetMasterClient(host);
+                PhotonNetwork.CurrentRoom.SetCustomProperties(Properties(rest));
+                Frames(1);
+                break;
             case "status":
                 Status();
                 break;
@@ -135,6 +155,17 @@ public static class Program
         }
         Frames(2);
         Console.WriteLine("scene " + SceneManager.GetActiveScene().name);
+    }
+
+    /// <summary>The local scout's room taken online as a lobby; made first, as a solo room is, when there is none.</summary>
+    private static void Lobby()
+    {
+        if (!PhotonNetwork.InRoom)
+        {
+            PhotonNetwork.OfflineMode = true;
+            PhotonNetwork.CreateRoom("lobby");
+        }
+        PhotonNetwork.OfflineMode = false;
     }
 
     private static void Frames(int n)
@@ -181,13 +212,26 @@ public static class Program
         Console.WriteLine($"scout at {V(c.transform.position)}, looking {V(c.data.lookDirection)}, grounded {c.data.isGrounded}, "
             + $"climbing a vine {c.data.isVineClimbing}, stamina {c.data.currentStamina:F2}, dead {c.data.dead}");
         Console.WriteLine("statuses: " + (statuses.Any() ? string.Join(", ", statuses) : "none"));
-        Console.WriteLine("held: " + (c.data.currentItem != null ? c.data.currentItem.name : "nothing") + "; slots: " + string.Join(", ", slots)
+        Console.WriteLine("held: " + (c.data.currentItem != null ? c.data.currentItem.name + Data(c.data.currentItem.data) : "nothing") + "; slots: " + string.Join(", ", slots)
             + "; back: " + (c.player.backpackSlot.IsEmpty() ? "-" : c.player.backpackSlot.prefab.name));
         if (MapHandler.Instance != null)
         {
             Console.WriteLine("segment " + MapHandler.CurrentSegmentNumber);
         }
+        if (Engine.OnScreen.Count > 0)
+        {
+            Console.WriteLine("on screen: " + string.Join("\n", Engine.OnScreen));
+        }
     }
+
+    /// <summary>An item's instance data as the HUD reads it: uses left, fuel, times cooked.</summary>
+    private static string Data(ItemInstanceData data) => data.data.Count == 0 ? "" : " (" + string.Join(", ", data.data.Select(e => e.Key + " " + e.Value switch
+    {
+        FloatItemData f => f.Value.ToString("F2", CultureInfo.InvariantCulture),
+        IntItemData i => i.Value.ToString(CultureInfo.InvariantCulture),
+        OptionableIntItemData o => o.HasData ? o.Value.ToString(CultureInfo.InvariantCulture) : "none",
+        _ => e.Value.ToString()
+    })) + ")";
 
     private static void Find(string text)
     {
@@ -203,6 +247,19 @@ public static class Program
     }
 
     private static Character Scout() => Character.localCharacter ?? throw new InvalidOperationException("no local scout in this scene");
+
+    private static string Nick(string text) => text.Split(' ', 2)[0];
+
+    /// <summary>The KEY=VALUE pairs after the player's name.</summary>
+    private static Hashtable Properties(string text)
+    {
+        var properties = new Hashtable();
+        foreach (var pair in text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(p => p.Split('=', 2)))
+        {
+            properties[pair[0]] = pair.Length > 1 ? pair[1] : "";
+        }
+        return properties;
+    }
 
     private static float Seconds(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 

@@ -79,6 +79,17 @@ public static class PhotonNetwork
         return true;
     }
 
+    /// <summary>The master hands its role to another player of the room.</summary>
+    public static bool SetMasterClient(Player masterClientPlayer)
+    {
+        if (!IsMasterClient || CurrentRoom == null || !CurrentRoom.Players.ContainsKey(masterClientPlayer.ActorNumber))
+        {
+            return false;
+        }
+        CurrentRoom.MasterClientId = masterClientPlayer.ActorNumber;
+        return true;
+    }
+
     /// <summary>
     /// The stand-in's own (tests call it): a second, remote player joins the room with its own
     /// properties. It sends nothing; it is there to be listed and read.

@@ -4,6 +4,7 @@ using BepInEx;
 using LostCity.Game;
 using LostCity.Gen;
 using UnityEngine;
+using UnityEngine.StandIn;
 
 namespace LostCity.Tests;
 
@@ -46,6 +47,7 @@ public class CityTests
         Assert.Null(CityRuntime.Current);
         Assert.Contains("Not taking over slot 2 because Terrain Shuffle is loaded.", Play.Log);
         Assert.Equal("Jungle", MapHandler.Instance.segments[CityRuntime.SlotIndex].segmentParent.name);
+        Assert.Contains("Lost City is off: Terrain Shuffle also changes the map.", Engine.OnScreen);
     }
 }
 

@@ -231,7 +231,7 @@ public class PlayJobsTests
         Play.Start("[General]\nFixedSeed = 1\n[Missiles]\nEnabled = true\n");
         var room = Lobby();
         var host = PhotonNetwork.AddRemotePlayer("Host", new Hashtable { [Handshake.Key] = Handshake.LocalHash() });
-        typeof(Room).GetProperty(nameof(Room.MasterClientId)).SetValue(room, host.ActorNumber);
+        PhotonNetwork.SetMasterClient(host);
         var theirs = SessionRules.Local();
         theirs.Seed = 4242;
         theirs.Missiles = false;
@@ -240,5 +240,18 @@ public class PlayJobsTests
         Assert.Contains("Using the host's rules for this city: " + theirs, Play.Log);
         Assert.Equal(4242, City.Rules.Seed);
         Assert.False(City.Rules.Missiles);
+    }
+
+    [Fact]
+    public void GuestOfAHostWithoutTheModKeepsTheIslandVanilla()
+    {
+        Play.Start();
+        Lobby();
+        PhotonNetwork.SetMasterClient(PhotonNetwork.AddRemotePlayer("Host"));
+        Play.Load("Airport");
+        Assert.Contains("Lost City: the host doesn't have this mod", string.Join("\n", Engine.OnScreen));
+        Play.Load("Level_17");
+        Assert.Contains("The host doesn't have Lost City, so this island stays vanilla for you too", Play.Log);
+        Assert.Null(CityRuntime.Current);
     }
 }

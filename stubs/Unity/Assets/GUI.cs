@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine (Unity 6): the immediate-mode GUI types the project calls; nothing is drawn, so GUI calls record nothing.
+// Stand-in for UnityEngine (Unity 6): the immediate-mode GUI types the project calls; nothing is drawn, GUI keeps the text drawn in the last frame.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -74,8 +75,12 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; set; } = new GUISkin { name = "Default" };
 
+        // The texts drawn in this frame's OnGUI, in order; cleared before it.
+        internal static readonly List<string> s_Drawn = new List<string>();
+
         public static void Box(Rect position, GUIContent content, GUIStyle style)
         {
+            s_Drawn.Add(content.text);
         }
     }
 }

@@ -58,6 +58,7 @@ namespace UnityEngine.StandIn
                 Broadcast("Update");
                 Coroutines.Run(Coroutines.Phase.Update);
                 Broadcast("LateUpdate");
+                GUI.s_Drawn.Clear();
                 Broadcast("OnGUI");
                 Coroutines.Run(Coroutines.Phase.EndOfFrame);
                 RunDestroys();
@@ -69,6 +70,9 @@ namespace UnityEngine.StandIn
             }
             SceneManager.LoadPending();
         }
+
+        // The texts GUI drew in the last frame (what the screen shows), in order.
+        public static IReadOnlyList<string> OnScreen => GUI.s_Drawn;
 
         // Holds key (and the modifiers with it) down for the next frame only.
         public static void Press(Key key, params Key[] modifiers) => Keyboard.QueuePress(key, modifiers);
