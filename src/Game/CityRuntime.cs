@@ -122,7 +122,7 @@ public static class CityRuntime
         LastFrame = frame;
         var settings = rules.ToGenSettings();
         EdgeBounds(scene, frame, out var xMin, out var xMax);
-        var statue = AmuletStatue.Find(parent);
+        var statue = AmuletStatue.Find(parent, frame);
         if (statue != null)
         {
             settings.StatueSize = statue.Size;

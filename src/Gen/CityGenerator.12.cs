@@ -362,7 +362,7 @@ namespace LostCity.Gen
                 var ext = along ? new Vector3(editW, panel, HouseT) : new Vector3(HouseT, panel, editW);
                 p.MinMax(pc - ext * 0.5f, pc + ext * 0.5f, surf);
                 var letters = surf == Surface.SignYellow ? Surface.Grime
-                            : surf == Surface.Paint ? Surface.Paint : Surface.Steel;
+                            : surf == Surface.Paint ? Surface.SignRed : Surface.Steel;
                 // Letter relief faces back towards whoever stands in the street.
                 var side = Vector3.Cross(face, Vector3.up);
                 float W = Letters.Width(word, pixel);

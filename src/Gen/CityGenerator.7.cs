@@ -109,7 +109,7 @@ public static partial class CityGenerator {
             float len = h.Length;
             float half = h.Beam * 0.5f;
             float depth = h.Depth;
-            Surface bottom = h.Paint == Surface.SignRed ? Surface.Grime : Surface.Grime;
+            Surface bottom = h.Paint == Surface.SignRed ? Surface.Grime : Surface.Window;
 
             // hull stations from stern to bow
             var sheer = new Vector3[10, 2];

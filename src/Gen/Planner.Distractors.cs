@@ -84,10 +84,10 @@ namespace LostCity.Gen
             _p.Notes.Add($"distractors: those of {undone} buildings taken back for shortening the route (floor {floor} transfers)");
         }
 
-        /// <summary>True when a niche or a fire stair already holds this bay on this floor.</summary>
+        /// <summary>True when a door, a niche or a fire stair already holds this bay on this floor.</summary>
         bool Blocked(Building b, int face, int bay, int floor)
         {
-            if (b.Niches.Any(n => n.Floor == floor && n.Contains(face, bay))) return true;
+            if (b.Doors.Contains(new Vector3Int(face, bay, floor)) || b.Niches.Any(n => n.Floor == floor && n.Contains(face, bay))) return true;
             float c = b.BayCenter(face, bay), h = b.BayWidth(face) * 0.5f;
             return b.FireStairs.Any(fs => fs.Covers(face, floor, c - h, c + h));
         }
@@ -103,7 +103,7 @@ namespace LostCity.Gen
             float a0 = b.BayCenter(face, bay0) - w * 0.5f, a1 = b.BayCenter(face, bay1) + w * 0.5f;
             for (int c = bay0; c <= bay1; c++)
             {
-                if (Blocked(b, face, c, floor) || b.HasOpening(face, c, floor) || b.Doors.Contains(new Vector3Int(face, c, floor))) return -1;
+                if (Blocked(b, face, c, floor) || b.HasOpening(face, c, floor)) return -1;
                 if (b.Balconies.Any(q => q.x == face && Mathf.Abs(q.z - floor) <= 1 && (q.y == c || q.y + 1 == c))) return -1;
             }
             if (b.Niches.Any(n => n.Face == face && Mathf.Abs(n.Floor - floor) <= 1 && n.Bay0 <= bay1 && n.Bay1 >= bay0)) return -1;

@@ -49,6 +49,22 @@ public class CityTests
         Assert.Equal("Jungle", MapHandler.Instance.segments[CityRuntime.SlotIndex].segmentParent.name);
         Assert.Contains("Lost City is off: Terrain Shuffle also changes the map.", Engine.OnScreen);
     }
+
+    [Fact]
+    public void StatueIsMeasuredAlongATurnedSlotFrame()
+    {
+        Play.Start();
+        var parent = new GameObject("Jungle");
+        var statue = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        statue.name = "AncientStatue";
+        statue.transform.SetParent(parent.transform, false);
+        statue.transform.localScale = new Vector3(12f, 10f, 6f);
+        new GameObject("Amulet").AddComponent<FakeItem>().transform.SetParent(statue.transform, false);
+        var frame = new SlotFrame { Start = new Vector3(5f, 0f, 5f), Forward = Vector3.right };
+        var size = AmuletStatue.Find(parent, frame).Size;
+        Assert.Equal(6f, size.x, 3);
+        Assert.Equal(12f, size.z, 3);
+    }
 }
 
 [BepInPlugin("someone.terrainrandomiser", "Terrain Shuffle", "1.0.0")]

@@ -24,6 +24,8 @@ public class PlannerTests
         Assert.Equal(p.PlateauSpot, p.SolutionSpots.Last());
         Assert.All(p.Edges, e => Assert.InRange(e.To, 0, p.Spots.Count - 1));
         Assert.Contains(p.Bridges, b => b.Finale && b.Chain && b.SpotB == p.PlateauSpot);
+        // Stairs and distractors open no bay that already holds a door.
+        Assert.All(p.Buildings, b => Assert.Equal(b.Doors.Count, b.Doors.Distinct().Count()));
 
         var again = Plan(seed, ends);
         Assert.Equal(PlanStats.Count(p), PlanStats.Count(again));
