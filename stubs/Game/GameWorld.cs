@@ -324,7 +324,7 @@ public static class GameWorld
         view.OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
         foreach (var (type, height) in new[] { (BodypartType.Hip, 1f), (BodypartType.Head, 1.6f), (BodypartType.Hand_L, 1.2f), (BodypartType.Hand_R, 1.2f) })
         {
-            var part = new GameObject(type.ToString());
+            var part = new GameObject(type.ToString()) { layer = go.layer };
             part.transform.SetParent(go.transform, false);
             part.transform.localPosition = new Vector3(type == BodypartType.Hand_L ? -0.3f : type == BodypartType.Hand_R ? 0.3f : 0f, height, 0f);
             var bodypart = part.AddComponent<Bodypart>();
@@ -332,6 +332,13 @@ public static class GameWorld
             bodypart.rig = part.AddComponent<Rigidbody>();
             bodypart.rig.isKinematic = type != BodypartType.Hip;
             bodypart.rig.useGravity = false;
+            if (type == BodypartType.Hip)
+            {
+                var body = part.AddComponent<CapsuleCollider>();
+                body.center = new Vector3(0f, -0.1f, 0f);
+                body.radius = 0.3f;
+                body.height = 1.8f;
+            }
         }
         var rig = new GameObject("Rig");
         rig.transform.SetParent(go.transform, false);
