@@ -118,6 +118,7 @@ public class Character : MonoBehaviour
 
     private Vector3 _lastPosition;
     private float _sinceGrounded;
+    private Vector3 _groundNormal = Vector3.up;
 
     public PhotonView photonView => GetComponent<PhotonView>();
     public bool IsLocal => photonView == null || photonView.IsMine;
@@ -219,7 +220,7 @@ public class Character : MonoBehaviour
         }
     }
 
-    /// <summary>Walks, falls under gravity and lands on the colliders below; the hip's body carries the velocity.</summary>
+    /// <summary>Walks along the ground's slope, falls under gravity and lands on the colliders below; the hip's body carries the velocity.</summary>
     private void FixedUpdate()
     {
         var dt = Time.fixedDeltaTime;
@@ -236,7 +237,8 @@ public class Character : MonoBehaviour
             {
                 var walk = input != null ? input.movementInput : Vector2.zero;
                 var flat = data.lookDirection_Flat * walk.y + data.lookDirection_Right * walk.x;
-                v = new Vector3(flat.x * WalkSpeed, Mathf.Min(v.y, 0f), flat.z * WalkSpeed);
+                var along = Vector3.ProjectOnPlane(flat, _groundNormal).normalized * flat.magnitude;
+                v = new Vector3(along.x * WalkSpeed, Mathf.Min(v.y, 0f), along.z * WalkSpeed);
             }
             v.y -= Gravity * dt;
             var step = v * dt;
@@ -253,6 +255,7 @@ public class Character : MonoBehaviour
                 }
                 v.y = 0f;
                 data.isGrounded = true;
+                _groundNormal = hit.normal;
                 _sinceGrounded = 0f;
                 data.currentStamina = Mathf.Min(1f, data.currentStamina + StaminaRegen * dt);
                 var modifier = hit.collider.GetComponent<CollisionModifier>();
