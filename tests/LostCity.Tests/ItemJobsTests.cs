@@ -66,6 +66,8 @@ public class ItemJobsTests
         Vector3 way = RoofEdge(out Vector3 edge);
         Play.Warp(edge + Vector3.up * 0.05f);
         Play.Frames(3);
+        Assert.False(FortniteMilk.Clear(Play.Scout.transform.position + Vector3.up - way, way, 0f, out string why));
+        Assert.Equal("a scout is in the way", why);
 
         LookAlong(-way, -10f);
         Assert.True(builder.Last.Found && !builder.Last.Ok, builder.Last.Why);
