@@ -447,9 +447,7 @@ public static partial class CityGenerator
                 float dSurf = floor + rng.Range(0.05f, 0.25f);
                 void W(float a0, float a1, float y0, float y1, float d0, float d1, Surface s, bool col = true)
                 {
-                    Vector3 q = n1 * d0, r = n1 * d1;
-                    p.Quad(b.FacePoint(f, a0, y0, 0f) + q, b.FacePoint(f, a1, y0, 0f) + q,
-                           b.FacePoint(f, a1, y1, 0f) + r, b.FacePoint(f, a0, y1, 0f) + r, n1, s, col);
+                    Out(p, b, f, a0, a1, y0, y1, d0, d1, s, col);
                 }
                 W(x0 - 0.1f, x1 + 0.1f, floor - 1f, dSurf, -(depth + 0.5f), -0.035f, Surface.Floor);
                 W(x0 - 0.1f, x1 + 0.1f, floor - 1.02f, yTop + 0.48f, -(depth + 0.5f), -depth, Surface.Rubble);
