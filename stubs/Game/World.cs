@@ -397,14 +397,17 @@ public class Luggage : Spawner, IInteractibleConstant
     public string GetName() => LocalizedText.GetText("SUITCASE", true);
 }
 
-/// <summary>A bush that grows its berries when it first wakes.</summary>
+/// <summary>A bush that grows its berries when it first wakes; they hang where they grow until picked.</summary>
 public class BerryBush : Spawner
 {
     private void Start()
     {
         if (PhotonNetwork.IsMasterClient)
         {
-            SpawnItems();
+            foreach (var berry in SpawnItems())
+            {
+                berry.rig.isKinematic = true;
+            }
         }
     }
 }
