@@ -1,8 +1,8 @@
 /*
- * Jobs of the city's world played from the start: rope bridges that snap under one scout too many,
- * vending machines, the suitcases on the loot spots and the fireplaces. Each loads the plug-in through
- * Play.Start, walks to the shore campfire (which wakes the city's segment) and then to the thing,
- * looks at it and holds interact as a player would.
+ * Jobs of the city's world played from the start: niche floors that hold a scout, rope bridges that
+ * snap under one scout too many, vending machines, the suitcases on the loot spots and the
+ * fireplaces. Each loads the plug-in through Play.Start, walks to the shore campfire (which wakes
+ * the city's segment) and then to the thing, looks at it and holds interact as a player would.
  */
 using System.Linq;
 using ExitGames.Client.Photon;
@@ -44,6 +44,22 @@ public class CityJobsTests
         Play.Seconds(seconds);
         CharacterInput.HoldInteract = false;
         Play.Frames(1);
+    }
+
+    [Fact]
+    public void NicheFloorsHoldAScout()
+    {
+        ToCity();
+        var niches = City.Layout.Probes.Where(p => p.name.StartsWith("niche")).ToList();
+        Assert.NotEmpty(niches);
+        foreach (var (name, at) in niches)
+        {
+            var spot = City.Frame.ToWorld(at);
+            Play.Warp(spot + Vector3.up);
+            Play.Seconds(1f);
+            Assert.True(Play.Scout.data.isGrounded, name);
+            Assert.InRange(Play.Scout.transform.position.y, spot.y - 0.2f, spot.y + 0.2f);
+        }
     }
 
     [Fact]
