@@ -212,8 +212,8 @@ public static class Program
         Console.WriteLine($"scout at {V(c.transform.position)}, looking {V(c.data.lookDirection)}, grounded {c.data.isGrounded}, "
             + $"climbing a vine {c.data.isVineClimbing}, stamina {c.data.currentStamina:F2}, dead {c.data.dead}");
         Console.WriteLine("statuses: " + (statuses.Any() ? string.Join(", ", statuses) : "none"));
-        Console.WriteLine("held: " + (c.data.currentItem != null ? c.data.currentItem.name + Data(c.data.currentItem.data) : "nothing") + "; slots: " + string.Join(", ", slots)
-            + "; back: " + (c.player.backpackSlot.IsEmpty() ? "-" : c.player.backpackSlot.prefab.name));
+        Console.WriteLine("held: " + (c.data.currentItem != null ? c.data.currentItem.name + Data(c.data.currentItem, c.data.currentItem.data) : "nothing") + "; slots: " + string.Join(", ", slots)
+            + "; back: " + (c.player.backpackSlot.IsEmpty() ? "-" : c.player.backpackSlot.prefab.name + Data(c.player.backpackSlot.prefab, c.player.backpackSlot.data)));
         if (MapHandler.Instance != null)
         {
             Console.WriteLine("segment " + MapHandler.CurrentSegmentNumber);
@@ -224,14 +224,22 @@ public static class Program
         }
     }
 
-    /// <summary>An item's instance data as the HUD reads it: uses left, fuel, times cooked.</summary>
-    private static string Data(ItemInstanceData data) => data.data.Count == 0 ? "" : " (" + string.Join(", ", data.data.Select(e => e.Key + " " + e.Value switch
+    /// <summary>An item's data as the HUD reads it: uses left (all of them until one is taken), fuel, times cooked.</summary>
+    private static string Data(Item item, ItemInstanceData data)
     {
-        FloatItemData f => f.Value.ToString("F2", CultureInfo.InvariantCulture),
-        IntItemData i => i.Value.ToString(CultureInfo.InvariantCulture),
-        OptionableIntItemData o => o.HasData ? o.Value.ToString(CultureInfo.InvariantCulture) : "none",
-        _ => e.Value.ToString()
-    })) + ")";
+        var entries = (data?.data ?? new Dictionary<DataEntryKey, DataEntryValue>()).Where(e => e.Key != DataEntryKey.ItemUses).Select(e => e.Key + " " + e.Value switch
+        {
+            FloatItemData f => f.Value.ToString("F2", CultureInfo.InvariantCulture),
+            IntItemData i => i.Value.ToString(CultureInfo.InvariantCulture),
+            _ => e.Value.ToString()
+        });
+        var uses = data != null && data.TryGetDataEntry(DataEntryKey.ItemUses, out OptionableIntItemData u) && u.HasData ? u.Value : item.totalUses;
+        if (uses >= 0)
+        {
+            entries = entries.Prepend("ItemUses " + uses);
+        }
+        return entries.Any() ? " (" + string.Join(", ", entries) + ")" : "";
+    }
 
     private static void Find(string text)
     {
