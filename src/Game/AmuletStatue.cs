@@ -1,9 +1,9 @@
 /*
  * The vanilla slot's amulet statue: the object that carries the game's amulet pickup. Find locates
- * it under the slot's parent before the city is planned and measures it along the slot frame's axes,
- * so the generator can keep a roof free for it. Place runs once the map is initialised, just before the vanilla parent is
- * hidden: it sets the statue down on the planned roof (the bottom of its bounds on the planned
- * point) and moves it under the city so that it stays active.
+ * it under the slot's parent before the city is planned and measures it along the slot frame's
+ * axes, so the generator can keep a roof free for it. Place runs once the map is initialised, just
+ * before the vanilla parent is hidden: it sets the statue down on the planned roof (the bottom of
+ * its bounds on the planned point) and moves it under the city so that it stays active.
  */
 using System;
 using System.Collections.Generic;
