@@ -57,13 +57,16 @@ namespace LostCity.Dev
 
         private IEnumerator Run()
         {
-            var body = Body();
-            while (true)
+            var stack = new Stack<IEnumerator>();
+            stack.Push(Body());
+            while (stack.Count > 0)
             {
+                var body = stack.Peek();
                 bool next;
                 try { next = body.MoveNext(); }
                 catch (Exception ex) { Note("FAILED: " + ex.Message); Finish(); yield break; }
-                if (!next) break;
+                if (!next) { stack.Pop(); continue; }
+                if (body.Current is IEnumerator nested && !(body.Current is CustomYieldInstruction)) { stack.Push(nested); continue; }
                 yield return body.Current;
             }
             Finish();

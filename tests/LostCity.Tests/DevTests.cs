@@ -193,4 +193,13 @@ public class DevTests
         Assert.NotEmpty(Directory.GetFiles(Out("sounds"), "ours_*.wav"));
         Assert.DoesNotContain("FAILED", Play.Log);
     }
+
+    [Fact]
+    public void AutoTestThatTimesOutWritesItsReportAndQuits()
+    {
+        Play.Start(dev: "[Dev]\nAutoTest = true\n");
+        Play.Load("Airport");
+        Until(() => Engine.QuitRequested, 130f);
+        Assert.Contains("FAILED: main menu", File.ReadAllText(Out("autotest.txt")));
+    }
 }
