@@ -117,7 +117,7 @@ namespace LostCity.Dev
                 ZiplineLab.Hierarchy(item.transform, "", sb);
                 sb.AppendLine("UIData:");
                 ZiplineLab.Fields(item.UIData, sb, "  ");
-                ZiplineLab.SaveIcon(item.UIData.icon, "milk_icon");
+                ZiplineLab.SaveIcon(item.UIData.icon, $"milk_icon_{Safe(item.name)}");
 
                 // The index advances once per renderer, including renderers without a mesh, so UV
                 // and texture file names stay distinct per renderer.
@@ -134,7 +134,7 @@ namespace LostCity.Dev
                         // requires a readable mesh.
                         if (mesh.isReadable)
                         {
-                            UvLayout(mesh, $"milk_uv_{meshIndex}_{Safe(r.name)}", sb);
+                            UvLayout(mesh, $"milk_uv_{Safe(item.name)}_{meshIndex}_{Safe(r.name)}", sb);
                         }
                     }
 
@@ -169,9 +169,9 @@ namespace LostCity.Dev
                                     sb.AppendLine($"  {prop} = {(tex != null ? $"{tex.name} {tex.width}x{tex.height} ({tex.GetType().Name}) scale {mat.GetTextureScale(prop)} offset {mat.GetTextureOffset(prop)}" : "null")}");
                                     if (tex != null)
                                     {
-                                        // Each non-null texture is saved under the mesh index,
+                                        // Each non-null texture is saved under the item name, mesh index,
                                         // property name and texture name, all passed through Safe.
-                                        ZiplineLab.SaveIcon(tex, $"milk_tex_{meshIndex}_{Safe(prop)}_{Safe(tex.name)}");
+                                        ZiplineLab.SaveIcon(tex, $"milk_tex_{Safe(item.name)}_{meshIndex}_{Safe(prop)}_{Safe(tex.name)}");
                                     }
 
                                     break;
