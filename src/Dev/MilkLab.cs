@@ -115,7 +115,7 @@ namespace LostCity.Dev
                     int scan = y % 16;
                     if (scan < 2) color = Color.black;
                     if (y % 64 < 6) color = Color.black;
-                    p[x * 512 + y] = color;
+                    p[y * 512 + x] = color;
                 }
             }
             // Point filtering with no mip maps keeps the one-texel lines sharp in the shots;
@@ -283,7 +283,7 @@ namespace LostCity.Dev
                     // each band; for inBand 4 it covers x from about 24 to 104.
                     if (x % 64 < 3) color = Color.black;
                     else if (Mathf.Abs(inBand / 32f - x / 512f) < 0.08f) color = band == 14 ? Color.black : Color.white;
-                    p[x * 512 + y] = color;
+                    p[y * 512 + x] = color;
                 }
             }
             Texture2D t = new Texture2D(512, 512, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Repeat, filterMode = FilterMode.Point };
@@ -514,6 +514,7 @@ namespace LostCity.Dev
             yield return ZiplineLab.HotbarCrop("milk_fn_hotbar");
 
             Note($"floor plan: found {floorPlacement.Found}, ok {floorPlacement.Ok} ({floorPlacement.Why}), origin {floorPlacement.Origin}, facing {floorPlacement.Forward}");
+            int piecesBefore = BuildPiece.Live.Count;
             BuildPiece floor1 = null;
             yield return Build(c, fortnite, inward, -12f, piece => floor1 = piece);
             // The origin is given relative to spot, the roof edge the scout stood on, along with
@@ -611,7 +612,7 @@ namespace LostCity.Dev
             yield return new WaitForSecondsRealtime(1.5f);
 
             // used up
-            int total = BuildPiece.Live.Count;
+            int total = BuildPiece.Live.Count - piecesBefore;
             // The carton counts as gone only when neither the hand nor any filled slot holds the
             // id. Five pieces are expected: floor1, two ramps, the landing and the side floor, one
             // for each of the five uses.
