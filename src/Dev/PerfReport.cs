@@ -43,7 +43,7 @@ public static class PerfReport
         {
             if (inLod.Contains(r)) continue;
             Mesh mesh = null;
-            if (r is MeshRenderer) mesh = r.GetComponent<MeshFilter>()?.sharedMesh;
+            if (r is MeshRenderer) { var mf = r.GetComponent<MeshFilter>(); if (mf != null) mesh = mf.sharedMesh; }
             else if (r is SkinnedMeshRenderer s) mesh = s.sharedMesh;
             if (mesh == null) continue;
             draws++;
