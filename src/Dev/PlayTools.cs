@@ -32,6 +32,7 @@ public sealed class PlayTools : MonoBehaviour
     /// key press scans again.
     /// </summary>
     static Item _jetpack; static string _launcher;
+    static float? _decaySpeed;
     void Update()
     {
         // Runs every frame regardless of hotkeys, so any jetpack worn on the back is refilled, not
@@ -39,6 +40,10 @@ public sealed class PlayTools : MonoBehaviour
         if (Plugin.InfiniteJetpack.Value)
         {
             KeepJetpackFull();
+        }
+        else
+        {
+            RestoreDecaySpeed();
         }
         // The setting is read every frame, so switching it off stops all hotkeys at once.
         if (!Plugin.DevHotkeys.Value)
@@ -157,6 +162,7 @@ public sealed class PlayTools : MonoBehaviour
             return;
         }
         // The decay speed is reset every frame, even when nothing is on the back.
+        if (_decaySpeed == null) { _decaySpeed = local.refs.movement.jetpackFuelDecaySpeed; }
         local.refs.movement.jetpackFuelDecaySpeed = 0f;
         ItemSlot slot = null;
         if (local.player != null)
@@ -179,6 +185,18 @@ public sealed class PlayTools : MonoBehaviour
         {
             used.Value = 1f;
         }
+    }
+
+    /// <summary>Puts back the fuel decay speed saved before the infinite jetpack held it at 0.</summary>
+    static void RestoreDecaySpeed()
+    {
+        Character local = Character.localCharacter;
+        if (_decaySpeed == null || local == null || local.refs.movement == null)
+        {
+            return;
+        }
+        local.refs.movement.jetpackFuelDecaySpeed = _decaySpeed.Value;
+        _decaySpeed = null;
     }
 
     /// <summary>The vanilla chain launcher: the item whose VineShooter fires a vine prefab named with "Chain".</summary>
