@@ -132,6 +132,7 @@ public static class PropSheet
             // Hidden again before the next candidate; Destroy only takes effect at the end of the
             // frame.
             sheet.SetActive(false);
+            clone.SetActive(false);
             UnityEngine.Object.Destroy(clone);
         }
         UnityEngine.Object.Destroy(sheet);
