@@ -101,6 +101,8 @@ namespace LostCity.Dev
                 Result("BAD: no launch spot found");
                 yield break;
             }
+            DevTools.WarpLocal(standPoint + Vector3.up * 0.6f);
+            yield return new WaitForSecondsRealtime(2.5f);
             Note($"launch spot {standPoint}, shot {bestShot.Length:F1} long, {bestShot.Drop:F0}° down");
             PlayTools.GiveZipline();
             yield return new WaitForSecondsRealtime(2.5f);
