@@ -444,6 +444,9 @@ namespace LostCity.Dev
             // best stays 0 when no node produced an accepted direction.
             if (best <= 0f) { Result("BAD: no launch spot found"); yield break; }
             Note($"launch spot {launch}, shot {shot.Length:F1} long, {shot.Drop:F0}° down");
+            // The search may have moved on to later nodes, so the scout returns to the launch spot.
+            DevTools.WarpLocal(launch + Vector3.up * 0.6f);
+            yield return new WaitForSecondsRealtime(2.5f);
 
             // --- the shot ----------------------------------------------------------
             PlayTools.GiveZipline();
@@ -505,8 +508,8 @@ namespace LostCity.Dev
 
             // aim from where the scout stands, toward the best shot
             var aims = Sweep(me);
-            // The aim is swept again from where the scout now stands, since the search may have
-            // moved on to later nodes after recording the best one.
+            // The aim is swept again from where the scout now stands, back at the launch spot,
+            // since the scout may have shifted a little since the best shot was recorded.
             if (aims.Count == 0) { Result($"BAD: no shot from where the scout stands ({me.Center})"); yield break; }
             dir = aims[0].dir;
             Note($"aiming: {aims[0].shot.Length:F1} long, {aims[0].shot.Drop:F0}° down ({aims.Count} good directions)");
