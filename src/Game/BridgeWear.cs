@@ -131,6 +131,7 @@ namespace LostCity.Game
         void OnEnable()
         {
             Live.Add(this);
+            if (_hooked && _breaking && !_gone) StartCoroutine(Break()); // the snap was cut short while we were out
             if (_hooked) Seen(Scouts(Index)); // someone got on while we were out of the room
         }
 

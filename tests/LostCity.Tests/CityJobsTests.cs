@@ -86,6 +86,22 @@ public class CityJobsTests
     }
 
     [Fact]
+    public void RopeBridgeOutOfTheRoomWhileItShakesSnapsWhenBack()
+    {
+        ToCity();
+        var wear = City.Root.GetComponentsInChildren<BridgeWear>(true).First(w => w.Capacity == 1);
+        var vine = wear.GetComponent<JungleVine>();
+        BridgeWear.DevTouch(wear.Index, 1);
+        BridgeWear.DevTouch(wear.Index, 2);
+        Play.Seconds(0.5f);
+        wear.gameObject.SetActive(false);
+        Play.Seconds(2f);
+        wear.gameObject.SetActive(true);
+        Play.Seconds(2f);
+        Assert.True(vine.colliderRoot == null);
+    }
+
+    [Fact]
     public void VendingMachineDropsMilkUntilEmpty()
     {
         ToCity("[Vending]\nUses = 2\nItems = Fortnite Milk\nLegendaryChance = 0\n");
