@@ -453,8 +453,9 @@ namespace LostCity.Game
             Vector3 strip = origin + rot * new Vector3(0f, -Thickness / 2f, len / 2f);
             int terrain = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             // A narrow box 2.4 m wide, 0.24 m tall and two fifths of the deck long, around the
-            // centre line, tests for terrain; the wider box below tests only for scouts.
-            if (Physics.CheckBox(strip, new Vector3(1.2f, 0.12f, len / 5f), rot, terrain, QueryTriggerInteraction.Ignore))
+            // centre line and resting just above the deck's surface, tests for terrain; the wider
+            // box below tests only for scouts.
+            if (Physics.CheckBox(origin + rot * new Vector3(0f, Thickness / 2f, len / 2f), new Vector3(1.2f, 0.12f, len / 5f), rot, terrain, QueryTriggerInteraction.Ignore))
             { why = "something in the way"; return false; }
             bool blocked = false;
             // Covers nearly the whole deck, 5 cm in from each edge, on every layer; the results go

@@ -97,6 +97,14 @@ public class ItemJobsTests
         Assert.Equal(FortniteMilk.Rise, BuildPiece.Live[1].Rise);
         Assert.Equal(3, builder.UsesLeft());
 
+        // On the shore's flat ground a floor goes down at the feet.
+        var fire = MapHandler.Instance.segments[0].segmentCampfire.GetComponentInChildren<Campfire>(true).transform.position;
+        Play.Warp(fire + Vector3.back * 6f);
+        Play.Frames(30);
+        Hold(b => CharacterInput.HoldSecondary = b, 0.05f);
+        LookAlong(Vector3.forward, -10f);
+        Assert.True(builder.Last.Ok, builder.Last.Why);
+
         OpenSuitcase(legendary: true);
         var loot = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Where(i => i.itemState == ItemState.Ground).ToList();
         Assert.NotEmpty(loot);
