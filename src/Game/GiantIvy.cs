@@ -46,7 +46,7 @@ public static class GiantIvy
             {
                 continue;
             }
-            if (Place(template, v, plainRoot && template == thorny, frame, holder.transform, i))
+            if (Place(template, v, plainRoot, frame, holder.transform, i))
             {
                 placed++;
                 if (!plainRoot)
