@@ -261,6 +261,7 @@ public sealed class DeferredVine : MonoBehaviour
         var dir = flat / length;
         var start = new Vector3(From.x, To.y, From.z) + dir * Mathf.Max(0f, length - 7f);
         var hits = Physics.RaycastAll(start, dir, 14f, ~0, QueryTriggerInteraction.Ignore);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (var hit in hits)
         {
             if (hit.collider.transform.IsChildOf(transform)) continue;
