@@ -308,7 +308,15 @@ namespace LostCity.Game
 
         internal static void Reset()
         {
-            if (_template != null) Destroy(_template);
+            if (_template != null)
+            {
+                foreach (var mf in _template.GetComponentsInChildren<MeshFilter>(true))
+                    if (mf.sharedMesh != null) Destroy(mf.sharedMesh);
+                // The flame's and the smoke's materials are made here; the body's belong to the city.
+                foreach (var r in _template.GetComponentsInChildren<Renderer>(true))
+                    if (r.name != "Body" && r.sharedMaterial != null) Destroy(r.sharedMaterial);
+                Destroy(_template);
+            }
             _template = null;
         }
 
