@@ -35,6 +35,7 @@ namespace LostCity.Game
         private float _next;
         private int _alerts;
         private int _running;
+        private readonly List<AlertScreen> _screens = new();
 
         /// <summary>Seconds until the next scheduled salvo, or -1 when none is pending.</summary>
         public static float NextAlertIn => _instance != null && _instance._armed
@@ -200,9 +201,9 @@ namespace LostCity.Game
             if (PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode)
                 PhotonNetwork.RaiseEvent(EventCode, data, new RaiseEventOptions
                 {
-                    Receivers = ReceiverGroup.All
+                    Receivers = ReceiverGroup.Others
                 }, SendOptions.SendReliable);
-            // do not wait for the loopback: offline and a lagging own client both need the alert
+            // the host starts its own alert here: offline and a lagging own client both need the alert
             Begin(data, 0f);
         }
 
@@ -251,6 +252,7 @@ namespace LostCity.Game
 
             _running++;
             var screen = new AlertScreen();
+            _screens.Add(screen);
             float flight = Mathf.Min(Flight, warning - 1f);
             try
             {
@@ -288,6 +290,7 @@ namespace LostCity.Game
             finally
             {
                 screen.Destroy();
+                _screens.Remove(screen);
                 _running--;
             }
         }
@@ -304,6 +307,8 @@ namespace LostCity.Game
             if (_instance != null)
             {
                 _instance.StopAllCoroutines();
+                foreach (AlertScreen a in _instance._screens) a.Destroy();
+                _instance._screens.Clear();
                 _instance._running = 0;
                 _instance._armed = false;
                 _instance._alerts = 0;

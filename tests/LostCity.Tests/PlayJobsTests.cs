@@ -123,6 +123,19 @@ public class PlayJobsTests
     }
 
     [Fact]
+    public void TheHostOfALobbyGetsEachAlertOnce()
+    {
+        Play.Start("[Missiles]\nFirstAlertSeconds = 5\nFirstWarningSeconds = 4\n");
+        Lobby();
+        PhotonNetwork.AddRemotePlayer("Guest", new Hashtable { [Handshake.Key] = Handshake.LocalHash() });
+        Play.Load("Level_17");
+        ToCity();
+        Play.Warp(World(OpenSpot()));
+        Play.Seconds(6f);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(Play.Log, "Missiles: alert 1:"));
+    }
+
+    [Fact]
     public void MissilesOffMeansNoAlert()
     {
         Play.Start("[Missiles]\nEnabled = false\nFirstAlertSeconds = 5\n");
