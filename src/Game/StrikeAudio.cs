@@ -23,6 +23,7 @@ internal static class StrikeAudio
     {
         if (_flight == null || Mathf.Abs(_flightSeconds - seconds) > 0.01f)
         {
+            if (_flight != null) UnityEngine.Object.Destroy(_flight);
             _flight = Clip("LostCity_MissileFlight", FlightData(seconds));
             _flightSeconds = seconds;
         }
