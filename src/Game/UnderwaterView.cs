@@ -13,6 +13,8 @@ public sealed class UnderwaterView : MonoBehaviour
     private const int Slabs = 10;
     private readonly Transform[] _slab = new Transform[Slabs];
     private readonly float[] _dist = new float[Slabs];
+    private readonly Material?[] _mat = new Material?[Slabs];
+    private Texture2D? _tex;
     private static readonly Color Murk = new(0.17f, 0.27f, 0.19f, 0.20f);
     private Transform? _rig;
     private GameObject? _overlay;
@@ -26,7 +28,7 @@ public sealed class UnderwaterView : MonoBehaviour
                 if (p != null && p.Covers(cam.transform.position)) { underwater = true; break; }
 
         if (underwater && _rig == null && !Build()) return;
-        if (_rig == null) return;
+        if (_rig == null) { if (_overlay != null) _overlay.SetActive(false); return; }
 
         if (underwater)
         {
@@ -61,6 +63,8 @@ public sealed class UnderwaterView : MonoBehaviour
             _dist[i] = 1.1f * Mathf.Pow(1.38f, i);
             s.transform.localPosition = new Vector3(0, 0, _dist[i]);
             var m = new Material(shader) { color = Murk, renderQueue = 3990 - i };
+            if (_mat[i] != null) Destroy(_mat[i]);
+            _mat[i] = m;
             var r = s.GetComponent<MeshRenderer>();
             r.sharedMaterial = m;
             r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -80,7 +84,9 @@ public sealed class UnderwaterView : MonoBehaviour
         rt.anchorMax = Vector2.one;
         rt.offsetMin = rt.offsetMax = Vector2.zero;
         var img = v.GetComponent<RawImage>();
-        img.texture = Vignette(128);
+        if (_tex != null) Destroy(_tex);
+        _tex = Vignette(128);
+        img.texture = _tex;
         img.raycastTarget = false;
 
         _rig.gameObject.SetActive(false);

@@ -106,6 +106,17 @@ public class WaterTests
     }
 
     [Fact]
+    public void ASceneChangeUnderTheFloodTakesTheHazeAway()
+    {
+        ToCity();
+        Play.Warp(OnTheBed);
+        Play.Frames(2);
+        var vignette = GameObject.Find("LostCity_UnderwaterVignette");
+        Play.Load("Airport");
+        Assert.False(vignette.activeSelf);
+    }
+
+    [Fact]
     public void AScoutFallenOutOfTheCityIsTakenBackToTheDockOncePerCooldown()
     {
         ToCity();
