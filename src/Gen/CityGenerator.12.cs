@@ -332,7 +332,7 @@ namespace LostCity.Gen
                 for (int i = 0; i < beds; i++)
                 {
                     float w = rng.Range(3f, 6f);
-                    if (!Place(r, rng, w, 1.5f, 8f, out var rect, 0.9f)) continue;
+                    if (!Place(r, rng, w, 1.5f, 0.7f, out var rect, 0.9f)) continue;
                     p.MinMax(new Vector3(rect.xMin, y, rect.yMin), new Vector3(rect.xMax, y + 0.7f, rect.yMax), Surface.Concrete);
                     p.Quad(new Vector3(rect.xMin + 0.15f, y + 0.66f, rect.yMin + 0.15f), new Vector3(rect.xMax - 0.15f, y + 0.66f, rect.yMin + 0.15f),
                            new Vector3(rect.xMax - 0.15f, y + 0.66f, rect.yMax - 0.15f), new Vector3(rect.xMin + 0.15f, y + 0.66f, rect.yMax - 0.15f), Vector3.up, Surface.Moss, false);
