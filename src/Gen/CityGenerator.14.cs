@@ -222,7 +222,7 @@ namespace LostCity.Gen
                         if (free > best)
                         {
                             best = free;
-                            eye = at + Vector3.up * 4f + dir * free;
+                            eye = at + Vector3.up * 4f + dir * (free - 1f);
                         }
                     }
                     _lay.Views.Add(("street_" + mark, eye, at + Vector3.up * 0.5f));
