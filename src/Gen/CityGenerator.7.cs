@@ -228,7 +228,7 @@ public static partial class CityGenerator {
             // first try the quay itself
             for (int attempt = 0; attempt < 30 && plan.Runs.Count > 0 && !pierHead; attempt++) {
                 QuayRun run = plan.Runs[rng.Range(0, plan.Runs.Count)];
-                if (run.Length < 8.2f) break;
+                if (run.Length < 8.2f) continue;
                 float along = rng.Range(4.1f, run.Length - 3.3f - 0.8f);
                 float back = -1.95f;
                 Vector2[] foot = run.Quad(along - 3.3f - 0.4f, along + 3.3f + 0.4f, back - HouseD - 0.5f, back + 0.5f);
