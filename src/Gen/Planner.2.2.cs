@@ -339,6 +339,7 @@ public sealed partial class Planner
             entry = _p.Buildings.Where(x => x.Below is null).OrderByDescending(x => x.Cz).First();
             _entryFace = OpenFace(entry, rng, out _);
         }
+        entry.Broken = entry.Broken && entry.Style != Style.Ruin;
         entry.Style = entry.Style == Style.Ruin ? Style.ConcreteOffice : entry.Style;
         _entry = entry;
 
