@@ -140,15 +140,18 @@ namespace LostCity.Dev
             // Body is stepped by hand because C# does not allow yield return inside a try that has
             // a catch. Only MoveNext is wrapped, so an exception ends the loop with a FAILED note
             // and the cleanup below still runs.
-            IEnumerator body = Body();
-            while (true)
+            var stack = new Stack<IEnumerator>();
+            stack.Push(Body());
+            while (stack.Count > 0)
             {
+                var body = stack.Peek();
                 bool next;
                 try { next = body.MoveNext(); }
                 catch (System.Exception e) { note("milk: FAILED: " + e); break; }
-                if (!next) break;
-                // Whatever Body yields, whether a wait or a nested IEnumerator, is passed on
-                // unchanged, so it runs as if Body were the coroutine itself.
+                if (!next) { stack.Pop(); continue; }
+                if (body.Current is IEnumerator nested && !(body.Current is CustomYieldInstruction)) { stack.Push(nested); continue; }
+                // A nested IEnumerator is stepped here too, so a throw in it is caught; a wait is
+                // passed on unchanged, so Body runs as if it were the coroutine itself.
                 yield return body.Current;
             }
             // Cleanup runs alike on success, early exit and failure. The deadlines go back to -1

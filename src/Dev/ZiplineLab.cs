@@ -38,16 +38,19 @@ namespace LostCity.Dev
             // Note; Summary is cleared so each run starts with an empty list.
             _note = note;
             Summary.Clear();
-            IEnumerator body = Body();
-            while (true)
+            var stack = new Stack<IEnumerator>();
+            stack.Push(Body());
+            while (stack.Count > 0)
             {
+                var body = stack.Peek();
                 bool next;
                 // Body is stepped by hand because a yield return cannot sit inside a try that has
                 // a catch; a throw from one step ends the run with a FAILED note, and the cleanup
                 // below still runs.
                 try { next = body.MoveNext(); }
                 catch (Exception e) { note("zipline: FAILED: " + e); break; }
-                if (!next) break;
+                if (!next) { stack.Pop(); continue; }
+                if (body.Current is IEnumerator nested && !(body.Current is CustomYieldInstruction)) { stack.Push(nested); continue; }
                 yield return body.Current;
             }
             // Every shared flag Body may have left set is reset here, whether it finished, stopped
