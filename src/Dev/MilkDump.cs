@@ -126,7 +126,7 @@ namespace LostCity.Dev
                 {
                     // A skinned renderer holds its own mesh, while any other renderer takes the
                     // mesh from a MeshFilter on the same object.
-                    Mesh mesh = r is SkinnedMeshRenderer skinned ? skinned.sharedMesh : r.GetComponent<MeshFilter>()?.sharedMesh;
+                    Mesh mesh = r is SkinnedMeshRenderer skinned ? skinned.sharedMesh : r.TryGetComponent(out MeshFilter mf) ? mf.sharedMesh : null;
                     if (mesh != null)
                     {
                         sb.AppendLine($"mesh {mesh.name} on {r.name}: {mesh.vertexCount} verts, {mesh.subMeshCount} submeshes, readable {mesh.isReadable}, bounds {mesh.bounds}");
