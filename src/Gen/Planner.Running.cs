@@ -441,7 +441,8 @@ public sealed partial class Planner
             cur = _p.Buildings.Where(x => x.Below == null).OrderByDescending(x => x.Cz).First();
             _entryFace = OpenFace(cur, rng, out _);
         }
-        // A ruin picked as the entry becomes a concrete office.
+        // A ruin picked as the entry becomes a concrete office, with its top whole.
+        cur.Broken = cur.Broken && cur.Style != Style.Ruin;
         cur.Style = cur.Style == Style.Ruin ? Style.ConcreteOffice : cur.Style;
         _entry = cur;
 
