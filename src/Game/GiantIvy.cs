@@ -36,7 +36,7 @@ public static class GiantIvy
         var holder = new GameObject("GiantIvy");
         holder.transform.SetParent(root, false);
         int placed = 0;
-        int plainPlaced = 0;
+        int thornyPlaced = 0;
         for (int i = 0; i < layout.Ivy.Count; i++)
         {
             var v = layout.Ivy[i];
@@ -51,11 +51,11 @@ public static class GiantIvy
                 placed++;
                 if (!plainRoot)
                 {
-                    plainPlaced++;
+                    thornyPlaced++;
                 }
             }
         }
-        report.Add($"giant ivy: {placed} of {layout.Ivy.Count} roots ({plainPlaced} thorny); "
+        report.Add($"giant ivy: {placed} of {layout.Ivy.Count} roots ({thornyPlaced} thorny); "
             + $"templates thorny '{(thorny != null ? Path(thorny.transform) : "-")}', plain '{(plain != null ? Path(plain.transform) : "-")}'; "
             + $"thickened meshes: {(ThickNotes.Count > 0 ? string.Join(", ", ThickNotes) : "none")}");
         return placed;

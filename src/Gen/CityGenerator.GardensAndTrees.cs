@@ -83,18 +83,18 @@ public static partial class CityGenerator {
             ps(md * 0.85f, -md * 0.85f, 1.06f, back, back + 0.36f, nrm);     // soot band above the mouth
 
             // two logs on the grate, a third laid across them
-            float iy = lip + 0.375f, iz = 0.22f;
+            float logZ = lip + 0.375f, logH = 0.22f;
             for (int j = -1; j <= 1; j += 2) {
-                p.Tube(pr(-0.6f + rng.Range(-0.05f, 0.05f), iy + j * 0.13f, iz),
-                    pr(0.6f + rng.Range(-0.05f, 0.05f), iy + j * 0.13f + rng.Range(-0.06f, 0.06f), iz),
+                p.Tube(pr(-0.6f + rng.Range(-0.05f, 0.05f), logZ + j * 0.13f, logH),
+                    pr(0.6f + rng.Range(-0.05f, 0.05f), logZ + j * 0.13f + rng.Range(-0.06f, 0.06f), logH),
                     0.09f, 6, Surface.Wood, collider: false);
             }
-            p.Tube(pr(-0.15f, iy - 0.3f, iz + 0.16f),
-                pr(0.2f, iy + 0.3f, iz + 0.14f), 0.08f, 6, Surface.Wood, collider: false);
+            p.Tube(pr(-0.15f, logZ - 0.3f, logH + 0.16f),
+                pr(0.2f, logZ + 0.3f, logH + 0.14f), 0.08f, 6, Surface.Wood, collider: false);
             p.Tint = t;
 
             _lay.Fireplaces.Add(new FireplacePlan {
-                Position = pr(0f, iy, 0.12f), Facing = nrm,
+                Position = pr(0f, logZ, 0.12f), Facing = nrm,
                 Building = b.Id, Floor = k
             });
         }

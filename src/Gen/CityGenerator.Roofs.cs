@@ -68,12 +68,12 @@ namespace LostCity.Gen
             static bool Free(RoofArea r, Rect c, float h, float pad)
             {
                 var buffered = Rect.MinMaxRect(c.xMin - pad, c.yMin - pad, c.xMax + pad, c.yMax + pad);
-                bool Hits(Rect u)
+                bool Clear(Rect u)
                 {
                     foreach (var v in r.Used) if (v.Overlaps(buffered)) return false;
                     return true;
                 }
-                if (!Hits(c)) return false;
+                if (!Clear(c)) return false;
                 // The shortest bits of a roof don't need much room.
                 float need = h < 1.3f ? 0.8f : 4.5f + Sink * h;
                 foreach (var t in r.Tall) if (Graph.RectGap(c, t) < need) return false;
@@ -108,7 +108,7 @@ namespace LostCity.Gen
                 var keep = p.Tint;
                 p.Tint = Piece.White;          // roof pieces shouldn't inherit the outer wall's weather
                 float top = b.TopY;
-                bool below = System.Linq.Enumerable.Any(_plan.Buildings, o => o.Below == b);
+                bool carriesTier = System.Linq.Enumerable.Any(_plan.Buildings, o => o.Below == b);
                 bool tall = area.Tall.Count == 0 && top > _flood + 60f;
 
                 if (b.Broken) { RuinRoof(p, b, area, rng); p.Tint = keep; return; }
@@ -124,7 +124,7 @@ namespace LostCity.Gen
                 }
 
                 // Plant room on large roofs that carry nothing.
-                if (!below && b.W > 20f && b.D > 20f && rng.Chance(0.7f))
+                if (!carriesTier && b.W > 20f && b.D > 20f && rng.Chance(0.7f))
                 {
                     float bh = rng.Range(3.5f, 5.5f);
                     if (Place(area, rng, rng.Range(6f, 10f), rng.Range(5f, 8f), bh, out var r1))
@@ -146,10 +146,10 @@ namespace LostCity.Gen
                         if (rng.Chance(0.25f) && Place(area, rng, 8f, 5f, 1.2f, out var r6)) Solar(p, r6, top, rng);
                         break;
                 }
-                if (below && rng.Chance(0.5f)) Planters(p, area, top, rng);
+                if (carriesTier && rng.Chance(0.5f)) Planters(p, area, top, rng);
 
                 // Roof billboards, more often on offices than on housing.
-                if (!below && !_landmarks.ContainsKey(b.Id) &&
+                if (!carriesTier && !_landmarks.ContainsKey(b.Id) &&
                     rng.Chance(b.Style == Style.Residential ? 0.15f : 0.35f))
                 {
                     var word = rng.Pick(RoofWords);

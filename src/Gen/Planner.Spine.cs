@@ -128,7 +128,7 @@ namespace LostCity.Gen
                         // of 60 or more that breaks away from that direction.
                         var ok = (ad < 26f && k == dv)
                             || (ad < 70f && fr != v && w.y <= v.y && dv.x * k.x + dv.y * k.y >= 0.25f
-                                && Mathf.Atan2(dv.x * k.y - dv.y * k.x, dv.x * k.x + dv.y * k.y) * 57.29578f * (d - ad) > 0f)
+                                && Mathf.Atan2(dv.x * k.y - dv.y * k.x, dv.x * k.x + dv.y * k.y) * Mathf.Rad2Deg * (d - ad) > 0f)
                             || (ad > 60f && fr != v && dv.x * k.x + dv.y * k.y < 0.25f);
                         if (ok) Hop(v, w, EdgeKind.Walk);
                     }

@@ -418,11 +418,11 @@ namespace LostCity.Gen
 				var face = FaceToward(mast, target.Footprint);
 				var ns = face % 2 == 0;
 				var fs = FaceCoordToward(mast, face, target.Footprint, 4f);
-				var mastMax = ns ? target.X0 : target.Z0;
-				var mastMin = ns ? target.X1 : target.Z1;
+				var targetLo = ns ? target.X0 : target.Z0;
+				var targetHi = ns ? target.X1 : target.Z1;
 				// The face coordinate must sit at least 2.5 units inside the target's extent along
 				// that face.
-				if (fs < mastMax + 2.5f || fs > mastMin - 2.5f) continue;   // the jib must line up with the target's span
+				if (fs < targetLo + 2.5f || fs > targetHi - 2.5f) continue;   // the jib must line up with the target's span
 
 				// Reach from the mast over the gap and five units onto the target
 				var gap = AxisGap(mast, face, target.Footprint);
