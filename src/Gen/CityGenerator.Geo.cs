@@ -119,7 +119,7 @@ namespace LostCity.Gen
             private void BuildSunken(SunkenTower t, Rng rng)
             {
                 var p = new Piece("SunkenTower");
-                p.Tint = (Color32)Color.HSVToRGB(rng.Range(0.05f, 0.14f), rng.Range(0.05f, 0.2f), rng.Range(0.75f, 0.95f));
+                p.Tint = Color.HSVToRGB(rng.Range(0.05f, 0.14f), rng.Range(0.05f, 0.2f), rng.Range(0.75f, 0.95f));
                 Vector3 dir = t.B - t.A;float len= dir.magnitude;
                 float w = t.Width;
                 Quaternion rot = Quaternion.LookRotation(dir / len, Vector3.up) * Quaternion.Euler(0, 0, t.Roll);

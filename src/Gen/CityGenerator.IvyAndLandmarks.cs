@@ -191,7 +191,7 @@ namespace LostCity.Gen
                     var b = tall[rng.Range(0, tall.Count)];
                     if (rng.Chance(0.4f))   // strung across the gap to another building
                     {
-                        Building other = tall.Where(o => o != b && (object)RootTier(o) != (object)RootTier(b)).Select(o => (o, gap: Graph.RectGap(b.Footprint, o.Footprint)))
+                        Building other = tall.Where(o => o != b && RootTier(o) != RootTier(b)).Select(o => (o, gap: Graph.RectGap(b.Footprint, o.Footprint)))
                             .Where(t => t.gap >= 6f && t.gap <= 30f).OrderBy(t => t.gap).Select(t => t.o).FirstOrDefault();
                         if (other == null) continue;
                         int fa = Planner.FaceTowardOf(b, other.Footprint), fb = Planner.FaceTowardOf(other, b.Footprint);
