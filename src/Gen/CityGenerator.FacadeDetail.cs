@@ -227,12 +227,12 @@ public static partial class CityGenerator
                 if (his - _flood < HouseT) continue;
                 if (!SolidOver(bays[i], _flood - 0.5f, his)) continue;
                 float a0 = start + i * w, a1 = a0 + w;
-                Flat(p, b, f, a0, a1, _flood - Sink, his, 0.06f, Surface.Grime);
+                Flat(p, b, f, a0, a1, _flood - Sink, his, DGrime, Surface.Grime);
                 if (rng.Chance(0.4f))
                 {
                     float inset0 = rng.Range(0.0f, w * 0.3f), inset1 = rng.Range(0.0f, w * 0.3f);
                     Flat(p, b, f, a0 + inset0, a1 - inset1,
-                         _flood - 0.2f, Mathf.Min(_flood + rng.Range(0.4f, 1.1f), his), 0.03f, Surface.Moss);
+                         _flood - 0.2f, Mathf.Min(_flood + rng.Range(0.4f, 1.1f), his), DMoss, Surface.Moss);
                 }
             }
         }
@@ -244,7 +244,7 @@ public static partial class CityGenerator
             float keep = Mathf.Min(0.7f, 2f * WindowInset(b) - 0.12f);
             if (look.DripBand && !b.Broken)
                 foreach (Vector2Int r in SolidRuns(bays, b.TopY - 1.4f, b.TopY - 0.1f))
-                    Flat(p, b, f, start + r.x * w, start + (r.y + 1) * w, b.TopY - 1.4f, b.TopY - 0.1f, 0.06f, Surface.Grime);
+                    Flat(p, b, f, start + r.x * w, start + (r.y + 1) * w, b.TopY - 1.4f, b.TopY - 0.1f, DStreak, Surface.Grime);
             if (keep < HouseT || n < 3) return;
             int runs = rng.Range(1, 6);
             var taken = new HashSet<int>();
@@ -256,7 +256,7 @@ public static partial class CityGenerator
                 float reach = rng.Range(4f, 32f);
                 float source = look.DripBand && !b.Broken ? b.TopY - 1.45f : (b.Broken ? b.TopY : top) - 0.1f;
                 foreach (Vector2 r in BoundaryIntervals(bays, i, Mathf.Max(Mathf.Max(lo, _flood + 3.2f), source - reach), source))
-                    Flat(p, b, f, cx - keep * 0.5f, cx + keep * 0.5f, r.x, r.y, 0.06f, Surface.Grime);
+                    Flat(p, b, f, cx - keep * 0.5f, cx + keep * 0.5f, r.x, r.y, DStreak, Surface.Grime);
             }
         }
 
@@ -274,8 +274,8 @@ public static partial class CityGenerator
                     float cx = start + (i + 0.5f) * w;
                     float half = w * rng.Range(0.25f, 0.33f);
                     float yMid = Mathf.Lerp(y0, y1, rng.Range(0.5f, 0.7f));
-                    Flat(p, b, f, cx - half, cx + half, y0, yMid, 0.06f, Surface.Grime);
-                    Flat(p, b, f, cx - half * 0.6f, cx + half * 0.6f, yMid, y1, 0.06f, Surface.Grime);
+                    Flat(p, b, f, cx - half, cx + half, y0, yMid, DSoot, Surface.Grime);
+                    Flat(p, b, f, cx - half * 0.6f, cx + half * 0.6f, yMid, y1, DSoot, Surface.Grime);
                 }
         }
 

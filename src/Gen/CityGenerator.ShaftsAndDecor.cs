@@ -250,13 +250,13 @@ namespace LostCity.Gen
                 switch (f)
                 {
                     case 0:
-                        return new Vector3(a, y, sh.Z0 + 0.03f + d);
+                        return new Vector3(a, y, sh.Z0 + ShaftLip + d);
                     case 2:
-                        return new Vector3(a, y, sh.Z1 - 0.03f - d);
+                        return new Vector3(a, y, sh.Z1 - ShaftLip - d);
                     case 1:
-                        return new Vector3(sh.X1 - 0.03f - d, y, a);
+                        return new Vector3(sh.X1 - ShaftLip - d, y, a);
                     default:
-                        return new Vector3(sh.X0 + 0.03f + d, y, a);
+                        return new Vector3(sh.X0 + ShaftLip + d, y, a);
                 }
             }
 
@@ -301,10 +301,10 @@ namespace LostCity.Gen
 
             private void ShaftObstacles(Piece p, Building b, Shaft sh, float y0, float y1, Rng rng)
             {
-                float x0 = sh.X0 + 0.03f;
-                float x1 = sh.X1 - 0.03f;
-                float z0 = sh.Z0 + 0.03f;
-                float z1 = sh.Z1 - 0.03f;
+                float x0 = sh.X0 + ShaftLip;
+                float x1 = sh.X1 - ShaftLip;
+                float z0 = sh.Z0 + ShaftLip;
+                float z1 = sh.Z1 - ShaftLip;
                 float lowDoorTop = b.FloorY(sh.From) + HouseH;
                 float highDoor = b.FloorY(sh.To) - Sink;
 
@@ -419,16 +419,16 @@ namespace LostCity.Gen
                 switch (f)
                 {
                     case 0:
-                        p.MinMax(new Vector3(a0, y0, sh.Z0 - t), new Vector3(a1, y1, sh.Z0 + 0.03f), Surface.Concrete, true, true);
+                        p.MinMax(new Vector3(a0, y0, sh.Z0 - t), new Vector3(a1, y1, sh.Z0 + ShaftLip), Surface.Concrete, true, true);
                         return;
                     case 2:
-                        p.MinMax(new Vector3(a0, y0, sh.Z1 - 0.03f), new Vector3(a1, y1, sh.Z1 + t), Surface.Concrete, true, true);
+                        p.MinMax(new Vector3(a0, y0, sh.Z1 - ShaftLip), new Vector3(a1, y1, sh.Z1 + t), Surface.Concrete, true, true);
                         return;
                     case 1:
-                        p.MinMax(new Vector3(sh.X1 - 0.03f, y0, a0), new Vector3(sh.X1 + t, y1, a1), Surface.Concrete, true, true);
+                        p.MinMax(new Vector3(sh.X1 - ShaftLip, y0, a0), new Vector3(sh.X1 + t, y1, a1), Surface.Concrete, true, true);
                         return;
                     default:
-                        p.MinMax(new Vector3(sh.X0 - t, y0, a0), new Vector3(sh.X0 + 0.03f, y1, a1), Surface.Concrete, true, true);
+                        p.MinMax(new Vector3(sh.X0 - t, y0, a0), new Vector3(sh.X0 + ShaftLip, y1, a1), Surface.Concrete, true, true);
                         return;
                 }
             }
