@@ -260,7 +260,7 @@ public class Plugin : BaseUnityPlugin
             "How fast the night's cold builds up while you are inside a building of the city, times the game's own " +
             "rate (0.25 = 75% slower, 1 = vanilla).");
         // dev settings live in their own file; dev mode is on only where that file exists
-        string devPath = Path.Combine(Paths.ConfigPath, "Syrara.LostCity.Dev.cfg");
+        string devPath = Path.Combine(Paths.ConfigPath, Id + ".Dev.cfg");
         // With saveOnInit false and SaveOnConfigSet tied to the file's presence, binding the dev
         // entries never writes the file when it is absent. Dev mode therefore cannot switch itself
         // on, and all dev entries keep their defaults.

@@ -331,7 +331,7 @@ namespace LostCity.Dev
             ItemDatabase db = SingletonAsset<ItemDatabase>.Instance;
             // The database must map this id to the very prefab FortniteMilk holds, not just to
             // some entry. The same id is later compared with held and dropped items.
-            bool item = db != null && db.itemLookup.TryGetValue((ushort)52761, out Item loaded) &&
+            bool item = db != null && db.itemLookup.TryGetValue(FortniteMilk.ItemId, out Item loaded) &&
                         loaded == FortniteMilk.ItemPrefab;
             var pool = PhotonNetwork.PrefabPool as DefaultPool;
             // Both keys must be in Photon's default pool: the carton under its item path, and the
@@ -459,7 +459,7 @@ namespace LostCity.Dev
             FortniteBuilder fortnite = hand != null ? hand.GetComponent<FortniteBuilder>() : null;
             // A fresh carton must show five uses; -9 marks a missing builder so it cannot pass for
             // a real count.
-            Result($"in hand {hand != null && hand.itemID == 52761} ('{(hand != null ? hand.GetItemName() : "-")}'), uses {(fortnite != null ? fortnite.UsesLeft() : -9)} ({(fortnite != null && fortnite.UsesLeft() == 5 ? "ok" : "BAD")}), mode {(fortnite != null && fortnite.Ramp ? "ramp" : "floor")}, prompts '{(hand != null ? LocalizedText.GetText(hand.UIData.mainInteractPrompt, true) : "-")}' / '{(hand != null ? LocalizedText.GetText(hand.UIData.secondaryInteractPrompt, true) : "-")}'");
+            Result($"in hand {hand != null && hand.itemID == FortniteMilk.ItemId} ('{(hand != null ? hand.GetItemName() : "-")}'), uses {(fortnite != null ? fortnite.UsesLeft() : -9)} ({(fortnite != null && fortnite.UsesLeft() == 5 ? "ok" : "BAD")}), mode {(fortnite != null && fortnite.Ramp ? "ramp" : "floor")}, prompts '{(hand != null ? LocalizedText.GetText(hand.UIData.mainInteractPrompt, true) : "-")}' / '{(hand != null ? LocalizedText.GetText(hand.UIData.secondaryInteractPrompt, true) : "-")}'");
             if (fortnite == null) { yield break; }
 
             // the carton in hand, from four sides
@@ -619,8 +619,8 @@ namespace LostCity.Dev
             // The carton counts as gone only when neither the hand nor any filled slot holds the
             // id. Five pieces are expected: floor1, two ramps, the landing and the side floor, one
             // for each of the five uses.
-            bool carton = c.data.currentItem != null && c.data.currentItem.itemID == 52761;
-            bool inPorch = c.player.itemSlots.Any(s => s != null && !s.IsEmpty() && s.prefab != null && s.prefab.itemID == 52761);
+            bool carton = c.data.currentItem != null && c.data.currentItem.itemID == FortniteMilk.ItemId;
+            bool inPorch = c.player.itemSlots.Any(s => s != null && !s.IsEmpty() && s.prefab != null && s.prefab.itemID == FortniteMilk.ItemId);
             Result($"used up: {total} pieces in all ({(total == 5 ? "ok" : "BAD")}), carton {(carton || inPorch ? "BAD: still there" : "gone, ok")}");
 
             // all the pieces, from four sides
@@ -690,9 +690,9 @@ namespace LostCity.Dev
             // Every Item within 4 m of the suitcase counts as dropped, so items already lying
             // nearby are listed too.
             var dropped = Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Where(it => Vector3.Distance(it.transform.position, suitcaseAt) < 4f).ToList();
-            bool got = dropped.Any(it => it.itemID == 52761);
+            bool got = dropped.Any(it => it.itemID == FortniteMilk.ItemId);
             Result($"suitcase '{suitcase.name}' (forced): {(got ? "Fortnite milk inside, ok" : "BAD: none")}; items: {string.Join(", ", dropped.Select(it => it.name.Replace("(Clone)", "")))}");
-            Item fn = dropped.FirstOrDefault(it => it.itemID == 52761);
+            Item fn = dropped.FirstOrDefault(it => it.itemID == FortniteMilk.ItemId);
             // The shot comes from 1.4 m along the suitcase's forward and 1.1 m up, aimed at the
             // carton.
             if (fn != null) DevTools.Shot("milk_fn_suitcase", fn.Center() + suitcase.transform.forward * 1.4f + Vector3.up * 1.1f, fn.Center());

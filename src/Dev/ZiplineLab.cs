@@ -164,7 +164,7 @@ namespace LostCity.Dev
             for (int i = 0; i < c.player.itemSlots.Length; i++)
             {
                 var slot = c.player.itemSlots[i];
-                if (slot != null && !slot.IsEmpty() && slot.prefab != null && slot.prefab.itemID == 52760) return (byte)i;
+                if (slot != null && !slot.IsEmpty() && slot.prefab != null && slot.prefab.itemID == Zipline.ItemId) return (byte)i;
             }
             return byte.MaxValue;
         }
@@ -408,7 +408,7 @@ namespace LostCity.Dev
             var db = SingletonAsset<ItemDatabase>.Instance;
             // Passes only if id 52760 maps to the very prefab object Zipline holds, not just any
             // item.
-            bool regOk = db != null && db.itemLookup.TryGetValue(52760, out Item registered) && registered == Zipline.ItemPrefab;
+            bool regOk = db != null && db.itemLookup.TryGetValue(Zipline.ItemId, out Item registered) && registered == Zipline.ItemPrefab;
             // Only checks when the Photon prefab pool is a DefaultPool; any other pool reports
             // false.
             bool poolOk = PhotonNetwork.PrefabPool is DefaultPool gp
@@ -455,7 +455,7 @@ namespace LostCity.Dev
             PlayTools.GiveZipline();
             yield return new WaitForSecondsRealtime(2.5f);
             var item = me.data.currentItem;
-            bool holding = item != null && item.itemID == 52760;
+            bool holding = item != null && item.itemID == Zipline.ItemId;
             var shooter = item != null ? item.GetComponent<ZiplineShooter>() : null;
             // -9 marks a missing shooter; a fresh shooter must report 3 uses.
             int onUI = shooter != null ? shooter.UsesLeft() : -9;
@@ -696,7 +696,7 @@ namespace LostCity.Dev
             // After the rides the shooter may no longer be in the hand, so the recorded slot is
             // equipped again.
             item = me.data.currentItem;
-            if (item == null || item.itemID != 52760)
+            if (item == null || item.itemID != Zipline.ItemId)
             {
                 me.refs.items.EquipSlot(Optionable<byte>.Some(slot));
                 yield return new WaitForSecondsRealtime(1.5f);
@@ -749,7 +749,7 @@ namespace LostCity.Dev
                 yield return new WaitForSecondsRealtime(2f);
                 // The shooter counts as used up when no slot holds id 52760 and the hand does not
                 // hold it either.
-                bool used3 = SlotOf(me) == byte.MaxValue && (me.data.currentItem == null || me.data.currentItem.itemID != 52760);
+                bool used3 = SlotOf(me) == byte.MaxValue && (me.data.currentItem == null || me.data.currentItem.itemID != Zipline.ItemId);
                 Result($"shots 2 and 3: {fired}/2 fired; then used up: {(used3 ? "ok" : "BAD: still there")}");
                 DevTools.Shot("zipline_three_cables", launch + Vector3.up * 6f - dir * 8f, launch + dir * 30f, 1600, 900);
             }
@@ -777,7 +777,7 @@ namespace LostCity.Dev
                 // Every item within 4 units of the suitcase counts as its contents, and none of
                 // them may carry the shooter's id.
                 var near = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).Where(it => Vector3.Distance(it.transform.position, at) < 4f).ToList();
-                bool inside = near.Any(it => it.itemID == 52760);
+                bool inside = near.Any(it => it.itemID == Zipline.ItemId);
                 Result($"legendary suitcase '{legendary.name}' (forced): {(inside ? "BAD: a zipline shooter inside" : "no zipline shooter, ok")}; items: {string.Join(", ", near.Select(it => it.name.Replace("(Clone)", "")))}");
             }
             if (chest == null)
@@ -793,7 +793,7 @@ namespace LostCity.Dev
                 Zipline.DevForceChest = false;
                 // The ordinary suitcase passes if an item with the shooter's id lies within 4
                 // units after opening.
-                var found = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).FirstOrDefault(it => it.itemID == 52760 && Vector3.Distance(it.transform.position, at) < 4f);
+                var found = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).FirstOrDefault(it => it.itemID == Zipline.ItemId && Vector3.Distance(it.transform.position, at) < 4f);
                 Result($"suitcase '{chest.name}' (forced): {(found != null ? $"zipline shooter inside, ok ({found.itemState})" : "BAD: none")}");
                 if (found != null)
                 {

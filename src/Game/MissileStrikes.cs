@@ -208,7 +208,7 @@ namespace LostCity.Game
         }
 
         private static string Run() =>
-            ((PhotonNetwork.CurrentRoom)?.CustomProperties["LostCity.run"]) as string ?? "";
+            ((PhotonNetwork.CurrentRoom)?.CustomProperties[BridgeWear.RunKey]) as string ?? "";
 
         private static void OnEvent(EventData e)
         {

@@ -56,7 +56,7 @@ namespace LostCity.Game
 
         static string Run()
         {
-            return (PhotonNetwork.CurrentRoom?.CustomProperties["LostCity.run"] as string) ?? "";
+            return (PhotonNetwork.CurrentRoom?.CustomProperties[BridgeWear.RunKey] as string) ?? "";
         }
 
         public static void Register()
