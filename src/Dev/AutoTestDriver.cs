@@ -750,7 +750,7 @@ namespace LostCity.Dev
             if (root == null) return;
             var lines = new List<string>();
             float minU = float.MaxValue, maxU = 0f;
-            float minV = float.MaxValue, maxV = 0f;
+            float minH = float.MaxValue, maxH = 0f;
             float minLs = float.MaxValue, maxLs = 0f;
             float minCw = float.MaxValue, maxCw = 0f;
             foreach (var v in root.GetComponentsInChildren<JungleVine>(true))
@@ -786,11 +786,11 @@ namespace LostCity.Dev
                     foreach (var col in v.colliderRoot.GetComponentsInChildren<BoxCollider>(true))
                         cw = Mathf.Max(cw, col.size.x * col.transform.lossyScale.x);
                 minU = Mathf.Min(minU, u); maxU = Mathf.Max(maxU, u);
-                minV = Mathf.Min(minV, h); maxV = Mathf.Max(maxV, h);
+                minH = Mathf.Min(minH, h); maxH = Mathf.Max(maxH, h);
                 minCw = Mathf.Min(minCw, cw); maxCw = Mathf.Max(maxCw, cw);
                 lines.Add($"{v.name}: length {mesh.lossyScale.z * v.meshLength:F0}, deck {u:F2} across as drawn (whole mesh), height scale {h:F2}, shader length scale {ls:F2}, collider strip {cw:F2}");
             }
-            Note($"bridge shapes: {lines.Count} bridges; deck across {minU:F2}..{maxU:F2}, height scale {minV:F2}..{maxV:F2}, shader length scale {minLs:F2}..{maxLs:F2}, collider strip {minCw:F2}..{maxCw:F2}");
+            Note($"bridge shapes: {lines.Count} bridges; deck across {minU:F2}..{maxU:F2}, height scale {minH:F2}..{maxH:F2}, shader length scale {minLs:F2}..{maxLs:F2}, collider strip {minCw:F2}..{maxCw:F2}");
             foreach (var l in lines.Take(200)) Plugin.Log.LogInfo("  " + l);
         }
 

@@ -89,10 +89,10 @@ public static class BridgeLab
                             dip = mid.y - h.point.y;
                         }
                     }
-                    Vector3 across = (to - from).normalized;
-                    Vector3 side = Vector3.Cross(Vector3.up, across);
+                    Vector3 along = (to - from).normalized;
+                    Vector3 side = Vector3.Cross(Vector3.up, along);
                     DevTools.Shot(copy.name + "_side", mid - side * (length * 0.9f + 6f) + Vector3.up * 3f, mid + Vector3.up * hang * 0.5f, 1600, 900);
-                    DevTools.Shot(copy.name + "_along", from - across * 6f + Vector3.up * 2.5f, mid + Vector3.up * hang, 1600, 900);
+                    DevTools.Shot(copy.name + "_along", from - along * 6f + Vector3.up * 2.5f, mid + Vector3.up * hang, 1600, 900);
                     note($"bridges lab: {length:0} long, sag {sag:0.00} (hang {hang:F2}), deck x{scale:0.00}: {built}, walkway at the middle "
                         + (float.IsNaN(dip) ? "NOT FOUND" : $"{dip:F2} below the ends"));
                     UnityEngine.Object.Destroy(copy);

@@ -41,14 +41,14 @@ namespace LostCity.Dev
             yield return null;
             Vector3 shoreSide = state.Frame.ToWorld(state.Layout.StartPoint);
             Vector3 oceanSide = state.Frame.ToWorld(state.Layout.EndPoint);
-            Vector3 across = (oceanSide - shoreSide);
-            // Zeroing y before normalizing keeps across and side horizontal. If start and end
+            Vector3 along = (oceanSide - shoreSide);
+            // Zeroing y before normalizing keeps along and side horizontal. If start and end
             // share x and z, the vector normalizes to zero and the framings collapse onto their
             // base points.
-            across.y = 0f;
-            across.Normalize();
-            // Cross(up, across) points to the right of across, so side_left uses -side.
-            Vector3 side = Vector3.Cross(Vector3.up, across);
+            along.y = 0f;
+            along.Normalize();
+            // Cross(up, along) points to the right of along, so side_left uses -side.
+            Vector3 side = Vector3.Cross(Vector3.up, along);
             Vector3 midWater = (shoreSide + oceanSide) * 0.5f;
 
             // The water level is a layout-local height, so it goes through the frame like the
@@ -60,13 +60,13 @@ namespace LostCity.Dev
             // 4 only when start and end share a height.
             var framings = new List<(string, Vector3, Vector3)>
             {
-                ("shore_up", shoreSide + Vector3.up * 2f - across * 6f, Vector3.Lerp(shoreSide, oceanSide, 0.45f) + Vector3.up * 40f),
-                ("shore_high", shoreSide + Vector3.up * 25f - across * 30f, Vector3.Lerp(shoreSide, oceanSide, 0.5f)),
+                ("shore_up", shoreSide + Vector3.up * 2f - along * 6f, Vector3.Lerp(shoreSide, oceanSide, 0.45f) + Vector3.up * 40f),
+                ("shore_high", shoreSide + Vector3.up * 25f - along * 30f, Vector3.Lerp(shoreSide, oceanSide, 0.5f)),
                 ("water_low", Vector3.Lerp(shoreSide, oceanSide, 0.2f) + Vector3.up * (seaLevel - shoreSide.y + 4f), Vector3.Lerp(shoreSide, oceanSide, 0.6f) + Vector3.up * 80f),
-                ("water_mid", waterPoint + Vector3.up * 6f - across * 40f + side * 15f, waterPoint + Vector3.up * 70f + across * 40f),
+                ("water_mid", waterPoint + Vector3.up * 6f - along * 40f + side * 15f, waterPoint + Vector3.up * 70f + along * 40f),
                 ("side_left", midWater - side * 140f + Vector3.up * 10f, midWater + Vector3.up * 30f),
                 ("side_right", midWater + side * 140f + Vector3.up * 10f, midWater + Vector3.up * 30f),
-                ("above_front", shoreSide + Vector3.up * 90f - across * 20f, midWater),
+                ("above_front", shoreSide + Vector3.up * 90f - along * 20f, midWater),
                 ("between", Vector3.Lerp(shoreSide, oceanSide, 0.35f) + Vector3.up * 50f + side * 20f, Vector3.Lerp(shoreSide, oceanSide, 0.7f) + Vector3.up * 70f),
             };
             foreach (var (label, eye, target) in framings)

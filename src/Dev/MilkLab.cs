@@ -498,8 +498,8 @@ namespace LostCity.Dev
             Vector3 under = MilkLab.Feet3(c);
             // Asks Clear about a spot 1 m above the feet and 3 m back from them, facing inward.
             // The check passes only when Clear answers false and its reason contains "scout".
-            bool walkedInto = FortniteMilk.Clear(under + Vector3.up * 1f - inward * 3f, inward, 0f, out string whoStandsThere);
-            rules.Add("floor through a scout: " + (walkedInto || !whoStandsThere.Contains("scout") ? "BAD (" + whoStandsThere + ")" : "refused (" + whoStandsThere + "), ok"));
+            bool isClear = FortniteMilk.Clear(under + Vector3.up * 1f - inward * 3f, inward, 0f, out string why);
+            rules.Add("floor through a scout: " + (isClear || !why.Contains("scout") ? "BAD (" + why + ")" : "refused (" + why + "), ok"));
             // isGrounded is cleared by hand so Plan runs as if the scout were airborne, and no
             // placement may be found. The Ramp read afterwards checks that the second hold
             // restored floor mode.

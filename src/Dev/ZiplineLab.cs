@@ -198,9 +198,9 @@ namespace LostCity.Dev
             try
             {
                 full = ScreenCapture.CaptureScreenshotAsTexture();
-                int cw = (int)(full.width * 0.74f), cx0 = (int)(full.width * 0.2f), ch = (int)(full.height * 0.24f);
-                crop = new Texture2D(cx0, ch, TextureFormat.RGB24, false);
-                crop.SetPixels(full.GetPixels(cw, 0, cx0, ch));
+                int cx = (int)(full.width * 0.74f), cw = (int)(full.width * 0.2f), ch = (int)(full.height * 0.24f);
+                crop = new Texture2D(cw, ch, TextureFormat.RGB24, false);
+                crop.SetPixels(full.GetPixels(cx, 0, cw, ch));
                 crop.Apply();
                 string dir = Path.Combine(DevDump.Folder, "shots");
                 Directory.CreateDirectory(dir);

@@ -228,8 +228,8 @@ namespace LostCity.Game
         {
             if (_bodyMesh != null) return;
 
-            Color32 Lin(byte r, byte g, byte f) =>
-                (Color32)((Color)new Color32(r, g, f, 255)).linear;
+            Color32 Lin(byte r, byte g, byte b) =>
+                (Color32)((Color)new Color32(r, g, b, 255)).linear;
             var body = new MeshBuilder();
             body.Box(0, Vector3.zero, new Vector3(W, H, T), Lin(38, 38, 44));
             body.Box(0, new Vector3(-W * .24f, .1368f, .013f), new Vector3(.045f, .045f, .005f), Lin(22, 22, 26));

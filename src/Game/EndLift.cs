@@ -65,20 +65,20 @@ namespace LostCity.Game
             var col = new List<(float x, float z, float y)>();
             for (float x = fireLocal.x - 44f; x <= fireLocal.x + 44f; x += 4f)
             {
-                float first = float.NaN, top = 0f;
+                float edgeZ = float.NaN, edgeY = 0f;
                 int gap = 0;
                 for (float z = fireLocal.z; z <= fireLocal.z + 160f; z += 2f)
                 {
                     if (!Top(f, root, x, z, fireLocal.y + 200f, out float y, out float ny) || ny < 0.55f)
                     {
-                        if (++gap > 2 && !float.IsNaN(first)) break;
+                        if (++gap > 2 && !float.IsNaN(edgeZ)) break;
                         continue;
                     }
                     gap = 0;
-                    first = z;
-                    top = y;
+                    edgeZ = z;
+                    edgeY = y;
                 }
-                if (!float.IsNaN(first)) col.Add((x, first, top));
+                if (!float.IsNaN(edgeZ)) col.Add((x, edgeZ, edgeY));
             }
             if (col.Count < 4)
             {

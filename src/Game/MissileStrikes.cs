@@ -156,11 +156,11 @@ namespace LostCity.Game
 
             if (!PhotonNetwork.IsMasterClient || !AutoAlerts) return;
 
-            bool under = Character.AllCharacters.Any(c => Targeted(s, c));
+            bool anyTargeted = Character.AllCharacters.Any(c => Targeted(s, c));
             if (!_armed)
             {
                 // first alert only comes once a scout has earned one
-                if (!under) return;
+                if (!anyTargeted) return;
                 _armed = true;
                 _next = Time.time + Mathf.Max(5f, Plugin.MissileFirstAlert.Value);
                 Note($"a scout is {start * 100f:F0}% into the city: the first alert in " +
@@ -169,7 +169,7 @@ namespace LostCity.Game
             }
             if (Time.time < _next) return;
             if (_running > 0) return;
-            if (!under) { _next = Time.time + 10f; return; }
+            if (!anyTargeted) { _next = Time.time + 10f; return; }
             Fire();
         }
 
