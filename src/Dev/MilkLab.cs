@@ -223,7 +223,7 @@ namespace LostCity.Dev
         /// </summary>
         private static Vector3 Feet3(Character c)
         {
-            int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             return Physics.Raycast(c.Center + Vector3.up * 0.2f, Vector3.down, out RaycastHit h, 4f, mask, QueryTriggerInteraction.Ignore)
                 ? h.point
                 : c.Center + Vector3.down;
@@ -232,7 +232,7 @@ namespace LostCity.Dev
         /// <summary>Whether the character is standing on the given piece, and what is under it.</summary>
         private static string On(Character c, BuildPiece piece)
         {
-            int mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             RaycastHit h;
             bool hit = Physics.Raycast(c.Center + Vector3.up * 0.2f, Vector3.down, out h, 4f, mask, QueryTriggerInteraction.Ignore);
             // GetComponentInParent finds the piece even when the hit collider sits on a child of
@@ -365,7 +365,7 @@ namespace LostCity.Dev
             // facing is the city frame's forward flattened to the ground, so the search directions
             // and side offsets follow the city's grid rather than the world axes.
             Quaternion facing = Quaternion.LookRotation(new Vector3(city.Frame.Forward.x, 0f, city.Frame.Forward.z).normalized, Vector3.up);
-            int ground = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int ground = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
 
             // An open bit of roof near a loot spot or route node, with air above, an edge a little way along one of
             // the four directions and room on both sides of it; the scout is warped there and must land on it.

@@ -341,7 +341,7 @@ namespace LostCity.Game
             if (c == null || c.data == null) { p.Why = "no scout"; return p; }
             // Placed only while standing on the ground.
             if (!c.data.isGrounded) { p.Why = "not standing"; return p; }
-            int ground = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int ground = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             // Casts 3.5 m down from 0.2 m above the centre, against terrain only; a miss counts as
             // not standing even when the character is grounded.
             if (!Physics.Raycast(c.Center + Vector3.up * 0.2f, Vector3.down, out RaycastHit spot, 3.5f, ground, QueryTriggerInteraction.Ignore))
@@ -451,7 +451,7 @@ namespace LostCity.Game
             // The centre of the deck volume in world space: half its length along the tilted deck
             // and half the thickness below the surface.
             Vector3 strip = origin + rot * new Vector3(0f, -Thickness / 2f, len / 2f);
-            int terrain = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+            int terrain = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
             // A narrow box 2.4 m wide, 0.24 m tall and two fifths of the deck long, around the
             // centre line and resting just above the deck's surface, tests for terrain; the wider
             // box below tests only for scouts.
