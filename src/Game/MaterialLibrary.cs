@@ -156,10 +156,10 @@ namespace LostCity.Game
             }
             if (water != null)
             {
+                bool weedy = water.name.Contains("forest") || water.name.Contains("swamp");
                 water = new Material(water) { name = "LostCity_Flood" };
                 if (water.HasProperty("_VertexOffset")) water.SetFloat("_VertexOffset", 0f);
                 if (water.HasProperty("_UseRadialMask")) water.SetFloat("_UseRadialMask", 0f);
-                bool weedy = water.name.Contains("forest") || water.name.Contains("swamp");
                 if (!weedy)
                     foreach (var kv in new[] { ("_WaterColorPrimary", new Color(0.2f, 0.27f, 0.2f, 1)),
                                                ("_WaterColorSecodary", new Color(0.13f, 0.19f, 0.15f, 1)),

@@ -27,6 +27,8 @@ public class CityTests
         Assert.Equal(29, surfaces.Length);
         Assert.All(surfaces, s => Assert.Equal("LostCity_" + s, city.Materials.For(s).name));
         Assert.DoesNotContain(city.Materials.Report, l => l.Contains("(fallback)"));
+        var weedy = Resources.FindObjectsOfTypeAll<Material>().First(m => m.name == "M_Water_forest");
+        Assert.Equal(weedy.GetColor("_WaterColorPrimary"), city.Materials.Water.GetColor("_WaterColorPrimary"));
         Assert.True(MapHandler.Instance.transform.Find("Tropics_Weather").gameObject.activeSelf);
         ulong hash = city.Builder.ContentHash;
 
